@@ -6,6 +6,7 @@
  * Apply; it pins the enemy's rigidbody and re-requests freeze frames until its end time passes,
  * then removes itself and undoes only the constraints it added.
  */
+using Brisarex.Valheim.Mount;
 using System.Reflection;
 using UnityEngine;
 

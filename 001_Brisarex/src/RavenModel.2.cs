@@ -2,7 +2,7 @@ using System.IO;
 using System.Text;
 using UnityEngine;
 
-internal sealed class RavenModel {
+internal sealed partial class RavenModel {
     private const float IdleCycle = 24f;
     private const int GliderTailStart = 3, GliderTailCount = 8;
     private const int GroundTrailCapacity = 128;

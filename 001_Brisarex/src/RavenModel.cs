@@ -9,13 +9,14 @@
  * AimFoot, and setters such as SetMouthCharge, BeginPeck and TouchDown store state that the next
  * Pose call reads.
  */
+using Brisarex.Valheim.Mount;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using UnityEngine;
 
-internal sealed class RavenModel
+internal sealed partial class RavenModel
 {
     Mesh mesh;
     MeleeMuzzle meleeMuzzle;

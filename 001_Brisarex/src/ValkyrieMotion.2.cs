@@ -9,7 +9,7 @@ using SoftReferenceableAssets;
 /// Wing poses sampled once from the game's valkyrie Fly and Glide clips, reduced to per-side
 /// elevation angles that drive the mount's own wing bones.
 /// </summary>
-internal sealed class ValkyrieMotion
+internal sealed partial class ValkyrieMotion
 {
     private const int Samples = 48;
     private readonly Track fly;

@@ -11,7 +11,7 @@ using UnityEngine;
 using UnityEngine.Animations;
 using UnityEngine.Playables;
 
-internal sealed class ValkyrieMotion {
+internal sealed partial class ValkyrieMotion {
     const int Samples = 48;
     readonly Track fly, glide;
 

@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 [BepInPlugin(Id, "WelviVik Flight Prototype", "0.6.21")]
-public sealed class WelviVik : BaseUnityPlugin
+public sealed partial class WelviVik : BaseUnityPlugin
 {
     private const string Id = "blue.valheim.welvivik";
     private const float FeetClearance = 1.25f;

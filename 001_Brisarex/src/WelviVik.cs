@@ -11,6 +11,7 @@
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using Brisarex.Valheim.Mount;
 using HarmonyLib;
 using System;
 using System.Reflection;
@@ -19,7 +20,7 @@ using UnityEngine.InputSystem;
 
 [BepInPlugin(Id, "WelviVik Flight Prototype", "0.6.31")]
 [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
-public sealed class WelviVik : BaseUnityPlugin {
+public sealed partial class WelviVik : BaseUnityPlugin {
   /// <summary>
   /// Harmony instance id and plugin GUID; the same string is later used by UnpatchSelf to remove
   /// only this plugin's patches.

@@ -11,7 +11,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-internal sealed class StaffSpells : MonoBehaviour
+internal sealed partial class StaffSpells : MonoBehaviour
 {
     /// <summary>
     /// Cosine of 50 degrees. HitEnemies compares it with the dot product of two unit vectors, so

@@ -29,7 +29,7 @@ using UnityEngine.InputSystem;
 [BepInDependency(Jotunn.Main.ModGuid)]
 [BepInDependency(MountPlugin, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInPlugin(Id, "Wayfarer's Staff", "0.6.12")]
-public sealed class WayfarersStaff : BaseUnityPlugin {
+public sealed partial class WayfarersStaff : BaseUnityPlugin {
     private const string Id = "Blue.WayfarersStaff";
     private const string MountPlugin = "blue.valheim.welvivik";
     private const string BaseStaffPrefab = "StaffFireball";

@@ -9,12 +9,11 @@
  * damage stays fire, and attaches GliderFireballGrowth on airborne shots to scale the fireball as
  * it travels.
  */
+using Brisarex.Valheim.Mount;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
-
-namespace WelviVik;
 
 /// <summary>
 /// Per-rider combat state machine: one instance keeps its timers and contacts between Step calls,

@@ -11,7 +11,6 @@
 using System;
 using UnityEngine;
 
-namespace WayfarersStaff {
 internal sealed class DarkRingEffects : MonoBehaviour {
     /// <summary>
     /// Name of the child transform searched under the player to anchor the ribbon; if no child
@@ -497,5 +496,4 @@ internal sealed class DarkRingEffects : MonoBehaviour {
         texture.Apply(false, true);
         return texture;
     }
-}
 }

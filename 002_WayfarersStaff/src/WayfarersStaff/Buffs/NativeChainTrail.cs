@@ -11,7 +11,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace WayfarersStaff.Buffs;
 
 /// <summary>
 /// Moves Valheim's own lightning particle system through the cast route.

@@ -8,7 +8,6 @@
  */
 using UnityEngine;
 
-namespace WayfarersStaff.Weapons;
 
 /// <summary>Foreground native effects for the direct invoked attacks.</summary>
 internal static class NativeMountAudio
