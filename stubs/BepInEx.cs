@@ -73,6 +73,15 @@ namespace BepInEx
     }
 }
 
+namespace HarmonyLib
+{
+    /// <summary>The loader's Harmony build has UnpatchSelf; Lib.Harmony spells it UnpatchAll(id).</summary>
+    public static class HarmonyLoaderExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
+
 namespace BepInEx.Bootstrap
 {
     public static class Chainloader

@@ -62,7 +62,9 @@ namespace UnityEngine
         public int[] triangles { get => stubSubMeshes.SelectMany(s => s).ToArray(); set { stubSubMeshes = new List<int[]> { (int[])(value ?? new int[0]).Clone() }; } }
         public int vertexCount => vertices.Length;
         public int subMeshCount { get => stubSubMeshes.Count; set { while (stubSubMeshes.Count < value) stubSubMeshes.Add(new int[0]); if (value >= 1 && stubSubMeshes.Count > value) stubSubMeshes.RemoveRange(value, stubSubMeshes.Count - value); } }
-        public int blendShapeCount => 0;
+        public List<string> stubBlendShapes = new List<string>();
+        public int blendShapeCount => stubBlendShapes.Count;
+        public void AddBlendShapeFrame(string name, float weight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents) { if (!stubBlendShapes.Contains(name)) stubBlendShapes.Add(name); }
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds = true) { subMeshCount = Mathf.Max(subMeshCount, submesh + 1); stubSubMeshes[submesh] = (int[])tris.Clone(); if (calculateBounds) RecalculateBounds(); }
         public void SetTriangles(List<int> tris, int submesh, bool calculateBounds = true) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
         public int[] GetTriangles(int submesh) => (int[])stubSubMeshes[submesh].Clone();

@@ -41,6 +41,9 @@ namespace UnityEngine
     public class CanvasRenderer : Component { public float stubAlpha = 1f; public void SetAlpha(float a) => stubAlpha = a; public float GetAlpha() => stubAlpha; }
 
     // IMGUI: calls are recorded (text and rect) so a driver can check what OnGUI drew.
+    public enum EventType { MouseDown, MouseUp, KeyDown, KeyUp, Layout, Repaint }
+    /// <summary>The IMGUI event being handled; the stand-in frame loop only draws, so it is always Repaint.</summary>
+    public class Event { public EventType type = EventType.Repaint; public static Event current = new Event(); }
     public class GUIStyleState { public Color textColor = Color.white; public Texture2D background; }
     public class GUIStyle
     {

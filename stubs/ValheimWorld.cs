@@ -373,3 +373,12 @@ namespace SoftReferenceableAssets
         public T Asset => m_loadCount > 0 ? m_asset : null;
     }
 }
+
+/// <summary>The weather's thunder: the effect it plays.</summary>
+public class Thunder : MonoBehaviour { public EffectList m_thunderEffect = new EffectList(); }
+
+namespace GUIFramework
+{
+    /// <summary>The game's GUI manager (only named here).</summary>
+    public class GUIManager : MonoBehaviour { }
+}
