@@ -160,6 +160,7 @@ namespace UnityEngine
         public class ColorBySpeedModule { public bool enabled; public MinMaxGradient color = Color.white; public Vector2 range = new Vector2(0f, 1f); }
         public class LightsModule { public bool enabled; public Light light; public float ratio; public bool useParticleColor = true, sizeAffectsRange = true; public MinMaxCurve range = 1f, intensity = 1f; public int maxLights = 20; }
         public class SubEmittersModule { public bool enabled; }
+        public class TriggerModule { public bool enabled; }
 
         public MainModule main = new MainModule(); public EmissionModule emission = new EmissionModule(); public ShapeModule shape = new ShapeModule();
         public ColorOverLifetimeModule colorOverLifetime = new ColorOverLifetimeModule(); public SizeOverLifetimeModule sizeOverLifetime = new SizeOverLifetimeModule();
@@ -167,7 +168,7 @@ namespace UnityEngine
         public RotationOverLifetimeModule rotationOverLifetime = new RotationOverLifetimeModule(); public ForceOverLifetimeModule forceOverLifetime = new ForceOverLifetimeModule();
         public NoiseModule noise = new NoiseModule(); public TrailModule trails = new TrailModule(); public TextureSheetAnimationModule textureSheetAnimation = new TextureSheetAnimationModule();
         public CollisionModule collision = new CollisionModule(); public InheritVelocityModule inheritVelocity = new InheritVelocityModule(); public SizeBySpeedModule sizeBySpeed = new SizeBySpeedModule();
-        public ColorBySpeedModule colorBySpeed = new ColorBySpeedModule(); public LightsModule lights = new LightsModule(); public SubEmittersModule subEmitters = new SubEmittersModule();
+        public ColorBySpeedModule colorBySpeed = new ColorBySpeedModule(); public LightsModule lights = new LightsModule(); public SubEmittersModule subEmitters = new SubEmittersModule(); public TriggerModule trigger = new TriggerModule();
 
         // Runtime state: playing/emitting flags, system time, live particles, fractional emission carry.
         public float time; public bool stubPlaying, stubEmitting, stubStartedOnce; public float stubEmitCarry; public int stubBurstIndex; public Vector3 stubLastPos;

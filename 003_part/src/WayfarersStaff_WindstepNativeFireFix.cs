@@ -46,7 +46,7 @@ public sealed class PrivateCinderwingNativeFire : BaseUnityPlugin
         // Positional arguments: WindstepLanding is the prefix and WindstepLanded the finalizer,
         // which runs even if StartPulse throws, so the landing flag is always reset.
         h.Patch(AccessTools.Method(tFx, "StartPulse"), Hook("WindstepLanding"), null, null,
-                Hook("WindstepLanded"), null);
+                Hook("WindstepLanded"));
         // Used as a prefix; a false return makes Harmony skip Burst and SpellImpactVisual.Play.
         h.Patch(AccessTools.Method(tFx, "Burst"), Hook("ReplacePrimitiveBurst"));
         h.Patch(AccessTools.Method(a.GetType("SpellImpactVisual"), "Play"), Hook("ReplacePrimitiveBurst"));
