@@ -743,6 +743,15 @@ namespace UnityEngine
                     {
                         var nl = (IList)Activator.CreateInstance(v.GetType()); foreach (var e in l) nl.Add(CopyValue(e, map)); return nl;
                     }
+                // Unity copies [Serializable] plain classes by value: the clone gets its own instance.
+                case object _ when v.GetType().IsClass && v.GetType().IsSerializable && v.GetType().Assembly != typeof(object).Assembly && !(v is Delegate):
+                    {
+                        var t = v.GetType(); var n = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
+                        for (var bt = t; bt != null && bt != typeof(object); bt = bt.BaseType)
+                            foreach (var fi in bt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                                if (!fi.IsNotSerialized && !fi.IsInitOnly && (fi.IsPublic || fi.IsDefined(typeof(SerializeField), false))) fi.SetValue(n, CopyValue(fi.GetValue(v), map));
+                        return n;
+                    }
                 default: return v;
             }
         }

@@ -28,6 +28,7 @@ namespace UnityEngine
         public ParticleSystemRenderSpace alignment; public ParticleSystemSortMode sortMode; public Material trailMaterial; public Mesh mesh; public Vector3 pivot; public bool allowRoll = true;
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))] // as in Unity, a particle system comes with its renderer
     public class ParticleSystem : Component
     {
         public struct Particle

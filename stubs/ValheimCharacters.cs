@@ -59,6 +59,8 @@ public class ZNet : MonoBehaviour
     public static bool IsSinglePlayer = true;
     public bool m_isServer = true, m_openServer;
     public List<object> m_peers = new List<object>();
+    public virtual void Awake() { instance = this; }
+    public virtual void OnDestroy() { if (instance == this) instance = null; }
     public bool IsServer() => m_isServer;
     public static bool IsOpenServer() => instance != null && instance.m_openServer;
     public List<object> GetPeers() => m_peers;
@@ -69,7 +71,14 @@ public enum LiquidType { Water, Tar, All = 10 }
 public class Floating : MonoBehaviour
 {
     public static float s_waterLevel = 30f; // flat sea level of the stand-in world
-    public static float GetLiquidLevel(Vector3 point, float waveFactor = 1f, LiquidType type = LiquidType.Water) => type == LiquidType.Tar ? -10000f : s_waterLevel;
+    /// <summary>The sea level where the point lies inside a water volume (a collider on the "Water" layer), else -10000 as for no liquid.</summary>
+    public static float GetLiquidLevel(Vector3 point, float waveFactor = 1f, LiquidType type = LiquidType.Water)
+    {
+        if (type == LiquidType.Tar) return -10000f;
+        int water = LayerMask.NameToLayer("Water");
+        foreach (var volume in Physics.StubColliders(1 << water, QueryTriggerInteraction.Collide)) if (volume.StubDistance(point) <= 0f) return s_waterLevel;
+        return -10000f;
+    }
 }
 
 public class StatusEffect : ScriptableObject
@@ -631,5 +640,20 @@ public class Player : Humanoid
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+}
+
+/// <summary>The game's input path: each frame reads the keyboard and mouse and hands them to the local player's SetControls.</summary>
+public class PlayerController : MonoBehaviour
+{
+    public virtual void Update()
+    {
+        var player = GetComponent<Player>(); var k = UnityEngine.InputSystem.Keyboard.current; var m = UnityEngine.InputSystem.Mouse.current;
+        if (player == null || player != Player.m_localPlayer || !player.TakeInput()) return;
+        Vector3 look = player.GetLookDir(); look.y = 0f; look = look.sqrMagnitude > 1E-6f ? look.normalized : Vector3.forward;
+        Vector3 right = Vector3.Cross(Vector3.up, look);
+        Vector3 move = look * ((k.wKey.isPressed ? 1f : 0f) - (k.sKey.isPressed ? 1f : 0f)) + right * ((k.dKey.isPressed ? 1f : 0f) - (k.aKey.isPressed ? 1f : 0f));
+        player.SetControls(move.normalized, m.leftButton.wasPressedThisFrame, m.leftButton.isPressed, m.rightButton.wasPressedThisFrame, m.rightButton.isPressed,
+            m.middleButton.wasPressedThisFrame, m.middleButton.isPressed, k.spaceKey.wasPressedThisFrame, k.leftCtrlKey.isPressed, k.leftShiftKey.isPressed, false, false);
     }
 }
