@@ -119,20 +119,20 @@ public static class Program
         { var station = Prefab(name); station.AddComponent<Piece>(); station.AddComponent<CraftingStation>().m_name = "$piece_" + name; scene.AddPrefab(station); }
         var items = new List<GameObject>
         {
-            Weapon("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, "staff_fireball_projectile", "vfx_burning"),
-            Weapon("StaffIce", ItemDrop.ItemData.ItemType.TwoHandedWeapon, "staff_ice_projectile", "vfx_frostarrow_hit"),
-            Weapon("StaffIceShards", ItemDrop.ItemData.ItemType.TwoHandedWeapon, "staff_iceshard_projectile", "vfx_ColdBall_hit"),
-            Weapon("StaffLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, "staff_lightning_projectile", "fx_lightningstaffprojectile_hit"),
-            Weapon("BowFineWood", ItemDrop.ItemData.ItemType.Bow, "bow_projectile", "vfx_poisonarrow_hit"),
-            Weapon("ArrowPoison", ItemDrop.ItemData.ItemType.Ammo, "arrow_poison_projectile", "vfx_poisonarrow_hit"),
-            Weapon("BombOoze", ItemDrop.ItemData.ItemType.OneHandedWeapon, "oozebomb_projectile", "vfx_blob_hit"),
-            Weapon("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon), Weapon("SpearFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon),
-            Weapon("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon), Weapon("SledgeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon),
-            Weapon("SledgeStagbreaker", ItemDrop.ItemData.ItemType.TwoHandedWeapon), Weapon("SaddleLox", ItemDrop.ItemData.ItemType.Utility),
+            Item("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, "staff_fireball_projectile", "vfx_burning"),
+            Item("StaffIce", ItemDrop.ItemData.ItemType.TwoHandedWeapon, "staff_ice_projectile", "vfx_frostarrow_hit"),
+            Item("StaffIceShards", ItemDrop.ItemData.ItemType.TwoHandedWeapon, "staff_iceshard_projectile", "vfx_ColdBall_hit"),
+            Item("StaffLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, "staff_lightning_projectile", "fx_lightningstaffprojectile_hit"),
+            Item("BowFineWood", ItemDrop.ItemData.ItemType.Bow, "bow_projectile", "vfx_poisonarrow_hit"),
+            Item("ArrowPoison", ItemDrop.ItemData.ItemType.Ammo, "arrow_poison_projectile", "vfx_poisonarrow_hit"),
+            Item("BombOoze", ItemDrop.ItemData.ItemType.OneHandedWeapon, "oozebomb_projectile", "vfx_blob_hit"),
+            Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon), Item("SpearFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon),
+            Item("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon), Item("SledgeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon),
+            Item("SledgeStagbreaker", ItemDrop.ItemData.ItemType.TwoHandedWeapon), Item("SaddleLox", ItemDrop.ItemData.ItemType.Utility),
         };
         foreach (string name in new[] { "SurtlingCore", "FreezeGland", "ElderBark", "YggdrasilWood", "WolfPelt", "LeatherScraps", "JuteRed",
             "FlametalNew", "CelestialFeather", "BlackMetal", "BlackCore", "Crystal", "Guck", "Ooze", "Eitr", "Blackwood", "Softtissue", "SerpentScale" })
-            items.Add(Weapon(name, ItemDrop.ItemData.ItemType.Material));
+            items.Add(Item(name, ItemDrop.ItemData.ItemType.Material));
         foreach (var item in items) { objects.m_items.Add(item); scene.AddPrefab(item); }
         foreach (var known in SEMan.s_known.Values) objects.m_StatusEffects.Add(known());
 
@@ -188,7 +188,7 @@ public static class Program
         return go;
     }
 
-    static GameObject Weapon(string name, ItemDrop.ItemData.ItemType type, string projectile = null, string hitEffect = null)
+    static GameObject Item(string name, ItemDrop.ItemData.ItemType type, string projectile = null, string hitEffect = null)
     {
         var go = Prefab(name);
         var attach = new GameObject("attach"); attach.transform.SetParent(go.transform, false);
@@ -246,10 +246,10 @@ public static class Program
 
     static void State(string step)
     {
-        var player = Player.m_localPlayer; var mount = Mount();
-        string riding = mount != null ? "mounted on " + mount.name + " at " + mount.transform.position + " alt " + (mount.transform.position.y - Floating.s_waterLevel).ToString("0.0") + " above sea"
-            + " speed " + (mount.GetComponent<Rigidbody>() != null ? mount.GetComponent<Rigidbody>().linearVelocity.magnitude.ToString("0.0") : "?")
-            : player.IsAttached() ? "mounted on " + player.GetAttachPoint().root.name + " at " + player.GetAttachPoint().root.position : "on foot";
+        var player = Player.m_localPlayer; var mount = Mount(); var seat = player.GetAttachPoint();
+        var root = seat == null ? null : seat.root; var body = root == null ? null : root.GetComponent<Rigidbody>();
+        string riding = root == null ? "on foot" : "mounted on " + root.name + " at " + root.position + " alt " + (root.position.y - Floating.s_waterLevel).ToString("0.0") + " above sea"
+            + " speed " + (body != null ? body.linearVelocity.magnitude.ToString("0.0") : "?");
         var effects = StubEngine.GameObjects.Where(g => g && g.activeInHierarchy && g.transform.parent == null && (g.GetComponentInChildren<ParticleSystem>() != null || g.GetComponentInChildren<LineRenderer>() != null))
             .Select(g => g.name).Distinct();
         Console.WriteLine("[" + step + "] t=" + Time.time.ToString("0.00") + " player " + player.transform.position + " " + riding

@@ -747,9 +747,7 @@ namespace UnityEngine
                 case object _ when v.GetType().IsClass && v.GetType().IsSerializable && v.GetType().Assembly != typeof(object).Assembly && !(v is Delegate):
                     {
                         var t = v.GetType(); var n = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
-                        for (var bt = t; bt != null && bt != typeof(object); bt = bt.BaseType)
-                            foreach (var fi in bt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                                if (!fi.IsNotSerialized && !fi.IsInitOnly && (fi.IsPublic || fi.IsDefined(typeof(SerializeField), false))) fi.SetValue(n, CopyValue(fi.GetValue(v), map));
+                        foreach (var fi in Fields(t)) fi.SetValue(n, CopyValue(fi.GetValue(v), map));
                         return n;
                     }
                 default: return v;

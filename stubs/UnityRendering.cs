@@ -139,7 +139,8 @@ namespace UnityEngine
     {
         public Sprite sprite; public Color color = Color.white; public bool flipX, flipY; public Vector2 size = Vector2.one;
         // As in Unity, a new sprite renderer draws with the default sprite material.
-        public SpriteRenderer() { sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "Sprites-Default" }; }
+        static Material defaultMaterial;
+        public SpriteRenderer() { sharedMaterial = defaultMaterial ?? (defaultMaterial = new Material(Shader.Find("Sprites/Default")) { name = "Sprites-Default" }); }
         public override Bounds StubLocalBounds() => sprite == null ? default : new Bounds(Vector3.zero, new Vector3(sprite.rect.width / sprite.pixelsPerUnit, sprite.rect.height / sprite.pixelsPerUnit, 0f));
     }
     public class LineRenderer : Renderer
