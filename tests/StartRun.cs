@@ -1,0 +1,24 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+/// <summary>Runs the start (start/Program.cs) as a user would, in its own process, and returns its output lines.</summary>
+static class StartRun
+{
+    public static string[] Lines(params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        info.ArgumentList.Add(Path.Combine(System.AppContext.BaseDirectory, "Start.dll"));
+        foreach (string arg in args) info.ArgumentList.Add(arg);
+        using var process = Process.Start(info);
+        var error = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, output + error.Result);
+        return output.Split('\n');
+    }
+
+    /// <summary>The state line printed after the step with this name (the last one when repeated).</summary>
+    public static string State(string[] lines, string step) => lines.Last(l => l.StartsWith("[" + step + "]"));
+}
