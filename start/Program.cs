@@ -6,9 +6,12 @@
  *   hold:KEY[+KEY..]:N   hold keys for N frames (W A S D Shift Space X C Ctrl Alt F7 F8 F9)
  *   tap:KEY              press a key for one frame
  *   attack[:N] / secondary[:N]   hold the left / right mouse button for N frames (default 1)
+ *   attack:N:KEY[+KEY..] / secondary:N:KEY[+KEY..]   the same with keys held (e.g. secondary:5:Alt)
  *   use:PREFAB           equip or use an item by prefab name (added to the inventory if missing)
  *   hit:player:N / hit:mount:N   the enemy hits the player or the mount for N damage
  *   frames:N             run N frames
+ *   look:DX[:DY]         move the mouse by DX, DY degrees for one frame (turns the look, and the mount with it)
+ *   scroll:N             turn the mouse wheel N notches for one frame (positive zooms the camera in)
  * Arguments starting with '-' are the game's own flags; Environment.GetCommandLineArgs() sees them.
  */
 using System;
@@ -26,19 +29,24 @@ public static class Program
     static readonly string[] PluginFiles = { "Stubs", "WelviVik", "WayfarersStaff", "PrivateCinderwingNativeFire" };
     static GameObject prefabRoot;
     static Character enemy;
+    static float mountSpeed;
 
     public static int Main(string[] args)
     {
         Paths.SetRoot(Path.Combine(Path.GetTempPath(), "welvivik-start"));
+        string throwaway = Path.Combine(Path.GetTempPath(), "welvivik-start", "saves-" + Environment.ProcessId);
+        Utils.SetSaveDataPath(throwaway);
         Physics.StubGravity = true; Debug.Echo = true;
         BuildWorld();
         LoadPlugins();
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
         Jotunn.Managers.ItemManager.RaiseVanillaItemsAvailable();
         foreach (var item in Jotunn.Managers.ItemManager.Instance.Items) Console.WriteLine("item: " + item.ItemPrefab.name + " (" + item.ItemDrop.m_itemData.m_shared.m_name + ")");
-        foreach (var recipe in ObjectDB.instance.m_recipes) Console.WriteLine("recipe: " + recipe.name);
+        foreach (var recipe in ObjectDB.instance.m_recipes) Console.WriteLine("recipe: " + recipe.name
+            + " at " + (recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : "-") + ": " + string.Join(", ", recipe.m_resources.Select(r => r.m_resItem.name + " x" + r.m_amount)));
         foreach (var effect in Jotunn.Managers.ItemManager.Instance.StatusEffects) Console.WriteLine("status effect: " + effect.StatusEffect.name);
         Run(1);
+        LoadProfile();
         State("start");
         foreach (string step in args.Where(a => !a.StartsWith("-")))
         {
@@ -55,22 +63,55 @@ public static class Program
                 case "tap": InputStub.Tap(KeyOf(part[1])); Run(1); break;
                 case "attack": case "secondary":
                     var button = part[0] == "attack" ? MouseButton.Left : MouseButton.Right;
+                    var modifiers = part.Length > 2 ? part[2].Split('+').Select(KeyOf).ToArray() : new Key[0];
+                    foreach (var key in modifiers) InputStub.Press(key);
                     InputStub.PressMouse(button); Run(Count(1, 1)); InputStub.ReleaseMouse(button); Run(1);
+                    foreach (var key in modifiers) InputStub.Release(key);
                     break;
                 case "use": Use(part[1]); Run(1); break;
                 case "hit": Hit(part[1] == "mount" ? Mount() : Player.m_localPlayer, float.Parse(part[2], System.Globalization.CultureInfo.InvariantCulture)); Run(1); break;
                 case "frames": Run(Count(1, 1)); break;
+                case "look": Mouse.current.delta.value = new Vector2(Count(1, 0), Count(2, 0)); Run(1); Mouse.current.delta.value = Vector2.zero; break;
+                case "scroll": Mouse.current.scroll.value = new Vector2(0f, Count(1, 0) * 120f); Run(1); Mouse.current.scroll.value = Vector2.zero; break;
                 default: Console.WriteLine("unknown step: " + step); return 2;
             }
             State(step);
         }
+        // The start's own save path is a throwaway (a new character each run); a path a plug-in chose keeps the profile.
+        if (Utils.GetSaveDataPath() != throwaway) SaveProfile();
         return 0;
+    }
+
+    /// <summary>The game's player profile: the player's custom data, read when the world loads and written when the session ends.</summary>
+    static string ProfilePath() => Path.Combine(Utils.GetSaveDataPath(), "characters", "stand-in_viking.fch");
+
+    static void LoadProfile()
+    {
+        Console.WriteLine("profile " + ProfilePath());
+        if (!File.Exists(ProfilePath())) return;
+        foreach (string line in File.ReadAllLines(ProfilePath()))
+            if (line.IndexOf('=') > 0) Player.m_localPlayer.m_customData[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
+    }
+
+    static void SaveProfile()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ProfilePath()));
+        File.WriteAllLines(ProfilePath(), Player.m_localPlayer.m_customData.Select(e => e.Key + "=" + e.Value));
     }
 
     static Key KeyOf(string name) =>
         name == "Shift" ? Key.LeftShift : name == "Ctrl" ? Key.LeftCtrl : name == "Alt" ? Key.LeftAlt : (Key)Enum.Parse(typeof(Key), name, true);
 
-    static void Run(int frames) { for (int i = 0; i < frames; i++) StubEngine.Step(1f / 60f); }
+    static void Run(int frames)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            GUI.Drawn.Clear();
+            var seat = Player.m_localPlayer ? Player.m_localPlayer.GetAttachPoint() : null; var root = seat ? seat.root : null; var before = root ? root.position : Vector3.zero;
+            StubEngine.Step(1f / 60f);
+            mountSpeed = root ? Vector3.Distance(root.position, before) * 60f : 0f;
+        }
+    }
 
     /// <summary>The loader's part: every BaseUnityPlugin, dependencies first, each on its own GameObject.</summary>
     static void LoadPlugins()
@@ -142,7 +183,9 @@ public static class Program
         var bed = seabed.AddComponent<BoxCollider>(); bed.size = new Vector3(400f, 10f, 340f); seabed.transform.position = new Vector3(0f, 15f, 200f);
         var sea = new GameObject("water volume"); sea.layer = LayerMask.NameToLayer("Water");
         var volume = sea.AddComponent<BoxCollider>(); volume.isTrigger = true; volume.size = new Vector3(400f, 10f, 340f); sea.transform.position = new Vector3(0f, Floating.s_waterLevel - 5f, 200f);
-        Console.WriteLine("water level " + Floating.s_waterLevel + " from z=30 on");
+        var shoal = new GameObject("sandbar"); shoal.layer = LayerMask.NameToLayer("terrain");
+        var bar = shoal.AddComponent<BoxCollider>(); bar.size = new Vector3(400f, 10f, 20f); shoal.transform.position = new Vector3(0f, Floating.s_waterLevel - 5.7f, 70f);
+        Console.WriteLine("water level " + Floating.s_waterLevel + " from z=30 on, a sandbar 0.7 m under it from z=60 to z=80");
 
         new GameObject("GameCamera", typeof(Camera), typeof(GameCamera));
         new GameObject("Hud", typeof(RectTransform), typeof(Hud));
@@ -153,6 +196,14 @@ public static class Program
         vis.m_backTool = new GameObject("BackTool").transform; vis.m_backTool.SetParent(player.transform, false); vis.m_backTool.localPosition = new Vector3(0f, 1.3f, -0.2f);
         player.GetComponent<Player>().m_visEquipment = vis;
         player.GetComponent<Player>().m_name = "Stand-in Viking";
+        var rig = new GameObject("Visual", typeof(Animator)); rig.transform.SetParent(player.transform, false);
+        var bones = new Dictionary<string, Transform> { [""] = rig.transform };
+        foreach (var (bone, parent, at) in new[] { ("Hips", "", new Vector3(0f, 1f, 0f)), ("Spine", "Hips", new Vector3(0f, 0.45f, 0f)),
+            ("LeftUpLeg", "Hips", new Vector3(-0.12f, -0.05f, 0f)), ("LeftLeg", "LeftUpLeg", new Vector3(0f, -0.45f, 0f)), ("LeftFoot", "LeftLeg", new Vector3(0f, -0.42f, 0f)),
+            ("RightUpLeg", "Hips", new Vector3(0.12f, -0.05f, 0f)), ("RightLeg", "RightUpLeg", new Vector3(0f, -0.45f, 0f)), ("RightFoot", "RightLeg", new Vector3(0f, -0.42f, 0f)),
+            ("LeftArm", "Spine", new Vector3(-0.2f, 0f, 0f)), ("LeftForeArm", "LeftArm", new Vector3(-0.28f, 0f, 0f)), ("LeftHand", "LeftForeArm", new Vector3(-0.25f, 0f, 0f)), ("LeftHandMiddle2", "LeftHand", new Vector3(-0.08f, 0f, 0f)),
+            ("RightArm", "Spine", new Vector3(0.2f, 0f, 0f)), ("RightForeArm", "RightArm", new Vector3(0.28f, 0f, 0f)), ("RightHand", "RightForeArm", new Vector3(0.25f, 0f, 0f)), ("RightHandMiddle2", "RightHand", new Vector3(0.08f, 0f, 0f)) })
+        { var t = new GameObject(bone).transform; t.SetParent(bones[parent], false); t.localPosition = at; bones[bone] = t; }
         enemy = Body("Greydwarf", new Vector3(4f, 36f, 8f), typeof(Character)).GetComponent<Character>();
         enemy.m_name = "$enemy_greydwarf";
     }
@@ -227,10 +278,16 @@ public static class Program
         player.UseItem(inventory, item, false);
     }
 
-    static Character Mount()
+    /// <summary>The ridden mount is hit through its seated rider, as the game hits whoever sits on it; WelviVik turns that damage into mount damage.</summary>
+    static Character Mount() => Player.m_localPlayer.GetAttachPoint() == null ? null : Player.m_localPlayer;
+
+    /// <summary>The mount's name, health and stamina as the HUD's mount panel shows them (the active panel under the HUD root).</summary>
+    static string MountPanel()
     {
-        var seat = Player.m_localPlayer.GetAttachPoint();
-        return seat == null ? null : seat.GetComponentInParent<Character>();
+        var root = Hud.instance.m_rootObject.transform;
+        var panel = Enumerable.Range(0, root.childCount).Select(root.GetChild).FirstOrDefault(t => t.gameObject.activeInHierarchy && t.Find("HealthText") != null);
+        string Text(string name) => panel.Find(name).GetComponent<TMPro.TMP_Text>().text;
+        return panel == null ? "-" : Text("Name") + " hp " + Text("HealthText") + " st " + Text("StaminaText");
     }
 
     static void Hit(Character target, float damage)
@@ -246,16 +303,19 @@ public static class Program
 
     static void State(string step)
     {
-        var player = Player.m_localPlayer; var mount = Mount(); var seat = player.GetAttachPoint();
+        var player = Player.m_localPlayer; var seat = player.GetAttachPoint();
         var root = seat == null ? null : seat.root; var body = root == null ? null : root.GetComponent<Rigidbody>();
         string riding = root == null ? "on foot" : "mounted on " + root.name + " at " + root.position + " alt " + (root.position.y - Floating.s_waterLevel).ToString("0.0") + " above sea"
-            + " speed " + (body != null ? body.linearVelocity.magnitude.ToString("0.0") : "?");
+            + " speed " + (body != null ? body.linearVelocity.magnitude : mountSpeed).ToString("0.0");
         var effects = StubEngine.GameObjects.Where(g => g && g.activeInHierarchy && g.transform.parent == null && (g.GetComponentInChildren<ParticleSystem>() != null || g.GetComponentInChildren<LineRenderer>() != null))
             .Select(g => g.name).Distinct();
         Console.WriteLine("[" + step + "] t=" + Time.time.ToString("0.00") + " player " + player.transform.position + " " + riding
-            + " | " + Vitals(player) + " | mount " + Vitals(mount) + " | enemy " + Vitals(enemy)
+            + " | " + Vitals(player) +  " | mount " + MountPanel() + " | enemy " + Vitals(enemy)
             + " | effects on player: " + string.Join(",", player.GetSEMan().GetStatusEffects().Select(s => s.name))
             + " | on enemy: " + string.Join(",", enemy.GetSEMan().GetStatusEffects().Select(s => s.name))
-            + " | scene effects: " + string.Join(",", effects));
+            + " | scene effects: " + string.Join(",", effects)
+            + " | saddle " + (root != null ? root.GetComponentsInChildren<MeshFilter>().Where(f => f.name == "Fitted riding saddle").Select(f => f.sharedMesh.name).FirstOrDefault() ?? "-" : "-")
+            + " | camera " + Vector3.Distance(GameCamera.instance.transform.position, player.GetEyePoint()).ToString("0.0") + " m from the eyes"
+            + " | gui: " + string.Join(",", GUI.Drawn.Where(d => d.kind == "Box").Select(d => d.text)));
     }
 }

@@ -650,6 +650,7 @@ public class PlayerController : MonoBehaviour
     {
         var player = GetComponent<Player>(); var k = UnityEngine.InputSystem.Keyboard.current; var m = UnityEngine.InputSystem.Mouse.current;
         if (player == null || player != Player.m_localPlayer || !player.TakeInput()) return;
+        player.SetMouseLook(m.delta.ReadValue());
         Vector3 look = player.GetLookDir(); look.y = 0f; look = look.sqrMagnitude > 1E-6f ? look.normalized : Vector3.forward;
         Vector3 right = Vector3.Cross(Vector3.up, look);
         Vector3 move = look * ((k.wKey.isPressed ? 1f : 0f) - (k.sKey.isPressed ? 1f : 0f)) + right * ((k.dKey.isPressed ? 1f : 0f) - (k.aKey.isPressed ? 1f : 0f));

@@ -326,8 +326,8 @@ public class MessageHud : MonoBehaviour
 }
 
 /// <summary>
-/// Third-person camera behind the local player: each late update it asks GetCameraPosition for the place
-/// m_distance back along the look direction from the eye point, and moves there.
+/// Third-person camera behind the local player: each late update it zooms by the mouse wheel (120 a notch, a metre
+/// a notch), asks GetCameraPosition for the place m_distance back along the look direction from the eye point, and moves there.
 /// </summary>
 public class GameCamera : MonoBehaviour
 {
@@ -342,6 +342,8 @@ public class GameCamera : MonoBehaviour
     public void UpdateCamera(float dt)
     {
         if (m_freeFly || Player.m_localPlayer == null) return;
+        var mouse = UnityEngine.InputSystem.Mouse.current;
+        if (mouse != null) Zoom(mouse.scroll.ReadValue().y / 1200f);
         GetCameraPosition(dt, out Vector3 pos, out Quaternion rot);
         transform.SetPositionAndRotation(pos, rot);
     }
