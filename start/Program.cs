@@ -5,11 +5,13 @@
  * and runs the frame loop, driven by the steps given on the command line:
  *   hold:KEY[+KEY..]:N   hold keys for N frames (W A S D Shift Space X C Ctrl Alt F7 F8 F9)
  *   tap:KEY              press a key for one frame
- *   attack[:N] / secondary[:N]   hold the left / right mouse button for N frames (default 1)
+ *   attack[:N[:KEY+..]] / secondary[:N[:KEY+..]]   hold the left / right mouse button for N frames (default 1), with the keys held too
  *   use:PREFAB           equip or use an item by prefab name (added to the inventory if missing)
+ *   look:YAW:PITCH       move the mouse for one frame, turning the look by these degrees (pitch up is positive)
  *   hit:player:N / hit:mount:N   the enemy hits the player or the mount for N damage
  *   frames:N             run N frames
  * Arguments starting with '-' are the game's own flags; Environment.GetCommandLineArgs() sees them.
+ * The flag -multiplayer starts a world shared with other players (ZNet.IsSinglePlayer false).
  */
 using System;
 using System.Collections.Generic;
@@ -31,6 +33,7 @@ public static class Program
     {
         Paths.SetRoot(Path.Combine(Path.GetTempPath(), "welvivik-start"));
         Physics.StubGravity = true; Debug.Echo = true;
+        ZNet.IsSinglePlayer = !args.Contains("-multiplayer");
         BuildWorld();
         LoadPlugins();
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
@@ -55,9 +58,14 @@ public static class Program
                 case "tap": InputStub.Tap(KeyOf(part[1])); Run(1); break;
                 case "attack": case "secondary":
                     var button = part[0] == "attack" ? MouseButton.Left : MouseButton.Right;
-                    InputStub.PressMouse(button); Run(Count(1, 1)); InputStub.ReleaseMouse(button); Run(1);
+                    var with = part.Length > 2 ? part[2].Split('+').Select(KeyOf).ToArray() : new Key[0];
+                    foreach (var key in with) InputStub.Press(key);
+                    InputStub.PressMouse(button); Run(Count(1, 1)); InputStub.ReleaseMouse(button);
+                    foreach (var key in with) InputStub.Release(key);
+                    Run(1);
                     break;
                 case "use": Use(part[1]); Run(1); break;
+                case "look": Mouse.current.delta.value = new Vector2(float.Parse(part[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(part[2], System.Globalization.CultureInfo.InvariantCulture)); Run(1); Mouse.current.delta.value = Vector2.zero; break;
                 case "hit": Hit(part[1] == "mount" ? Mount() : Player.m_localPlayer, float.Parse(part[2], System.Globalization.CultureInfo.InvariantCulture)); Run(1); break;
                 case "frames": Run(Count(1, 1)); break;
                 default: Console.WriteLine("unknown step: " + step); return 2;
@@ -256,6 +264,8 @@ public static class Program
             + " | " + Vitals(player) + " | mount " + Vitals(mount) + " | enemy " + Vitals(enemy)
             + " | effects on player: " + string.Join(",", player.GetSEMan().GetStatusEffects().Select(s => s.name))
             + " | on enemy: " + string.Join(",", enemy.GetSEMan().GetStatusEffects().Select(s => s.name))
-            + " | scene effects: " + string.Join(",", effects));
+            + " | scene effects: " + string.Join(",", effects)
+            + " | sounds: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.transform.parent == null && g.GetComponent<AudioSource>() != null && g.GetComponent<AudioSource>().isPlaying).Select(g => g.name).Distinct())
+            + " | enemy frozen " + Mathf.Max(0f, enemy.m_freezeFrameTimer).ToString("0.0") + "s " + enemy.GetComponent<Rigidbody>().constraints);
     }
 }

@@ -643,13 +643,14 @@ public class Player : Humanoid
     }
 }
 
-/// <summary>The game's input path: each frame reads the keyboard and mouse and hands them to the local player's SetControls.</summary>
+/// <summary>The game's input path: each frame turns the local player's look by the mouse delta and hands keyboard and mouse to its SetControls.</summary>
 public class PlayerController : MonoBehaviour
 {
     public virtual void Update()
     {
         var player = GetComponent<Player>(); var k = UnityEngine.InputSystem.Keyboard.current; var m = UnityEngine.InputSystem.Mouse.current;
         if (player == null || player != Player.m_localPlayer || !player.TakeInput()) return;
+        player.SetMouseLook(m.delta.ReadValue());
         Vector3 look = player.GetLookDir(); look.y = 0f; look = look.sqrMagnitude > 1E-6f ? look.normalized : Vector3.forward;
         Vector3 right = Vector3.Cross(Vector3.up, look);
         Vector3 move = look * ((k.wKey.isPressed ? 1f : 0f) - (k.sKey.isPressed ? 1f : 0f)) + right * ((k.dKey.isPressed ? 1f : 0f) - (k.aKey.isPressed ? 1f : 0f));
