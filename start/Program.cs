@@ -5,14 +5,14 @@
  * and runs the frame loop, driven by the steps given on the command line:
  *   hold:KEY[+KEY..]:N   hold keys for N frames (W A S D Shift Space X C Ctrl Alt F7 F8 F9)
  *   tap:KEY              press a key for one frame
- *   attack[:N] / secondary[:N]   hold the left / right mouse button for N frames (default 1)
- *   attack:N:KEY[+KEY..] / secondary:N:KEY[+KEY..]   the same with keys held (e.g. secondary:5:Alt)
+ *   attack[:N[:KEY+..]] / secondary[:N[:KEY+..]]   hold the left / right mouse button for N frames (default 1), with the keys held too
  *   use:PREFAB           equip or use an item by prefab name (added to the inventory if missing)
+ *   look:YAW[:PITCH]     move the mouse for one frame, turning the look (and a ridden mount) by these degrees (pitch up is positive)
  *   hit:player:N / hit:mount:N   the enemy hits the player or the mount for N damage
  *   frames:N             run N frames
- *   look:DX[:DY]         move the mouse by DX, DY degrees for one frame (turns the look, and the mount with it)
  *   scroll:N             turn the mouse wheel N notches for one frame (positive zooms the camera in)
  * Arguments starting with '-' are the game's own flags; Environment.GetCommandLineArgs() sees them.
+ * The flag -multiplayer starts a world shared with other players (ZNet.IsSinglePlayer false).
  */
 using System;
 using System.Collections.Generic;
@@ -37,6 +37,7 @@ public static class Program
         string throwaway = Path.Combine(Path.GetTempPath(), "welvivik-start", "saves-" + Environment.ProcessId);
         Utils.SetSaveDataPath(throwaway);
         Physics.StubGravity = true; Debug.Echo = true;
+        ZNet.IsSinglePlayer = !args.Contains("-multiplayer");
         BuildWorld();
         LoadPlugins();
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
@@ -52,6 +53,7 @@ public static class Program
         {
             string[] part = step.Split(':');
             int Count(int index, int fallback) => part.Length > index ? int.Parse(part[index]) : fallback;
+            float Number(int index) => part.Length > index ? float.Parse(part[index], System.Globalization.CultureInfo.InvariantCulture) : 0f;
             switch (part[0])
             {
                 case "hold":
@@ -69,9 +71,9 @@ public static class Program
                     foreach (var key in modifiers) InputStub.Release(key);
                     break;
                 case "use": Use(part[1]); Run(1); break;
+                case "look": Mouse.current.delta.value = new Vector2(Number(1), Number(2)); Run(1); Mouse.current.delta.value = Vector2.zero; break;
                 case "hit": Hit(part[1] == "mount" ? Mount() : Player.m_localPlayer, float.Parse(part[2], System.Globalization.CultureInfo.InvariantCulture)); Run(1); break;
                 case "frames": Run(Count(1, 1)); break;
-                case "look": Mouse.current.delta.value = new Vector2(Count(1, 0), Count(2, 0)); Run(1); Mouse.current.delta.value = Vector2.zero; break;
                 case "scroll": Mouse.current.scroll.value = new Vector2(0f, Count(1, 0) * 120f); Run(1); Mouse.current.scroll.value = Vector2.zero; break;
                 default: Console.WriteLine("unknown step: " + step); return 2;
             }
@@ -316,6 +318,8 @@ public static class Program
             + " | scene effects: " + string.Join(",", effects)
             + " | saddle " + (root != null ? root.GetComponentsInChildren<MeshFilter>().Where(f => f.name == "Fitted riding saddle").Select(f => f.sharedMesh.name).FirstOrDefault() ?? "-" : "-")
             + " | camera " + Vector3.Distance(GameCamera.instance.transform.position, player.GetEyePoint()).ToString("0.0") + " m from the eyes"
-            + " | gui: " + string.Join(",", GUI.Drawn.Where(d => d.kind == "Box").Select(d => d.text)));
+            + " | gui: " + string.Join(",", GUI.Drawn.Where(d => d.kind == "Box").Select(d => d.text))
+            + " | sounds: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.transform.parent == null && g.GetComponent<AudioSource>() != null && g.GetComponent<AudioSource>().isPlaying).Select(g => g.name).Distinct())
+            + " | enemy frozen " + Mathf.Max(0f, enemy.m_freezeFrameTimer).ToString("0.0") + "s " + enemy.GetComponent<Rigidbody>().constraints);
     }
 }

@@ -643,7 +643,7 @@ public class Player : Humanoid
     }
 }
 
-/// <summary>The game's input path: each frame reads the keyboard and mouse and hands them to the local player's SetControls.</summary>
+/// <summary>The game's input path: each frame turns the local player's look by the mouse delta and hands keyboard and mouse to its SetControls.</summary>
 public class PlayerController : MonoBehaviour
 {
     public virtual void Update()
