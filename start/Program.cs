@@ -204,6 +204,7 @@ public static class Program
             ("LeftArm", "Spine", new Vector3(-0.2f, 0f, 0f)), ("LeftForeArm", "LeftArm", new Vector3(-0.28f, 0f, 0f)), ("LeftHand", "LeftForeArm", new Vector3(-0.25f, 0f, 0f)), ("LeftHandMiddle2", "LeftHand", new Vector3(-0.08f, 0f, 0f)),
             ("RightArm", "Spine", new Vector3(0.2f, 0f, 0f)), ("RightForeArm", "RightArm", new Vector3(0.28f, 0f, 0f)), ("RightHand", "RightForeArm", new Vector3(0.25f, 0f, 0f)), ("RightHandMiddle2", "RightHand", new Vector3(0.08f, 0f, 0f)) })
         { var t = new GameObject(bone).transform; t.SetParent(bones[parent], false); t.localPosition = at; bones[bone] = t; }
+        player.GetComponent<Player>().m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(Valkyrie());
         enemy = Body("Greydwarf", new Vector3(4f, 36f, 8f), typeof(Character)).GetComponent<Character>();
         enemy.m_name = "$enemy_greydwarf";
     }
@@ -214,6 +215,29 @@ public static class Program
         var capsule = go.AddComponent<CapsuleCollider>(); capsule.height = 1.8f; capsule.radius = 0.5f; capsule.center = new Vector3(0f, 0.9f, 0f);
         var body = go.AddComponent<Rigidbody>(); body.mass = 50f; body.freezeRotation = true;
         foreach (var type in components) go.AddComponent(type);
+        return go;
+    }
+
+    /// <summary>The player's Valkyrie prefab: a wing rig whose animator holds a flapping "Fly" clip and a nearly still "Glide" clip.</summary>
+    static GameObject Valkyrie()
+    {
+        var go = Prefab("Valkyrie"); var animator = go.AddComponent<Animator>();
+        var spine = new GameObject("spine2").transform; spine.SetParent(go.transform, false); spine.localPosition = new Vector3(0f, 1.5f, 0f);
+        foreach (string side in new[] { "l", "r" })
+        {
+            var parent = spine; float x = side == "l" ? -1f : 1f;
+            foreach (string bone in new[] { "0", "1", "2", "2_feathers" })
+            { var t = new GameObject(side + "_arm" + bone).transform; t.SetParent(parent, false); t.localPosition = new Vector3(x * 0.4f, 0f, 0f); parent = t; }
+        }
+        go.AddComponent<SkinnedMeshRenderer>().sharedMaterial = Flat("Valkyrie plumage");
+        AnimationClip Clip(string name, float length, float sweep) => new AnimationClip { name = name, length = length, isLooping = true, stubSample = (target, time) =>
+        {
+            foreach (string side in new[] { "l", "r" })
+                for (int i = 0; i < 3; i++)
+                    target.transform.Find("spine2/" + side + "_arm0" + (i > 0 ? "/" + side + "_arm1" : "") + (i > 1 ? "/" + side + "_arm2" : "")).localRotation =
+                        Quaternion.Euler(0f, 0f, (side == "l" ? -1f : 1f) * sweep / (i + 1) * Mathf.Sin((time / length - i * 0.08f) * 2f * Mathf.PI));
+        } };
+        animator.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { Clip("Fly", 1.2f, 35f), Clip("Glide", 2.4f, 4f) } };
         return go;
     }
 

@@ -56,7 +56,9 @@ public class MountTests
     [Fact]
     public void SpaceTakesOffXClimbsCDescendsAndWFliesForward()
     {
-        var states = States(StartRun.Lines("-welvivikverify", "tap:F8", "frames:60", "tap:Space", "frames:60", "hold:X:60", "hold:C:60", "hold:W:120"));
+        var lines = StartRun.Lines("-welvivikverify", "tap:F8", "frames:60", "tap:Space", "frames:60", "hold:X:60", "hold:C:60", "hold:W:120");
+        Assert.Contains(lines, l => l.Contains("Valkyrie Fly and Glide sampled in game"));
+        var states = States(lines);
         Assert.True(Alt(states[4]) > Alt(states[2]) + 1.5f, states[4]);
         Assert.Equal(Alt(states[4]) + 4f, Alt(states[5]), 0);
         Assert.True(Alt(states[6]) < Alt(states[5]) - 1f, states[6]);
@@ -148,6 +150,22 @@ public class MountTests
         Assert.Equal(170f, MountHp(again[2]));
         var fresh = States(StartRun.Lines("-welvivikverify", "tap:F8", "frames:60"));
         Assert.Equal(220f, MountHp(fresh[2]));
+    }
+
+    [Fact]
+    public void ADownedMountComesBackFullOnceItsReadyTimeHasPassed()
+    {
+        string profile = Path.Combine(Path.GetTempPath(), "welvivik-start", "isolated-saves", "characters", "stand-in_viking.fch");
+        long now = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        Directory.CreateDirectory(Path.GetDirectoryName(profile));
+        File.WriteAllLines(profile, new[] { "Blue.WayfarersMounts.Blue_StaffRunic.health=0", "Blue.WayfarersMounts.Blue_StaffRunic.ready=" + (now + 30) });
+        var lines = StartRun.Lines("-welvivik-local-saves", "use:Blue_StaffRunic", "secondary:5:Alt", "frames:5");
+        Assert.Contains(lines, l => Regex.IsMatch(l, @"^\[Center\] Your mount is recovering. Summon again in (2\d|30)s.$"));
+        Assert.Contains("on foot", States(lines)[3]);
+        File.WriteAllLines(profile, new[] { "Blue.WayfarersMounts.Blue_StaffRunic.health=0", "Blue.WayfarersMounts.Blue_StaffRunic.ready=" + (now - 1) });
+        var states = States(StartRun.Lines("-welvivik-local-saves", "use:Blue_StaffRunic", "secondary:5:Alt", "frames:60"));
+        Assert.Contains("| mount WelviVik hp 220 st 100 |", states[3]);
+        Assert.DoesNotContain(File.ReadAllLines(profile), l => l.Contains(".ready="));
     }
 
     [Fact]
