@@ -232,7 +232,15 @@ public class Character : MonoBehaviour
         if (!s_characters.Contains(this)) s_characters.Add(this);
     }
     public virtual void OnDestroy() { s_characters.Remove(this); }
-    public virtual void FixedUpdate() { float dt = Time.fixedDeltaTime; m_seman.Update(dt); UpdateFreezeFrame(dt); UpdateMotion(dt); }
+    public virtual void FixedUpdate() { float dt = Time.fixedDeltaTime; m_seman.Update(dt); UpdateFreezeFrame(dt); UpdateGround(); UpdateMotion(dt); }
+    static int s_groundMask;
+    /// <summary>A body is on the ground while solid ground (not characters) lies within 0.2 m under its feet; a body that falls or is lifted off is not.</summary>
+    public void UpdateGround()
+    {
+        if (m_body == null) return;
+        if (s_groundMask == 0) s_groundMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
+        m_onGround = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f, s_groundMask, QueryTriggerInteraction.Ignore);
+    }
     /// <summary>Stops the character's animation (animator speed 0) and motion for the given time; a new call restarts the timer.</summary>
     public void FreezeFrame(float duration)
     {

@@ -44,6 +44,17 @@ public class MountTests
     }
 
     [Fact]
+    public void NoSummonWhileFallingButTheHollowthornBatArrivesSwimmingInDeepWater()
+    {
+        var lines = StartRun.Lines("use:Blue_StaffHollowthorn", "hold:W:380", "secondary:2:Alt", "frames:120", "secondary:2:Alt", "frames:60");
+        var states = States(lines);
+        Assert.Contains(lines, l => l == "[Center] Your bat needs clear ground or deep water nearby.");
+        Assert.Contains("on foot", states[3]);
+        Assert.Contains(lines, l => l.Contains("Wayfarer Bat entered mounted swim."));
+        Assert.Equal(-0.4f, Alt(states[6]), 1);
+    }
+
+    [Fact]
     public void WalksOnTheGroundAndSprintsWithShift()
     {
         var states = States(StartRun.Lines("-welvivikverify", "tap:F8", "frames:60", "hold:W:60", "hold:W+Shift:60"));
