@@ -334,7 +334,7 @@ public static class Program
         var effects = StubEngine.GameObjects.Where(g => g && g.activeInHierarchy && g.transform.parent == null && (g.GetComponentInChildren<ParticleSystem>() != null || g.GetComponentInChildren<LineRenderer>() != null))
             .Select(g => g.name).Distinct();
         Console.WriteLine("[" + step + "] t=" + Time.time.ToString("0.00") + " player " + player.transform.position + " " + riding
-            + " | " + Vitals(player) +  " | mount " + MountPanel() + " | enemy " + Vitals(enemy)
+            + " | " + Vitals(player) + " | mount " + MountPanel() + " | enemy " + Vitals(enemy)
             + " | effects on player: " + string.Join(",", player.GetSEMan().GetStatusEffects().Select(s => s.name))
             + " | on enemy: " + string.Join(",", enemy.GetSEMan().GetStatusEffects().Select(s => s.name))
             + " | scene effects: " + string.Join(",", effects)
