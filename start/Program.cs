@@ -5,8 +5,9 @@
  * and runs the frame loop, driven by the steps given on the command line:
  *   hold:KEY[+KEY..]:N   hold keys for N frames (W A S D Shift Space X C Ctrl Alt F7 F8 F9)
  *   tap:KEY              press a key for one frame
- *   attack[:N] / secondary[:N]   hold the left / right mouse button for N frames (default 1)
- *   use:PREFAB           equip or use an item by prefab name (added to the inventory if missing)
+ *   attack[:N[:KEY+..]] / secondary[:N[:KEY+..]]   hold the left / right mouse button for N frames (default 1), with the keys held too (e.g. attack:10:Alt)
+ *   look:YAW[:PITCH]     turn the local player's look by the mouse (degrees; yaw to the right, pitch up)
+ *   use:PREFAB[:QUALITY] equip or use an item by prefab name (added to the inventory at max quality if missing, or set to QUALITY)
  *   hit:player:N / hit:mount:N   the enemy hits the player or the mount for N damage
  *   frames:N             run N frames
  * Arguments starting with '-' are the game's own flags; Environment.GetCommandLineArgs() sees them.
@@ -36,7 +37,10 @@ public static class Program
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
         Jotunn.Managers.ItemManager.RaiseVanillaItemsAvailable();
         foreach (var item in Jotunn.Managers.ItemManager.Instance.Items) Console.WriteLine("item: " + item.ItemPrefab.name + " (" + item.ItemDrop.m_itemData.m_shared.m_name + ")");
-        foreach (var recipe in ObjectDB.instance.m_recipes) Console.WriteLine("recipe: " + recipe.name);
+        foreach (var item in Jotunn.Managers.ItemManager.Instance.Items.Select(i => { var d = i.ItemDrop.m_itemData.Clone(); d.m_dropPrefab = i.ItemPrefab; return d; }))
+            Console.WriteLine("tooltip: " + item.m_dropPrefab.name + " | " + ItemDrop.ItemData.GetTooltip(item, item.m_shared.m_maxQuality, false, 0f).Replace("\n", " / "));
+        foreach (var recipe in ObjectDB.instance.m_recipes) Console.WriteLine("recipe: " + recipe.name
+            + " | at " + (recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : "-") + " level " + recipe.m_minStationLevel + ": " + string.Join(", ", recipe.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount + " +" + r.m_amountPerLevel + "/level")));
         foreach (var effect in Jotunn.Managers.ItemManager.Instance.StatusEffects) Console.WriteLine("status effect: " + effect.StatusEffect.name);
         Run(1);
         State("start");
@@ -44,6 +48,7 @@ public static class Program
         {
             string[] part = step.Split(':');
             int Count(int index, int fallback) => part.Length > index ? int.Parse(part[index]) : fallback;
+            float Angle(int index) => float.Parse(part[index], System.Globalization.CultureInfo.InvariantCulture);
             switch (part[0])
             {
                 case "hold":
@@ -55,11 +60,15 @@ public static class Program
                 case "tap": InputStub.Tap(KeyOf(part[1])); Run(1); break;
                 case "attack": case "secondary":
                     var button = part[0] == "attack" ? MouseButton.Left : MouseButton.Right;
+                    var with = part.Length > 2 ? part[2].Split('+').Select(KeyOf).ToArray() : new Key[0];
+                    foreach (var key in with) InputStub.Press(key);
                     InputStub.PressMouse(button); Run(Count(1, 1)); InputStub.ReleaseMouse(button); Run(1);
+                    foreach (var key in with) InputStub.Release(key);
                     break;
-                case "use": Use(part[1]); Run(1); break;
+                case "use": Use(part[1], Count(2, 0)); Run(1); break;
                 case "hit": Hit(part[1] == "mount" ? Mount() : Player.m_localPlayer, float.Parse(part[2], System.Globalization.CultureInfo.InvariantCulture)); Run(1); break;
                 case "frames": Run(Count(1, 1)); break;
+                case "look": Player.m_localPlayer.SetMouseLook(new Vector2(Angle(1), part.Length > 2 ? Angle(2) : 0f)); Run(1); break;
                 default: Console.WriteLine("unknown step: " + step); return 2;
             }
             State(step);
@@ -213,7 +222,7 @@ public static class Program
 
     static EffectList Effects(GameObject prefab) => new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = prefab } } };
 
-    static void Use(string prefab)
+    static void Use(string prefab, int quality = 0)
     {
         var player = Player.m_localPlayer; var inventory = player.GetInventory();
         var item = inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
@@ -224,6 +233,7 @@ public static class Program
             item = source.GetComponent<ItemDrop>().m_itemData.Clone(); item.m_dropPrefab = source; item.m_quality = item.m_shared.m_maxQuality;
             inventory.AddItem(item);
         }
+        if (quality > 0) item.m_quality = quality;
         player.UseItem(inventory, item, false);
     }
 

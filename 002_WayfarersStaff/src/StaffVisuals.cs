@@ -35,8 +35,9 @@ internal static class StaffVisuals {
         foreach (var particles in prefab.GetComponentsInChildren<ParticleSystem>(true)) { var emission = particles.emission; emission.enabled = false; particles.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear); }
         if (!spellStaff) return;
         // The tip sits at the far end of the new mesh; Cinderwing glows as cinder, Rimewood as
-        // frost and Galebreak as lightning.
-        Transform tip = new GameObject("tip").transform; tip.SetParent(mesh.transform, false);
+        // frost and Galebreak as lightning. The Cinderwing tip carries
+        // the name DarkRingEffects looks for to anchor the Windstep ribbon.
+        Transform tip = new GameObject(darkRing ? DarkRingEffects.TipName : "tip").transform; tip.SetParent(mesh.transform, false);
         tip.localPosition = bounds.center + rotation * new Vector3(0f, 0f, 0.5f) * length;
         var effect = tip.gameObject.AddComponent<StaffTipEffect>();
         effect.Frost = rimewood; effect.Lightning = !darkRing && !rimewood; effect.enabled = false;
