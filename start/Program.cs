@@ -266,6 +266,7 @@ public static class Program
             + " | " + Vitals(player) + " | mount " + Vitals(mount) + " | enemy " + Vitals(enemy)
             + " | effects on player: " + string.Join(",", player.GetSEMan().GetStatusEffects().Select(s => s.name))
             + " | on enemy: " + string.Join(",", enemy.GetSEMan().GetStatusEffects().Select(s => s.name))
-            + " | scene effects: " + string.Join(",", effects));
+            + " | scene effects: " + string.Join(",", effects)
+            + " | enemy at " + enemy.transform.position);
     }
 }

@@ -367,7 +367,7 @@ public sealed partial class WayfarersStaff : BaseUnityPlugin {
             if (!dashStarted) {
                 // Example: advance 0.64 with clear 0.1 gives 0.064, below 0.09, so the dash is
                 // refused before any charge or effect is spent.
-                if (advance * clear < Mathf.Min(advance, .09f)) { EndDash(); Tell(dashPlayer, "Windstep blocked."); return; }
+                if (advance * clear < Mathf.Min(advance, .09f)) { Tell(dashPlayer, "Windstep blocked."); EndDash(); return; }
                 dashStarted = true;
                 SpendCharge(dashPlayer, "Windstep", 1);
                 StaffSpells.WindstepSound(dashPlayer.GetCenterPoint(), false);

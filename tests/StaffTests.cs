@@ -1,0 +1,137 @@
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Issue 10, the Wayfarer staffs, through the start. look:26.565 turns the player at the enemy (4, 36, 8).</summary>
+public class StaffTests
+{
+    static float Hp(string state) => float.Parse(state.Split("enemy $enemy_greydwarf hp ")[1].Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
+    static string PlayerAt(string state) => state.Split(" player ")[1].Split(" on foot")[0];
+
+    [Fact]
+    public void RegistersTheStaffsWithRecipesAndSpellTooltips()
+    {
+        var lines = StartRun.Lines();
+        Assert.Contains("recipe: Recipe_Blue_StaffDarkRing | at $piece_piece_magetable level 1: Blackwood 10 +5/level, FlametalNew 4 +2/level, CelestialFeather 3 +1/level, SurtlingCore 1 +0/level", lines);
+        foreach (string staff in new[] { "Blue_StaffRunic", "Blue_StaffRimewood" })
+            Assert.Contains(lines, l => l.StartsWith("recipe: Recipe_" + staff + " | at $piece_piece_magetable level 1: "));
+        var tooltip = lines.Single(l => l.StartsWith("tooltip: Blue_StaffRunic | "));
+        Assert.Contains("Quality: 4", tooltip);
+        Assert.Contains("Primary · Chain Lightning: 46 lightning first hit, 25 lightning per jump", tooltip);
+        Assert.Contains("Secondary · Storm Cage: 24 frost + 12 spirit", tooltip);
+    }
+
+    [Fact]
+    public void ChargesAreSpentPerCastRefusedWhenOutAndBackAfterTenSeconds()
+    {
+        var lines = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "attack", "frames:60", "attack", "frames:60", "attack", "frames:60", "attack", "frames:600", "attack:2");
+        var messages = lines.Where(l => l.StartsWith("[Center]")).ToList();
+        Assert.Equal(new[] { "[Center] Chain Lightning  2/3", "[Center] Chain Lightning  1/3", "[Center] Chain Lightning  0/3" }, messages.Take(3));
+        Assert.StartsWith("[Center] Need 1 charge(s). Next charge in ", messages[3]);
+        Assert.Equal(new[] { "[Center] Magic recharged  1/3", "[Center] Chain Lightning  0/3" }, messages.Skip(4));
+    }
+
+    [Fact]
+    public void CostAndQualityGatesKeepTheirMessages()
+    {
+        var low = StartRun.Lines("use:Blue_StaffRunic:2", "secondary", "frames:10", "secondary:1:Alt");
+        Assert.Contains("[Center] Secondary spell unlocks at Quality 3.", low);
+        Assert.Contains("[Center] Upgrade this staff to Quality 4 to summon its mount.", low);
+        var lines = StartRun.Lines("use:Blue_StaffRunic", "attack", "frames:60", "attack", "frames:60", "secondary", "hold:W:240", "frames:600", "secondary");
+        Assert.StartsWith("[Center] Need 2 charge(s). Next charge in ", lines.First(l => l.StartsWith("[Center] Need")));
+        Assert.Equal("[Center] Aim at clear ground within reach.", lines.Last(l => l.StartsWith("[Center]")));
+    }
+
+    [Fact]
+    public void ChargesReadClampedAndFullWhenMissing()
+    {
+        var charges = typeof(WayfarersStaff).GetMethod("Charges", BindingFlags.NonPublic | BindingFlags.Static);
+        var player = new GameObject("charges").AddComponent<Player>();
+        Assert.Equal(3, charges.Invoke(null, new object[] { player }));
+        foreach (var (stored, read) in new[] { ("7", 3), ("-2", 0), ("2", 2), ("x", 3) })
+        {
+            player.m_customData["Blue.WayfarersStaff.charges"] = stored;
+            Assert.Equal(read, charges.Invoke(null, new object[] { player }));
+        }
+    }
+
+    [Fact]
+    public void CinderwingWindstepsIntoTheEnemyAndLaunchesTheFireball()
+    {
+        var lines = StartRun.Lines("use:Blue_StaffDarkRing", "look:26.565", "attack", "frames:60", "frames:30", "secondary", "frames:120");
+        Assert.Contains("[Center] Windstep  2/3", lines);
+        Assert.StartsWith("(3.", PlayerAt(StartRun.State(lines, "frames:60")));
+        Assert.Equal(60f, Hp(StartRun.State(lines, "frames:60")));
+        Assert.Contains("[Center] Cinderwing Fireball  0/3", lines);
+        Assert.True(Hp(StartRun.State(lines, "frames:120")) < 60f);
+    }
+
+    [Fact]
+    public void WindstepFollowsTheLookWithItsLiftAndIsBlockedAtAWall()
+    {
+        var lines = StartRun.Lines("use:Blue_StaffDarkRing", "look:90", "attack", "frames:18", "frames:60", "look:0:60", "attack", "frames:17");
+        Assert.Equal("(10.24, 36.95, 0.00)", PlayerAt(StartRun.State(lines, "frames:18")));
+        Assert.Equal("(20.00, 36.00, 0.00)", PlayerAt(StartRun.State(lines, "frames:60")));
+        Assert.StartsWith("(29.", PlayerAt(StartRun.State(lines, "frames:17")));
+        Assert.Contains("39.", PlayerAt(StartRun.State(lines, "frames:17")));
+        var blocked = StartRun.Lines("use:Blue_StaffDarkRing", "look:26.565", "hold:W:100", "attack", "frames:30");
+        Assert.Contains("[Center] Windstep blocked.", blocked);
+        Assert.DoesNotContain(blocked, l => l.StartsWith("[Center] Windstep  "));
+    }
+
+    [Fact]
+    public void GalebreakChainsLightningAndItsCageHoldsTheEnemy()
+    {
+        var lines = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "attack:10", "frames:60", "secondary", "frames:60");
+        var chain = StartRun.State(lines, "attack:10");
+        Assert.Equal(54f, Hp(chain));
+        Assert.Contains("Chain Lightning trail", chain);
+        Assert.Contains("st 100", chain);
+        Assert.Contains("Storm Cage lightning and fog", StartRun.State(lines, "secondary"));
+        Assert.Equal(18f, Hp(StartRun.State(lines, "frames:60")));
+        // A Windstep landing pushes the enemy away unless the cage holds it.
+        var free = StartRun.Lines("use:Blue_StaffDarkRing", "look:26.565", "attack", "frames:120");
+        Assert.EndsWith("enemy at (8.47, 36.00, 16.94)", StartRun.State(free, "frames:120"));
+        var caged = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "secondary", "frames:60", "use:Blue_StaffDarkRing", "attack", "frames:120");
+        Assert.EndsWith("enemy at (4.00, 36.00, 8.00)", StartRun.State(caged, "frames:120"));
+        Assert.Equal(24f, Hp(StartRun.State(caged, "frames:120")));
+    }
+
+    [Fact]
+    public void RimewoodPrimesSlamsAndLaunchesTheFlurry()
+    {
+        var lines = StartRun.Lines("use:Blue_StaffRimewood", "look:26.565", "attack", "frames:180", "attack", "frames:61", "secondary", "frames:60");
+        Assert.Contains("[Center] Frost Lance primed  2/3", lines);
+        Assert.Contains("effects on player: Blue_FrostLanceChargeWeight", StartRun.State(lines, "frames:180"));
+        var slam = StartRun.State(lines, "frames:61");
+        Assert.True(Hp(slam) < 100f);
+        Assert.DoesNotContain("Blue_FrostLanceChargeWeight", slam);
+        Assert.Contains("[Center] Flurry  1/3", lines);
+        var flurry = StartRun.State(lines, "frames:60");
+        Assert.Contains("on enemy: Blue_RimewoodSlow", flurry);
+        Assert.True(Hp(flurry) < Hp(slam));
+        var swap = StartRun.Lines("use:Blue_StaffRimewood", "attack", "frames:180", "use:Club");
+        Assert.DoesNotContain("Blue_FrostLanceChargeWeight", StartRun.State(swap, "use:Club"));
+    }
+
+    [Fact]
+    public void AltPrimarySwingsTheStaffAndKillsOpenInfusions()
+    {
+        var lines = StartRun.Lines("use:Blue_StaffDarkRing", "look:26.565", "hold:W:84", "attack:30:Alt");
+        var swing = StartRun.State(lines, "attack:30:Alt");
+        Assert.Equal(75f, Hp(swing));
+        Assert.Contains("st 93", swing);
+        var fire = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "attack", "frames:60", "use:Blue_StaffDarkRing", "secondary", "frames:360");
+        Assert.Contains("[Center] Cinderwing ignited: 20s of fire strikes", fire);
+        var lightning = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "attack", "frames:60", "attack", "frames:600", "secondary", "frames:60");
+        Assert.Contains("[Center] Galebreak charged: next hit crackles with lightning", lightning);
+    }
+
+    [Fact]
+    public void AltSecondaryAtMaxQualitySummonsTheMount()
+    {
+        var lines = StartRun.Lines("use:Blue_StaffRunic", "secondary:1:Alt", "frames:300");
+        Assert.Contains(" mounted on ", StartRun.State(lines, "frames:300"));
+    }
+}
