@@ -98,6 +98,26 @@ public class StaffTests
         Assert.Equal(24f, Hp(StartRun.State(caged, "frames:120")));
     }
 
+    static Character Body(string name, float x, float z, System.Type type)
+    {
+        var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") }; go.transform.position = new Vector3(x, 36f, z);
+        var capsule = go.AddComponent<CapsuleCollider>(); capsule.height = 1.8f; capsule.center = new Vector3(0f, 0.9f, 0f);
+        return (Character)go.AddComponent(type);
+    }
+
+    [Fact]
+    public void ChainHitsTheFirstEnemyOnThePathThenHopsToTheNearest()
+    {
+        var ground = new GameObject("chain ground") { layer = LayerMask.NameToLayer("terrain") };
+        ground.AddComponent<BoxCollider>().size = new Vector3(60f, 10f, 60f); ground.transform.position = new Vector3(0f, 31f, 0f);
+        var caster = (Player)Body("caster", 0f, 0f, typeof(Player));
+        Character first = Body("first", 0f, 5f, typeof(Character)), hop = Body("hop", 4f, 5f, typeof(Character)),
+            farther = Body("farther", 0f, 10f, typeof(Character)), beyond = Body("beyond", 0f, 12f, typeof(Character));
+        var cast = typeof(WayfarersStaff).Assembly.GetType("StaffSpells").GetMethod("Cast", BindingFlags.NonPublic | BindingFlags.Static);
+        Assert.Equal("Chain Lightning", cast.Invoke(null, new object[] { caster, "Blue_StaffRunic", 4, false }));
+        Assert.Equal(new[] { 54f, 75f, 100f, 100f }, new[] { first, hop, farther, beyond }.Select(c => c.GetHealth()));
+    }
+
     [Fact]
     public void RimewoodPrimesSlamsAndLaunchesTheFlurry()
     {
@@ -126,6 +146,33 @@ public class StaffTests
         Assert.Contains("[Center] Cinderwing ignited: 20s of fire strikes", fire);
         var lightning = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "attack", "frames:60", "attack", "frames:600", "secondary", "frames:60");
         Assert.Contains("[Center] Galebreak charged: next hit crackles with lightning", lightning);
+    }
+
+    [Fact]
+    public void FireKillsInfuseStaffSwingsForTwentySecondsAndLightningKillsForOneHit()
+    {
+        var infusions = typeof(WayfarersStaff).Assembly.GetType("StaffMeleeInfusions");
+        var harmony = new HarmonyLib.Harmony("staff-tests");
+        foreach (string patch in new[] { "StaffSwingScope", "StaffMeleeHit" }) harmony.CreateClassProcessor(infusions.GetNestedType(patch, BindingFlags.NonPublic)).Patch();
+        var caster = (Player)Body("swinger", 100f, 0f, typeof(Player)); Player.m_localPlayer = caster;
+        var target = Body("target", 100f, 1.5f, typeof(Character)); target.m_maxHealth = target.m_health = 1000f;
+        void Record(string kill) => infusions.GetMethod(kill, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { caster });
+        float Swing(string staff)
+        {
+            var weapon = new ItemDrop.ItemData { m_quality = 4, m_dropPrefab = new GameObject(staff) }; weapon.m_shared.m_damages.m_blunt = 25f;
+            float before = target.GetHealth();
+            new Attack { m_character = caster, m_weapon = weapon, m_attackRange = 2.4f }.DoMeleeAttack();
+            return before - target.GetHealth();
+        }
+        Record("RecordFireKill");
+        Assert.Equal(25f, Swing("Blue_StaffDarkRing"));
+        Assert.Equal(9f, ((SE_Burning)target.GetSEMan().GetStatusEffect(SEMan.s_statusEffectBurning)).m_fireDamageLeft);
+        target.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectBurning);
+        Time.time += 20f;
+        Swing("Blue_StaffDarkRing");
+        Assert.False(target.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning));
+        Record("RecordLightningKill");
+        Assert.Equal(new[] { 41f, 25f }, new[] { Swing("Blue_StaffRunic"), Swing("Blue_StaffRunic") });
     }
 
     [Fact]
