@@ -121,11 +121,11 @@ public class StaffTests
     [Fact]
     public void RimewoodPrimesSlamsAndLaunchesTheFlurry()
     {
-        var lines = StartRun.Lines("use:Blue_StaffRimewood", "look:26.565", "attack", "frames:180", "attack", "frames:61", "secondary", "frames:60");
+        var lines = StartRun.Lines("use:Blue_StaffRimewood", "look:26.565", "hold:W:84", "attack", "frames:180", "attack", "frames:61", "secondary", "frames:60");
         Assert.Contains("[Center] Frost Lance primed  2/3", lines);
         Assert.Contains("effects on player: Blue_FrostLanceChargeWeight", StartRun.State(lines, "frames:180"));
         var slam = StartRun.State(lines, "frames:61");
-        Assert.True(Hp(slam) < 100f);
+        Assert.True(Hp(slam) <= 50f); // 38 frost + 12 blunt, 1.5 m ahead of the feet
         Assert.DoesNotContain("Blue_FrostLanceChargeWeight", slam);
         Assert.Contains("[Center] Flurry  1/3", lines);
         var flurry = StartRun.State(lines, "frames:60");
@@ -180,5 +180,15 @@ public class StaffTests
     {
         var lines = StartRun.Lines("use:Blue_StaffRunic", "secondary:1:Alt", "frames:300");
         Assert.Contains(" mounted on ", StartRun.State(lines, "frames:300"));
+    }
+
+    [Fact]
+    public void SummonWithoutTheMountsPluginAsksForIt()
+    {
+        var hud = new GameObject("hud").AddComponent<MessageHud>();
+        var player = (Player)Body("summoner", 200f, 0f, typeof(Player)); Player.m_localPlayer = player;
+        var staff = new ItemDrop.ItemData { m_quality = 4, m_dropPrefab = new GameObject("Blue_StaffRunic") }; staff.m_shared.m_maxQuality = 4;
+        typeof(WayfarersStaff).GetMethod("SummonMount", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { player, staff });
+        Assert.Equal("Install the WelviVik mounts plugin to summon this staff's mount.", hud.m_messages.Single().text);
     }
 }
