@@ -183,12 +183,15 @@ public class StaffTests
     }
 
     [Fact]
-    public void SummonWithoutTheMountsPluginAsksForIt()
+    public void WithoutTheMountsPluginOrSoloPlayStaffsRefuseWithTheirMessages()
     {
         var hud = new GameObject("hud").AddComponent<MessageHud>();
         var player = (Player)Body("summoner", 200f, 0f, typeof(Player)); Player.m_localPlayer = player;
         var staff = new ItemDrop.ItemData { m_quality = 4, m_dropPrefab = new GameObject("Blue_StaffRunic") }; staff.m_shared.m_maxQuality = 4;
         typeof(WayfarersStaff).GetMethod("SummonMount", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { player, staff });
-        Assert.Equal("Install the WelviVik mounts plugin to summon this staff's mount.", hud.m_messages.Single().text);
+        ZNet.IsSinglePlayer = false;
+        try { typeof(WayfarersStaff).GetNestedType("StaffAttack", BindingFlags.NonPublic).GetMethod("Cast", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { player, false }); }
+        finally { ZNet.IsSinglePlayer = true; }
+        Assert.Equal(new[] { "Install the WelviVik mounts plugin to summon this staff's mount.", "Staff spells are available in solo play." }, hud.m_messages.Select(m => m.text));
     }
 }
