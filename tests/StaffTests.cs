@@ -68,7 +68,7 @@ public class StaffTests
     }
 
     [Fact]
-    public void WindstepFollowsTheLookWithItsLiftAndIsBlockedAtAWall()
+    public void WindstepFollowsTheLookWithItsLiftAndIsRefusedWhenBlocked()
     {
         var lines = StartRun.Lines("use:Blue_StaffDarkRing", "look:90", "attack", "frames:18", "frames:60", "look:0:60", "attack", "frames:17");
         Assert.Equal("(10.24, 36.95, 0.00)", PlayerAt(StartRun.State(lines, "frames:18")));
