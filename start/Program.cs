@@ -5,9 +5,9 @@
  * and runs the frame loop, driven by the steps given on the command line:
  *   hold:KEY[+KEY..]:N   hold keys for N frames (W A S D Shift Space X C Ctrl Alt F7 F8 F9)
  *   tap:KEY              press a key for one frame
- *   attack[:N[:KEY+..]] / secondary[:N[:KEY+..]]   hold the left / right mouse button for N frames (default 1), with the keys held too
- *   use:PREFAB           equip or use an item by prefab name (added to the inventory if missing)
+ *   attack[:N[:KEY+..]] / secondary[:N[:KEY+..]]   hold the left / right mouse button for N frames (default 1), with the keys held too (e.g. attack:10:Alt)
  *   look:YAW[:PITCH]     move the mouse for one frame, turning the look (and a ridden mount) by these degrees (pitch up is positive)
+ *   use:PREFAB[:QUALITY] equip or use an item by prefab name (added to the inventory at max quality if missing, or set to QUALITY)
  *   hit:player:N / hit:mount:N   the enemy hits the player or the mount for N damage
  *   frames:N             run N frames
  *   scroll:N             turn the mouse wheel N notches for one frame (positive zooms the camera in)
@@ -43,8 +43,10 @@ public static class Program
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
         Jotunn.Managers.ItemManager.RaiseVanillaItemsAvailable();
         foreach (var item in Jotunn.Managers.ItemManager.Instance.Items) Console.WriteLine("item: " + item.ItemPrefab.name + " (" + item.ItemDrop.m_itemData.m_shared.m_name + ")");
+        foreach (var item in Jotunn.Managers.ItemManager.Instance.Items.Select(i => { var d = i.ItemDrop.m_itemData.Clone(); d.m_dropPrefab = i.ItemPrefab; return d; }))
+            Console.WriteLine("tooltip: " + item.m_dropPrefab.name + " | " + ItemDrop.ItemData.GetTooltip(item, item.m_shared.m_maxQuality, false, 0f).Replace("\n", " / "));
         foreach (var recipe in ObjectDB.instance.m_recipes) Console.WriteLine("recipe: " + recipe.name
-            + " at " + (recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : "-") + ": " + string.Join(", ", recipe.m_resources.Select(r => r.m_resItem.name + " x" + r.m_amount)));
+            + " | at " + (recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : "-") + " level " + recipe.m_minStationLevel + ": " + string.Join(", ", recipe.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount + " +" + r.m_amountPerLevel + "/level")));
         foreach (var effect in Jotunn.Managers.ItemManager.Instance.StatusEffects) Console.WriteLine("status effect: " + effect.StatusEffect.name);
         Run(1);
         LoadProfile();
@@ -70,7 +72,7 @@ public static class Program
                     InputStub.PressMouse(button); Run(Count(1, 1)); InputStub.ReleaseMouse(button); Run(1);
                     foreach (var key in modifiers) InputStub.Release(key);
                     break;
-                case "use": Use(part[1]); Run(1); break;
+                case "use": Use(part[1], Count(2, 0)); Run(1); break;
                 case "look": Mouse.current.delta.value = new Vector2(Number(1), Number(2)); Run(1); Mouse.current.delta.value = Vector2.zero; break;
                 case "hit": Hit(part[1] == "mount" ? Mount() : Player.m_localPlayer, float.Parse(part[2], System.Globalization.CultureInfo.InvariantCulture)); Run(1); break;
                 case "frames": Run(Count(1, 1)); break;
@@ -290,7 +292,7 @@ public static class Program
 
     static EffectList Effects(GameObject prefab) => new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = prefab } } };
 
-    static void Use(string prefab)
+    static void Use(string prefab, int quality = 0)
     {
         var player = Player.m_localPlayer; var inventory = player.GetInventory();
         var item = inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
@@ -301,6 +303,7 @@ public static class Program
             item = source.GetComponent<ItemDrop>().m_itemData.Clone(); item.m_dropPrefab = source; item.m_quality = item.m_shared.m_maxQuality;
             inventory.AddItem(item);
         }
+        if (quality > 0) item.m_quality = quality;
         player.UseItem(inventory, item, false);
     }
 
@@ -344,6 +347,7 @@ public static class Program
             + " | camera " + Vector3.Distance(GameCamera.instance.transform.position, player.GetEyePoint()).ToString("0.0") + " m from the eyes"
             + " | gui: " + string.Join(",", GUI.Drawn.Where(d => d.kind == "Box").Select(d => d.text))
             + " | sounds: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.transform.parent == null && g.GetComponent<AudioSource>() != null && g.GetComponent<AudioSource>().isPlaying).Select(g => g.name).Distinct())
-            + " | enemy frozen " + Mathf.Max(0f, enemy.m_freezeFrameTimer).ToString("0.0") + "s " + enemy.GetComponent<Rigidbody>().constraints);
+            + " | enemy frozen " + Mathf.Max(0f, enemy.m_freezeFrameTimer).ToString("0.0") + "s " + enemy.GetComponent<Rigidbody>().constraints
+            + " | enemy at " + enemy.transform.position);
     }
 }

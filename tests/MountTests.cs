@@ -183,8 +183,8 @@ public class MountTests
     public void SaddlesAreCraftedAtTheGaldrTableAndFitOnlyTheirOwnMount()
     {
         var lines = StartRun.Lines("-welvivikverify", "tap:F8", "frames:60", "use:Blue_CinderwingSaddle", "use:Blue_GalebreakSaddle", "hit:mount:100");
-        Assert.Contains(lines, l => l == "recipe: Recipe_Blue_GalebreakSaddle at $piece_piece_magetable: LeatherScraps x12, BlackMetal x4, WolfPelt x4");
-        Assert.Contains(lines, l => l == "recipe: Recipe_Blue_WayfarerBatSaddle at $piece_piece_magetable: LeatherScraps x12, BlackMetal x4, JuteRed x4");
+        Assert.Contains(lines, l => l == "recipe: Recipe_Blue_GalebreakSaddle | at $piece_piece_magetable level 1: LeatherScraps 12 +0/level, BlackMetal 4 +0/level, WolfPelt 4 +0/level");
+        Assert.Contains(lines, l => l == "recipe: Recipe_Blue_WayfarerBatSaddle | at $piece_piece_magetable level 1: LeatherScraps 12 +0/level, BlackMetal 4 +0/level, JuteRed 4 +0/level");
         var states = States(lines);
         Assert.Contains(lines, l => l == "[Center] Ride the matching mount to fit this saddle.");
         Assert.Contains("| saddle - |", states[3]);

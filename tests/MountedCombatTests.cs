@@ -43,7 +43,7 @@ public class MountedCombatTests
         Assert.True(EnemyHealth(breath) < 82f);
         Assert.Contains("on enemy: Blue_RimewoodSlow", breath);
         Assert.Contains("FreezeAll", breath);
-        Assert.EndsWith("enemy frozen 0.0s None", StartRun.State(lines, "frames:200").TrimEnd());
+        Assert.Contains("enemy frozen 0.0s None |", StartRun.State(lines, "frames:200"));
     }
 
     [Fact]
