@@ -75,7 +75,7 @@ public static class Program
     /// <summary>The loader's part: every BaseUnityPlugin, dependencies first, each on its own GameObject.</summary>
     static void LoadPlugins()
     {
-        var types = PluginFiles.SelectMany(f => Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, f + ".dll")).GetTypes())
+        var types = PluginFiles.Where(f => File.Exists(Path.Combine(AppContext.BaseDirectory, f + ".dll"))).SelectMany(f => Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, f + ".dll")).GetTypes())
             .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
         var ordered = new List<Type>();
         void Visit(Type type)
@@ -92,6 +92,8 @@ public static class Program
         foreach (var type in ordered)
         {
             var plugin = type.GetCustomAttribute<BepInPlugin>();
+            var missing = type.GetCustomAttributes<BepInDependency>().FirstOrDefault(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !Chainloader.PluginInfos.ContainsKey(d.DependencyGUID));
+            if (missing != null) { Console.WriteLine("not loading " + plugin.GUID + ": hard dependency " + missing.DependencyGUID + " is not loaded"); continue; }
             Console.WriteLine("loading " + plugin.GUID + " " + plugin.Version);
             var host = new GameObject(plugin.Name);
             UnityEngine.Object.DontDestroyOnLoad(host);
@@ -256,6 +258,7 @@ public static class Program
             + " | " + Vitals(player) + " | mount " + Vitals(mount) + " | enemy " + Vitals(enemy)
             + " | effects on player: " + string.Join(",", player.GetSEMan().GetStatusEffects().Select(s => s.name))
             + " | on enemy: " + string.Join(",", enemy.GetSEMan().GetStatusEffects().Select(s => s.name))
-            + " | scene effects: " + string.Join(",", effects));
+            + " | scene effects: " + string.Join(",", effects)
+            + " | enemy at " + enemy.transform.position + " | tornado at: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.name == "Cinderwing charged fire tornado").Select(g => g.transform.position)));
     }
 }
