@@ -66,7 +66,7 @@ public class NativeFireTests
         var lines = StartRun.Lines("-welvivikverify", "tap:F9", "frames:60", "secondary:30", "frames:30");
         Assert.Contains("[Center] Hold right mouse until the tornado is charged.", lines);
         Assert.DoesNotContain("Fire tornado ready", string.Join("\n", lines));
-        Assert.EndsWith("tornado at: ", StartRun.State(lines, "frames:30").TrimEnd('\r'));
+        Assert.DoesNotContain("Cinderwing charged fire tornado", StartRun.State(lines, "frames:30"));
     }
 
     [Fact]
