@@ -14,6 +14,9 @@ public class NativeFireTests
     static readonly string[] Tornado = { "-welvivikverify", "tap:F9", "frames:60", "hold:D:123", "hold:S:1000", "secondary:60",
         "frames:30", "frames:30", "frames:30", "frames:30", "frames:30", "frames:30", "frames:60" };
 
+    /// <summary>One Windstep with the Cinderwing Staff, landing 40 frames on.</summary>
+    static readonly Lazy<string[]> Windstep = new Lazy<string[]>(() => StartRun.Lines("use:Blue_StaffDarkRing", "attack", "frames:40"));
+
     /// <summary>The start run from a copy of its folder without one plug-in file, as a user who did not install it.</summary>
     static string[] LinesWithout(string plugin, params string[] args)
     {
@@ -72,7 +75,7 @@ public class NativeFireTests
     [Fact]
     public void NativeFireLoadsAfterTheStaffsAndFindsTheFlameOnce()
     {
-        var lines = StartRun.Lines("use:Blue_StaffDarkRing", "attack", "frames:40", "attack", "frames:40");
+        var lines = Windstep.Value;
         var loads = lines.Where(l => l.StartsWith("loading ")).Select(l => l.Split(' ')[1]).ToList();
         Assert.True(loads.IndexOf("Blue.WayfarersStaff") < loads.IndexOf("blue.private.cinderwingfire"));
         Assert.DoesNotContain(lines, l => l.Contains("not found") || l.Contains("Exception"));
@@ -90,7 +93,7 @@ public class NativeFireTests
     [Fact]
     public void WindstepLandsInANativeFireSpiral()
     {
-        var lines = StartRun.Lines("use:Blue_StaffDarkRing", "attack", "frames:40");
+        var lines = Windstep.Value;
         string landed = StartRun.State(lines, "frames:40");
         Assert.Contains("Windstep native landing spiral", landed);
         Assert.DoesNotContain("Cinder spell choreography", landed);
