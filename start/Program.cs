@@ -120,7 +120,7 @@ public static class Program
     /// <summary>The loader's part: every BaseUnityPlugin, dependencies first, each on its own GameObject.</summary>
     static void LoadPlugins()
     {
-        var types = PluginFiles.SelectMany(f => Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, f + ".dll")).GetTypes())
+        var types = PluginFiles.Where(f => File.Exists(Path.Combine(AppContext.BaseDirectory, f + ".dll"))).SelectMany(f => Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, f + ".dll")).GetTypes())
             .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
         var ordered = new List<Type>();
         void Visit(Type type)
@@ -137,6 +137,8 @@ public static class Program
         foreach (var type in ordered)
         {
             var plugin = type.GetCustomAttribute<BepInPlugin>();
+            var missing = type.GetCustomAttributes<BepInDependency>().FirstOrDefault(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !Chainloader.PluginInfos.ContainsKey(d.DependencyGUID));
+            if (missing != null) { Console.WriteLine("not loading " + plugin.GUID + ": hard dependency " + missing.DependencyGUID + " is not loaded"); continue; }
             Console.WriteLine("loading " + plugin.GUID + " " + plugin.Version);
             var host = new GameObject(plugin.Name);
             UnityEngine.Object.DontDestroyOnLoad(host);
@@ -348,6 +350,6 @@ public static class Program
             + " | gui: " + string.Join(",", GUI.Drawn.Where(d => d.kind == "Box").Select(d => d.text))
             + " | sounds: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.transform.parent == null && g.GetComponent<AudioSource>() != null && g.GetComponent<AudioSource>().isPlaying).Select(g => g.name).Distinct())
             + " | enemy frozen " + Mathf.Max(0f, enemy.m_freezeFrameTimer).ToString("0.0") + "s " + enemy.GetComponent<Rigidbody>().constraints
-            + " | enemy at " + enemy.transform.position);
+            + " | enemy at " + enemy.transform.position + " | tornado at: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.name == "Cinderwing charged fire tornado").Select(g => g.transform.position)));
     }
 }

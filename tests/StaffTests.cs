@@ -92,9 +92,9 @@ public class StaffTests
         Assert.Equal(18f, Hp(StartRun.State(lines, "frames:60")));
         // A Windstep landing pushes the enemy away unless the cage holds it.
         var free = StartRun.Lines("use:Blue_StaffDarkRing", "look:26.565", "attack", "frames:120");
-        Assert.EndsWith("enemy at (8.47, 36.00, 16.94)", StartRun.State(free, "frames:120"));
+        Assert.Contains("enemy at (8.47, 36.00, 16.94) |", StartRun.State(free, "frames:120"));
         var caged = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "secondary", "frames:60", "use:Blue_StaffDarkRing", "attack", "frames:120");
-        Assert.EndsWith("enemy at (4.00, 36.00, 8.00)", StartRun.State(caged, "frames:120"));
+        Assert.Contains("enemy at (4.00, 36.00, 8.00) |", StartRun.State(caged, "frames:120"));
         Assert.Equal(24f, Hp(StartRun.State(caged, "frames:120")));
     }
 
