@@ -84,6 +84,30 @@ public class MountedCombatTests
         Assert.Equal((6f, 5f), (Bonus("ArmorBonus"), Bonus("PoisonBonus")));
         coat.SetLevel(9, 3f);
         Assert.Equal(24f, Bonus("ArmorBonus"));
+        Assert.Equal("Armor +24 · Weapon poison +22 · Ground poison 8 every 2s", coat.GetTooltipString());
+    }
+
+    [Fact]
+    public void VenomcoatGroundTrailPoisonsAnEnemyOnItOnceEveryTwoSeconds()
+    {
+        // The coated player walks past the enemy; the patches last 4 s.
+        var lines = StartRun.Lines("use:Blue_StaffHollowthorn", "attack", "frames:60", "look:26.6:0", "hold:W:130", "frames:90", "frames:60", "frames:60");
+        Assert.Equal(92f, EnemyHealth(StartRun.State(lines, "hold:W:130")));
+        Assert.Equal(92f, EnemyHealth(StartRun.State(lines, "frames:90")));
+        Assert.Equal(84f, EnemyHealth(lines.Last(l => l.StartsWith("[frames:60]"))));
+    }
+
+    [Fact]
+    public void OnlyLivingUntamedNonPlayerEnemiesAreHostile()
+    {
+        var hostile = typeof(HollowthornCoat).Assembly.GetType("BatCombat").GetMethod("Hostile", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        Character Make(System.Type type) => (Character)new GameObject(type.Name).AddComponent(type);
+        var rider = (Player)Make(typeof(Player));
+        var enemy = Make(typeof(Character)); var tamed = Make(typeof(Character)); var dead = Make(typeof(Character));
+        tamed.m_tamed = true; dead.m_dead = true;
+        bool Hostile(Character c) => (bool)hostile.Invoke(null, new object[] { rider, c });
+        Assert.True(Hostile(enemy));
+        Assert.False(Hostile(tamed) || Hostile(dead) || Hostile(Make(typeof(Player))) || Hostile(null));
     }
 
     [Fact]
