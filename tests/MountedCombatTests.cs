@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -6,18 +5,15 @@ using Xunit;
 /// <summary>Issue 9: mounted combat and the Hollowthorn staff, run through the start.</summary>
 public class MountedCombatTests
 {
-    static float EnemyHealth(string state) =>
-        float.Parse(state.Split("enemy $enemy_greydwarf hp ")[1].Split(' ')[0], CultureInfo.InvariantCulture);
-
     [Fact]
     public void RavenLightningAndCliffGliderFireballHurtTheEnemy()
     {
         var raven = StartRun.Lines("-welvivikverify", "tap:F8", "frames:60", "look:40:-20", "secondary:130");
-        Assert.Equal(16f, EnemyHealth(StartRun.State(raven, "secondary:130")));
+        Assert.Equal(16f, StartRun.EnemyHealth(StartRun.State(raven, "secondary:130")));
         Assert.Contains("fx_chainlightning_hit", StartRun.State(raven, "secondary:130"));
         var glider = StartRun.Lines("-welvivikverify", "-multiplayer", "tap:F9", "frames:60", "look:40:-20", "secondary:5", "frames:30");
         Assert.Contains("Cliff Glider fireball cast sound", StartRun.State(glider, "frames:30"));
-        Assert.True(EnemyHealth(StartRun.State(glider, "frames:30")) <= 92f);
+        Assert.True(StartRun.EnemyHealth(StartRun.State(glider, "frames:30")) <= 92f);
         Assert.DoesNotContain(raven.Concat(glider), l => l.Contains("Exception"));
     }
 
@@ -26,12 +22,12 @@ public class MountedCombatTests
     {
         // 20 frames is under the 0.22 charge; 64 frames is about half a charge; the next press falls in the cooldown.
         var lines = StartRun.Lines("-welvivikverify", "tap:F8", "frames:60", "look:40:-20", "secondary:20", "secondary:64", "secondary:40");
-        Assert.Equal(100f, EnemyHealth(StartRun.State(lines, "secondary:20")));
-        Assert.InRange(EnemyHealth(StartRun.State(lines, "secondary:64")), 40f, 52f);
-        Assert.Equal(EnemyHealth(StartRun.State(lines, "secondary:64")), EnemyHealth(StartRun.State(lines, "secondary:40")));
+        Assert.Equal(100f, StartRun.EnemyHealth(StartRun.State(lines, "secondary:20")));
+        Assert.InRange(StartRun.EnemyHealth(StartRun.State(lines, "secondary:64")), 40f, 52f);
+        Assert.Equal(StartRun.EnemyHealth(StartRun.State(lines, "secondary:64")), StartRun.EnemyHealth(StartRun.State(lines, "secondary:40")));
         // Aimed into the ground, the bolt's reach ends there.
         var blocked = StartRun.Lines("-welvivikverify", "tap:F8", "frames:60", "look:40:-60", "secondary:130");
-        Assert.Equal(100f, EnemyHealth(StartRun.State(blocked, "secondary:130")));
+        Assert.Equal(100f, StartRun.EnemyHealth(StartRun.State(blocked, "secondary:130")));
     }
 
     [Fact]
@@ -40,7 +36,7 @@ public class MountedCombatTests
         var lines = StartRun.Lines("use:Blue_StaffRimewood", "secondary:1:Alt", "frames:60", "look:40:-20", "secondary:30", "frames:200");
         string breath = StartRun.State(lines, "secondary:30");
         Assert.Contains("mounted on Rimeback Gryphon", breath);
-        Assert.True(EnemyHealth(breath) < 82f);
+        Assert.True(StartRun.EnemyHealth(breath) < 82f);
         Assert.Contains("on enemy: Blue_RimewoodSlow", breath);
         Assert.Contains("FreezeAll", breath);
         Assert.Contains("enemy frozen 0.0s None |", StartRun.State(lines, "frames:200"));
@@ -53,7 +49,7 @@ public class MountedCombatTests
         Assert.Contains("[TopLeft] Echo Call  •  1", lines);
         Assert.Contains("st 90", StartRun.State(lines, "attack"));
         string splash = StartRun.State(lines, "frames:12");
-        Assert.Equal(88f, EnemyHealth(splash));
+        Assert.Equal(88f, StartRun.EnemyHealth(splash));
         Assert.Contains("on enemy: Poison", splash);
         Assert.Contains("Echo Call wave", splash);
         // Without an echo the splash is the plain one.
@@ -69,7 +65,7 @@ public class MountedCombatTests
         Assert.Contains("[Center] Venomcoat  2/3", lines);
         Assert.Contains("[Center] Blight Rain  0/3", lines);
         Assert.Contains("Blight Rain ground trail", StartRun.State(lines, "secondary"));
-        Assert.Equal(62f, EnemyHealth(StartRun.State(lines, "frames:120")));
+        Assert.Equal(62f, StartRun.EnemyHealth(StartRun.State(lines, "frames:120")));
         Assert.Contains("[Center] Need 1 staff charge(s).", lines);
     }
 
@@ -92,9 +88,9 @@ public class MountedCombatTests
     {
         // The coated player walks past the enemy; the patches last 4 s.
         var lines = StartRun.Lines("use:Blue_StaffHollowthorn", "attack", "frames:60", "look:26.6:0", "hold:W:130", "frames:90", "frames:60", "frames:60");
-        Assert.Equal(92f, EnemyHealth(StartRun.State(lines, "hold:W:130")));
-        Assert.Equal(92f, EnemyHealth(StartRun.State(lines, "frames:90")));
-        Assert.Equal(84f, EnemyHealth(lines.Last(l => l.StartsWith("[frames:60]"))));
+        Assert.Equal(92f, StartRun.EnemyHealth(StartRun.State(lines, "hold:W:130")));
+        Assert.Equal(92f, StartRun.EnemyHealth(StartRun.State(lines, "frames:90")));
+        Assert.Equal(84f, StartRun.EnemyHealth(lines.Last(l => l.StartsWith("[frames:60]"))));
     }
 
     [Fact]
@@ -114,7 +110,7 @@ public class MountedCombatTests
     public void RimewoodSlamStartsAnIceTrailThatHitsTheEnemyOnce()
     {
         var lines = StartRun.Lines("use:Blue_StaffRimewood", "look:31:0", "attack", "frames:150", "attack", "frames:60");
-        Assert.Equal(72f, EnemyHealth(StartRun.State(lines, "frames:60")));
+        Assert.Equal(72f, StartRun.EnemyHealth(StartRun.State(lines, "frames:60")));
         Assert.Contains("Frost Lance fracture spray", StartRun.State(lines, "frames:60"));
     }
 
@@ -124,7 +120,7 @@ public class MountedCombatTests
         // The flint spear has no hit sound in the stand-in world: the peck still lands.
         var lines = StartRun.Lines("-welvivikverify", "tap:F8", "frames:60", "hold:D:125", "hold:W:60", "attack", "frames:30");
         string peck = StartRun.State(lines, "frames:30");
-        Assert.Equal(60f, EnemyHealth(peck));
+        Assert.Equal(60f, StartRun.EnemyHealth(peck));
         Assert.Contains("sounds: WelviVik peck sound", peck);
         Assert.DoesNotContain("peck impact sound", peck);
     }

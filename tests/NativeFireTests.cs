@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -24,15 +23,8 @@ public class NativeFireTests
         Directory.CreateDirectory(folder);
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => Path.GetFileName(f) != plugin + ".dll"))
             File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = folder };
-        info.ArgumentList.Add(Path.Combine(folder, "Start.dll"));
-        foreach (string arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info);
-        string output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Directory.Delete(folder, true);
-        Assert.True(process.ExitCode == 0, output);
-        return output.Split('\n');
+        try { return StartRun.LinesIn(folder, args); }
+        finally { Directory.Delete(folder, true); }
     }
 
     /// <summary>The state lines of the repeated frames:30 steps after the release.</summary>
@@ -46,7 +38,6 @@ public class NativeFireTests
 
     static float Parse(string number) => float.Parse(number, CultureInfo.InvariantCulture);
 
-    static float EnemyHealth(string state) => Parse(state.Split("| enemy $enemy_greydwarf hp ")[1].Split(' ')[0]);
 
     [Fact]
     public void MountedGliderChargesAndLaunchesTheFireTornado()
@@ -60,7 +51,7 @@ public class NativeFireTests
         string last = StartRun.State(lines, "frames:60");
         Assert.Contains("on enemy: Burning", last);
         Assert.True(Vector(last, "enemy at").z > 10f, last);
-        Assert.True(EnemyHealth(last) < 80f, last);
+        Assert.True(StartRun.EnemyHealth(last) < 80f, last);
     }
 
     [Fact]
@@ -110,7 +101,7 @@ public class NativeFireTests
         Assert.Equal(path[3], path[5]);
         string last = StartRun.State(lines, "frames:60");
         Assert.Contains("on enemy: Burning", last);
-        Assert.True(EnemyHealth(last) < 80f, last);
+        Assert.True(StartRun.EnemyHealth(last) < 80f, last);
     }
 
     [Fact]

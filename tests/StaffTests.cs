@@ -6,7 +6,6 @@ using Xunit;
 /// <summary>Issue 10, the Wayfarer staffs, through the start. look:26.565 turns the player at the enemy (4, 36, 8).</summary>
 public class StaffTests
 {
-    static float Hp(string state) => float.Parse(state.Split("enemy $enemy_greydwarf hp ")[1].Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
     static string PlayerAt(string state) => state.Split(" player ")[1].Split(" on foot")[0];
 
     [Fact]
@@ -62,9 +61,9 @@ public class StaffTests
         var lines = StartRun.Lines("use:Blue_StaffDarkRing", "look:26.565", "attack", "frames:60", "frames:30", "secondary", "frames:120");
         Assert.Contains("[Center] Windstep  2/3", lines);
         Assert.StartsWith("(3.", PlayerAt(StartRun.State(lines, "frames:60")));
-        Assert.Equal(60f, Hp(StartRun.State(lines, "frames:60")));
+        Assert.Equal(60f, StartRun.EnemyHealth(StartRun.State(lines, "frames:60")));
         Assert.Contains("[Center] Cinderwing Fireball  0/3", lines);
-        Assert.True(Hp(StartRun.State(lines, "frames:120")) < 60f);
+        Assert.True(StartRun.EnemyHealth(StartRun.State(lines, "frames:120")) < 60f);
     }
 
     [Fact]
@@ -85,17 +84,17 @@ public class StaffTests
     {
         var lines = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "attack:10", "frames:60", "secondary", "frames:60");
         var chain = StartRun.State(lines, "attack:10");
-        Assert.Equal(54f, Hp(chain));
+        Assert.Equal(54f, StartRun.EnemyHealth(chain));
         Assert.Contains("Chain Lightning trail", chain);
         Assert.Contains("st 100", chain);
         Assert.Contains("Storm Cage lightning and fog", StartRun.State(lines, "secondary"));
-        Assert.Equal(18f, Hp(StartRun.State(lines, "frames:60")));
+        Assert.Equal(18f, StartRun.EnemyHealth(StartRun.State(lines, "frames:60")));
         // A Windstep landing pushes the enemy away unless the cage holds it.
         var free = StartRun.Lines("use:Blue_StaffDarkRing", "look:26.565", "attack", "frames:120");
         Assert.Contains("enemy at (8.47, 36.00, 16.94) |", StartRun.State(free, "frames:120"));
         var caged = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "secondary", "frames:60", "use:Blue_StaffDarkRing", "attack", "frames:120");
         Assert.Contains("enemy at (4.00, 36.00, 8.00) |", StartRun.State(caged, "frames:120"));
-        Assert.Equal(24f, Hp(StartRun.State(caged, "frames:120")));
+        Assert.Equal(24f, StartRun.EnemyHealth(StartRun.State(caged, "frames:120")));
     }
 
     static Character Body(string name, float x, float z, System.Type type)
@@ -125,12 +124,12 @@ public class StaffTests
         Assert.Contains("[Center] Frost Lance primed  2/3", lines);
         Assert.Contains("effects on player: Blue_FrostLanceChargeWeight", StartRun.State(lines, "frames:180"));
         var slam = StartRun.State(lines, "frames:61");
-        Assert.True(Hp(slam) <= 50f); // 38 frost + 12 blunt, 1.5 m ahead of the feet
+        Assert.True(StartRun.EnemyHealth(slam) <= 50f); // 38 frost + 12 blunt, 1.5 m ahead of the feet
         Assert.DoesNotContain("Blue_FrostLanceChargeWeight", slam);
         Assert.Contains("[Center] Flurry  1/3", lines);
         var flurry = StartRun.State(lines, "frames:60");
         Assert.Contains("on enemy: Blue_RimewoodSlow", flurry);
-        Assert.True(Hp(flurry) < Hp(slam));
+        Assert.True(StartRun.EnemyHealth(flurry) < StartRun.EnemyHealth(slam));
         var swap = StartRun.Lines("use:Blue_StaffRimewood", "attack", "frames:180", "use:Club");
         Assert.DoesNotContain("Blue_FrostLanceChargeWeight", StartRun.State(swap, "use:Club"));
     }
@@ -140,7 +139,7 @@ public class StaffTests
     {
         var lines = StartRun.Lines("use:Blue_StaffDarkRing", "look:26.565", "hold:W:84", "attack:30:Alt");
         var swing = StartRun.State(lines, "attack:30:Alt");
-        Assert.Equal(75f, Hp(swing));
+        Assert.Equal(75f, StartRun.EnemyHealth(swing));
         Assert.Contains("st 93", swing);
         var fire = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "attack", "frames:60", "use:Blue_StaffDarkRing", "secondary", "frames:360");
         Assert.Contains("[Center] Cinderwing ignited: 20s of fire strikes", fire);
