@@ -74,7 +74,7 @@ public static class Program
                     break;
                 case "use": Use(part[1], Count(2, 0)); Run(1); break;
                 case "look": Mouse.current.delta.value = new Vector2(Number(1), Number(2)); Run(1); Mouse.current.delta.value = Vector2.zero; break;
-                case "hit": Hit(part[1] == "mount" ? Mount() : Player.m_localPlayer, float.Parse(part[2], System.Globalization.CultureInfo.InvariantCulture)); Run(1); break;
+                case "hit": Hit(part[1] == "mount" ? Mount() : Player.m_localPlayer, Number(2)); Run(1); break;
                 case "frames": Run(Count(1, 1)); break;
                 case "scroll": Mouse.current.scroll.value = new Vector2(0f, Count(1, 0) * 120f); Run(1); Mouse.current.scroll.value = Vector2.zero; break;
                 default: Console.WriteLine("unknown step: " + step); return 2;
