@@ -9,6 +9,7 @@
  *   look:YAW[:PITCH]     move the mouse for one frame, turning the look (and a ridden mount) by these degrees (pitch up is positive)
  *   use:PREFAB[:QUALITY] equip or use an item by prefab name (added to the inventory at max quality if missing, or set to QUALITY)
  *   hit:player:N / hit:mount:N   the enemy hits the player or the mount for N damage
+ *   enemy:X:Z            place another enemy like the first on the ground at (X, Z)
  *   frames:N             run N frames
  *   scroll:N             turn the mouse wheel N notches for one frame (positive zooms the camera in)
  * Arguments starting with '-' are the game's own flags; Environment.GetCommandLineArgs() sees them.
@@ -29,6 +30,7 @@ public static class Program
     static readonly string[] PluginFiles = { "Stubs", "WelviVik", "WayfarersStaff", "PrivateCinderwingNativeFire" };
     static GameObject prefabRoot;
     static Character enemy;
+    static readonly List<Character> moreEnemies = new List<Character>();
     static float mountSpeed;
 
     public static int Main(string[] args)
@@ -42,13 +44,13 @@ public static class Program
         LoadPlugins();
         Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
         Jotunn.Managers.ItemManager.RaiseVanillaItemsAvailable();
+        Run(1);
         foreach (var item in Jotunn.Managers.ItemManager.Instance.Items) Console.WriteLine("item: " + item.ItemPrefab.name + " (" + item.ItemDrop.m_itemData.m_shared.m_name + ")");
         foreach (var item in Jotunn.Managers.ItemManager.Instance.Items.Select(i => { var d = i.ItemDrop.m_itemData.Clone(); d.m_dropPrefab = i.ItemPrefab; return d; }))
             Console.WriteLine("tooltip: " + item.m_dropPrefab.name + " | " + ItemDrop.ItemData.GetTooltip(item, item.m_shared.m_maxQuality, false, 0f).Replace("\n", " / "));
         foreach (var recipe in ObjectDB.instance.m_recipes) Console.WriteLine("recipe: " + recipe.name
             + " | at " + (recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : "-") + " level " + recipe.m_minStationLevel + ": " + string.Join(", ", recipe.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount + " +" + r.m_amountPerLevel + "/level")));
         foreach (var effect in Jotunn.Managers.ItemManager.Instance.StatusEffects) Console.WriteLine("status effect: " + effect.StatusEffect.name);
-        Run(1);
         LoadProfile();
         State("start");
         foreach (string step in args.Where(a => !a.StartsWith("-")))
@@ -75,6 +77,7 @@ public static class Program
                 case "use": Use(part[1], Count(2, 0)); Run(1); break;
                 case "look": Mouse.current.delta.value = new Vector2(Number(1), Number(2)); Run(1); Mouse.current.delta.value = Vector2.zero; break;
                 case "hit": Hit(part[1] == "mount" ? Mount() : Player.m_localPlayer, Number(2)); Run(1); break;
+                case "enemy": moreEnemies.Add(Enemy(new Vector3(Number(1), 36f, Number(2)))); Run(1); break;
                 case "frames": Run(Count(1, 1)); break;
                 case "scroll": Mouse.current.scroll.value = new Vector2(0f, Count(1, 0) * 120f); Run(1); Mouse.current.scroll.value = Vector2.zero; break;
                 default: Console.WriteLine("unknown step: " + step); return 2;
@@ -86,7 +89,7 @@ public static class Program
         return 0;
     }
 
-    /// <summary>The game's player profile: the player's custom data, read when the world loads and written when the session ends.</summary>
+    /// <summary>The game's player profile: the player's custom data and inventory ("item PREFAB QUALITY"), read when the world loads and written when the session ends.</summary>
     static string ProfilePath() => Path.Combine(Utils.GetSaveDataPath(), "characters", "stand-in_viking.fch");
 
     static void LoadProfile()
@@ -95,12 +98,14 @@ public static class Program
         if (!File.Exists(ProfilePath())) return;
         foreach (string line in File.ReadAllLines(ProfilePath()))
             if (line.IndexOf('=') > 0) Player.m_localPlayer.m_customData[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
+            else if (line.StartsWith("item ")) Carry(line.Split(' ')[1], int.Parse(line.Split(' ')[2]));
     }
 
     static void SaveProfile()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(ProfilePath()));
-        File.WriteAllLines(ProfilePath(), Player.m_localPlayer.m_customData.Select(e => e.Key + "=" + e.Value));
+        File.WriteAllLines(ProfilePath(), Player.m_localPlayer.m_customData.Select(e => e.Key + "=" + e.Value)
+            .Concat(Player.m_localPlayer.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null).Select(i => "item " + i.m_dropPrefab.name + " " + i.m_quality)));
     }
 
     static Key KeyOf(string name) =>
@@ -211,8 +216,14 @@ public static class Program
             ("RightArm", "Spine", new Vector3(0.2f, 0f, 0f)), ("RightForeArm", "RightArm", new Vector3(0.28f, 0f, 0f)), ("RightHand", "RightForeArm", new Vector3(0.25f, 0f, 0f)), ("RightHandMiddle2", "RightHand", new Vector3(0.08f, 0f, 0f)) })
         { var t = new GameObject(bone).transform; t.SetParent(bones[parent], false); t.localPosition = at; bones[bone] = t; }
         player.GetComponent<Player>().m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(Valkyrie());
-        enemy = Body("Greydwarf", new Vector3(4f, 36f, 8f), typeof(Character)).GetComponent<Character>();
-        enemy.m_name = "$enemy_greydwarf";
+        enemy = Enemy(new Vector3(4f, 36f, 8f));
+    }
+
+    static Character Enemy(Vector3 position)
+    {
+        var greydwarf = Body("Greydwarf", position, typeof(Character)).GetComponent<Character>();
+        greydwarf.m_name = "$enemy_greydwarf";
+        return greydwarf;
     }
 
     static GameObject Body(string name, Vector3 position, params Type[] components)
@@ -280,6 +291,8 @@ public static class Program
         var drop = go.AddComponent<ItemDrop>(); var shared = drop.m_itemData.m_shared;
         shared.m_name = "$item_" + name.ToLowerInvariant(); shared.m_itemType = type; shared.m_damages.m_blunt = 10f;
         shared.m_triggerEffect = Effects(ZNetScene.instance.GetPrefab("sfx_sledge_hit"));
+        if (projectile == null && (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon))
+            shared.m_hitEffect = Effects(Sound("sfx_" + name.ToLowerInvariant() + "_hit"));
         if (projectile != null)
         {
             var shot = Prefab(projectile); var p = shot.AddComponent<Projectile>();
@@ -297,16 +310,20 @@ public static class Program
     static void Use(string prefab, int quality = 0)
     {
         var player = Player.m_localPlayer; var inventory = player.GetInventory();
-        var item = inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
-        if (item == null)
-        {
-            var source = ObjectDB.instance.GetItemPrefab(prefab);
-            if (source == null) { Console.WriteLine("no item prefab " + prefab); return; }
-            item = source.GetComponent<ItemDrop>().m_itemData.Clone(); item.m_dropPrefab = source; item.m_quality = item.m_shared.m_maxQuality;
-            inventory.AddItem(item);
-        }
+        var item = inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab) ?? Carry(prefab);
+        if (item == null) return;
         if (quality > 0) item.m_quality = quality;
         player.UseItem(inventory, item, false);
+    }
+
+    /// <summary>Adds the item to the player's inventory, at max quality unless one is given.</summary>
+    static ItemDrop.ItemData Carry(string prefab, int quality = 0)
+    {
+        var source = ObjectDB.instance.GetItemPrefab(prefab);
+        if (source == null) { Console.WriteLine("no item prefab " + prefab); return null; }
+        var item = source.GetComponent<ItemDrop>().m_itemData.Clone(); item.m_dropPrefab = source; item.m_quality = quality > 0 ? quality : item.m_shared.m_maxQuality;
+        Player.m_localPlayer.GetInventory().AddItem(item);
+        return item;
     }
 
     /// <summary>The ridden mount is hit through its seated rider, as the game hits whoever sits on it; WelviVik turns that damage into mount damage.</summary>
@@ -325,7 +342,7 @@ public static class Program
     {
         if (target == null) { Console.WriteLine("no target to hit"); return; }
         var hit = new HitData { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - enemy.transform.position).normalized };
-        hit.m_damage.m_damage = damage; hit.SetAttacker(enemy);
+        hit.m_damage.m_blunt = damage; hit.SetAttacker(enemy);
         target.Damage(hit);
     }
 
@@ -350,6 +367,7 @@ public static class Program
             + " | gui: " + string.Join(",", GUI.Drawn.Where(d => d.kind == "Box").Select(d => d.text))
             + " | sounds: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.transform.parent == null && g.GetComponent<AudioSource>() != null && g.GetComponent<AudioSource>().isPlaying).Select(g => g.name).Distinct())
             + " | enemy frozen " + Mathf.Max(0f, enemy.m_freezeFrameTimer).ToString("0.0") + "s " + enemy.GetComponent<Rigidbody>().constraints
-            + " | enemy at " + enemy.transform.position + " | tornado at: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.name == "Cinderwing charged fire tornado").Select(g => g.transform.position)));
+            + " | enemy at " + enemy.transform.position + " | tornado at: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.name == "Cinderwing charged fire tornado").Select(g => g.transform.position))
+            + " | more enemies: " + string.Join("; ", moreEnemies.Select(e => Vitals(e) + " at " + e.transform.position + " effects " + string.Join(",", e.GetSEMan().GetStatusEffects().Select(s => s.name)))));
     }
 }

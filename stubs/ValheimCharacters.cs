@@ -13,6 +13,14 @@ public class HitData
         public DamageTypes Clone() => this;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public void Modify(float f) { m_damage *= f; m_blunt *= f; m_slash *= f; m_pierce *= f; m_chop *= f; m_pickaxe *= f; m_fire *= f; m_frost *= f; m_lightning *= f; m_poison *= f; m_spirit *= f; }
+        /// <summary>Armor lowers the physical and elemental damage together: by the armor while they reach twice the armor, else to damage² / (4 × armor).</summary>
+        public void ApplyArmor(float armor)
+        {
+            float total = m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+            if (armor <= 0f || total <= 0f) return;
+            float f = (total < armor * 2f ? total * total / (armor * 4f) : total - armor) / total;
+            m_blunt *= f; m_slash *= f; m_pierce *= f; m_fire *= f; m_frost *= f; m_lightning *= f; m_poison *= f; m_spirit *= f;
+        }
         public void Add(DamageTypes o, int times = 1) { m_damage += o.m_damage * times; m_blunt += o.m_blunt * times; m_slash += o.m_slash * times; m_pierce += o.m_pierce * times; m_chop += o.m_chop * times; m_pickaxe += o.m_pickaxe * times; m_fire += o.m_fire * times; m_frost += o.m_frost * times; m_lightning += o.m_lightning * times; m_poison += o.m_poison * times; m_spirit += o.m_spirit * times; }
     }
     public DamageTypes m_damage;
@@ -277,6 +285,7 @@ public class Character : MonoBehaviour
     public void RPC_Damage(long sender, HitData hit)
     {
         if (IsDead() || hit == null) return;
+        hit.m_damage.ApplyArmor(GetBodyArmor());
         float poison = hit.m_damage.m_poison;
         float fire = hit.m_damage.m_fire;
         var d = hit.m_damage;
@@ -287,6 +296,8 @@ public class Character : MonoBehaviour
         if (fire > 0f && m_seman.AddStatusEffect(SEMan.s_statusEffectBurning) is SE_Burning burning) burning.AddFireDamage(fire);
         if (poison > 0f && m_seman.AddStatusEffect(SEMan.s_statusEffectPoison) is SE_Poison p) p.AddDamage(poison);
     }
+    /// <summary>Worn items' armor with the status effects' changes; only players wear any.</summary>
+    public virtual float GetBodyArmor() => 0f;
     public virtual void ApplyDamage(float damage, HitData hit)
     {
         if (IsDead() || damage <= 0f) return;
@@ -592,6 +603,12 @@ public class Player : Humanoid
         if (m_attached && m_attachPoint != null) transform.SetPositionAndRotation(m_attachPoint.position, m_attachPoint.rotation);
     }
     public override bool IsPlayer() => true;
+    public override float GetBodyArmor()
+    {
+        float armor = m_inventory.GetAllItems().Where(i => i.m_equipped).Sum(i => i.m_shared.m_armor);
+        m_seman.ModifyArmor(ref armor);
+        return armor;
+    }
     public bool TakeInput() => true;
     [NonSerialized] public float m_lookYaw, m_lookPitch;
     /// <summary>Turns the look direction by the mouse delta (degrees): x is yaw, y is pitch (clamped to +-89).</summary>

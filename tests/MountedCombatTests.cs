@@ -70,6 +70,15 @@ public class MountedCombatTests
     }
 
     [Fact]
+    public void VenomcoatArmorLowersTheDamageTheWearerTakes()
+    {
+        var coated = StartRun.Lines("use:Blue_StaffHollowthorn", "attack", "frames:30", "hit:player:40");
+        var bare = StartRun.Lines("use:Blue_StaffHollowthorn", "frames:31", "hit:player:40");
+        Assert.Contains("Stand-in Viking hp 83.3 ", StartRun.State(coated, "hit:player:40"));
+        Assert.Contains("Stand-in Viking hp 60 ", StartRun.State(bare, "hit:player:40"));
+    }
+
+    [Fact]
     public void VenomcoatBonusesFollowQualityAndStrength()
     {
         var coat = ScriptableObject.CreateInstance<HollowthornCoat>();
@@ -115,13 +124,12 @@ public class MountedCombatTests
     }
 
     [Fact]
-    public void MountSoundsPlayFromTheGameClipsAndAMissingClipSkipsOnlyTheSound()
+    public void MountSoundsPlayFromTheGameClips()
     {
-        // The flint spear has no hit sound in the stand-in world: the peck still lands.
+        // The peck impact borrows the flint spear's hit sound.
         var lines = StartRun.Lines("-welvivikverify", "tap:F8", "frames:60", "hold:D:125", "hold:W:60", "attack", "frames:30");
         string peck = StartRun.State(lines, "frames:30");
         Assert.Equal(60f, StartRun.EnemyHealth(peck));
-        Assert.Contains("sounds: WelviVik peck sound", peck);
-        Assert.DoesNotContain("peck impact sound", peck);
+        Assert.Contains("sounds: WelviVik peck sound,WelviVik peck impact sound", peck);
     }
 }

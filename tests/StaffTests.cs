@@ -21,6 +21,25 @@ public class StaffTests
         Assert.Contains("Secondary · Storm Cage: 24 frost + 12 spirit", tooltip);
     }
 
+    /// <summary>The health and status effects of the first extra enemy, as the state line shows them.</summary>
+    static string SecondEnemy(string state) => state.Split(" | more enemies: ")[1].Split(';')[0];
+
+    [Fact]
+    public void ChainLightningHopsToTheNextEnemyWithTheHopDamage()
+    {
+        var state = StartRun.State(StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "enemy:6:11", "attack"), "attack");
+        Assert.Equal(54f, StartRun.EnemyHealth(state));
+        Assert.StartsWith("$enemy_greydwarf hp 75 ", SecondEnemy(state));
+    }
+
+    [Fact]
+    public void AFireballKillSetsTheNextSwingAtAnotherEnemyOnFire()
+    {
+        var lines = StartRun.Lines("use:Blue_StaffRunic", "look:26.565", "attack", "frames:60", "use:Blue_StaffDarkRing", "secondary", "frames:360", "enemy:1:2", "attack:30:Alt");
+        Assert.Equal(0f, StartRun.EnemyHealth(StartRun.State(lines, "frames:360")));
+        Assert.Equal("$enemy_greydwarf hp 75 at (1.00, 36.00, 2.00) effects Burning", SecondEnemy(StartRun.State(lines, "attack:30:Alt")));
+    }
+
     [Fact]
     public void ChargesAreSpentPerCastRefusedWhenOutAndBackAfterTenSeconds()
     {
