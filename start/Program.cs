@@ -98,7 +98,7 @@ public static class Program
         if (!File.Exists(ProfilePath())) return;
         foreach (string line in File.ReadAllLines(ProfilePath()))
             if (line.IndexOf('=') > 0) Player.m_localPlayer.m_customData[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
-            else if (line.StartsWith("item ")) Carry(line.Split(' ')[1], int.Parse(line.Split(' ')[2]));
+            else if (line.Split(' ') is [ "item", var prefab, var quality ]) Carry(prefab, int.Parse(quality));
     }
 
     static void SaveProfile()
@@ -349,6 +349,8 @@ public static class Program
     static string Vitals(Character c) =>
         c == null ? "-" : c.m_name + " hp " + c.GetHealth().ToString("0.#") + (c is Player p ? " st " + p.GetStamina().ToString("0.#") : "");
 
+    static string EffectNames(Character c) => string.Join(",", c.GetSEMan().GetStatusEffects().Select(s => s.name));
+
     static void State(string step)
     {
         var player = Player.m_localPlayer; var seat = player.GetAttachPoint();
@@ -359,8 +361,8 @@ public static class Program
             .Select(g => g.name).Distinct();
         Console.WriteLine("[" + step + "] t=" + Time.time.ToString("0.00") + " player " + player.transform.position + " " + riding
             + " | " + Vitals(player) + " | mount " + MountPanel() + " | enemy " + Vitals(enemy)
-            + " | effects on player: " + string.Join(",", player.GetSEMan().GetStatusEffects().Select(s => s.name))
-            + " | on enemy: " + string.Join(",", enemy.GetSEMan().GetStatusEffects().Select(s => s.name))
+            + " | effects on player: " + EffectNames(player)
+            + " | on enemy: " + EffectNames(enemy)
             + " | scene effects: " + string.Join(",", effects)
             + " | saddle " + (root != null ? root.GetComponentsInChildren<MeshFilter>().Where(f => f.name == "Fitted riding saddle").Select(f => f.sharedMesh.name).FirstOrDefault() ?? "-" : "-")
             + " | camera " + Vector3.Distance(GameCamera.instance.transform.position, player.GetEyePoint()).ToString("0.0") + " m from the eyes"
@@ -368,6 +370,6 @@ public static class Program
             + " | sounds: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.transform.parent == null && g.GetComponent<AudioSource>() != null && g.GetComponent<AudioSource>().isPlaying).Select(g => g.name).Distinct())
             + " | enemy frozen " + Mathf.Max(0f, enemy.m_freezeFrameTimer).ToString("0.0") + "s " + enemy.GetComponent<Rigidbody>().constraints
             + " | enemy at " + enemy.transform.position + " | tornado at: " + string.Join(",", StubEngine.GameObjects.Where(g => g && g.name == "Cinderwing charged fire tornado").Select(g => g.transform.position))
-            + " | more enemies: " + string.Join("; ", moreEnemies.Select(e => Vitals(e) + " at " + e.transform.position + " effects " + string.Join(",", e.GetSEMan().GetStatusEffects().Select(s => s.name)))));
+            + " | more enemies: " + string.Join("; ", moreEnemies.Select(e => Vitals(e) + " at " + e.transform.position + " effects " + EffectNames(e))));
     }
 }
