@@ -11,6 +11,7 @@
  *   hit:player:N / hit:mount:N   the enemy hits the player or the mount for N damage
  *   enemy:X:Z            place another enemy like the first on the ground at (X, Z)
  *   frames:N             run N frames
+ *   fps:N                run the later frames at N frames a second (default 60; under 50 several physics steps fall in one frame)
  *   scroll:N             turn the mouse wheel N notches for one frame (positive zooms the camera in)
  * Arguments starting with '-' are the game's own flags; Environment.GetCommandLineArgs() sees them.
  * The flag -multiplayer starts a world shared with other players (ZNet.IsSinglePlayer false).
@@ -31,7 +32,7 @@ public static class Program
     static GameObject prefabRoot;
     static Character enemy;
     static readonly List<Character> moreEnemies = new List<Character>();
-    static float mountSpeed;
+    static float mountSpeed, fps = 60f;
 
     public static int Main(string[] args)
     {
@@ -79,6 +80,7 @@ public static class Program
                 case "hit": Hit(part[1] == "mount" ? Mount() : Player.m_localPlayer, Number(2)); Run(1); break;
                 case "enemy": moreEnemies.Add(Enemy(new Vector3(Number(1), 36f, Number(2)))); Run(1); break;
                 case "frames": Run(Count(1, 1)); break;
+                case "fps": fps = Number(1); Run(1); break;
                 case "scroll": Mouse.current.scroll.value = new Vector2(0f, Count(1, 0) * 120f); Run(1); Mouse.current.scroll.value = Vector2.zero; break;
                 default: Console.WriteLine("unknown step: " + step); return 2;
             }
@@ -117,8 +119,8 @@ public static class Program
         {
             GUI.Drawn.Clear();
             var seat = Player.m_localPlayer ? Player.m_localPlayer.GetAttachPoint() : null; var root = seat ? seat.root : null; var before = root ? root.position : Vector3.zero;
-            StubEngine.Step(1f / 60f);
-            mountSpeed = root ? Vector3.Distance(root.position, before) * 60f : 0f;
+            StubEngine.Step(1f / fps);
+            mountSpeed = root ? Vector3.Distance(root.position, before) * fps : 0f;
         }
     }
 

@@ -55,6 +55,9 @@ public class MountedCombatTests
         // Without an echo the splash is the plain one.
         var plain = StartRun.Lines("-wayfarer-bat-test", "tap:F7", "frames:60", "look:40:-14", "secondary", "frames:12");
         Assert.DoesNotContain("Echo Call wave", StartRun.State(plain, "frames:12"));
+        // At 7 frames a second several physics steps share a frame; the spit still strikes once.
+        var slow = StartRun.Lines("-wayfarer-bat-test", "tap:F7", "frames:60", "look:40:-14", "fps:7", "secondary", "frames:1");
+        Assert.Equal(88f, StartRun.EnemyHealth(StartRun.State(slow, "frames:1")));
     }
 
     [Fact]

@@ -348,7 +348,9 @@ internal sealed class BatVenomShot : MonoBehaviour
             NativeMountAudio.Play(NativeMountAudio.FromPrefab("sfx_blob_hit"), point,
                 "Venom splash", 2.5f, 25f, .42f);
         }
-        // The shot is destroyed whether or not the effect spawned.
+        // The shot is destroyed whether or not the effect spawned. Destroy waits for the frame's
+        // end, so the shot is also disabled: a later physics step in this frame must not strike again.
+        enabled = false;
         Destroy(gameObject);
     }
 }

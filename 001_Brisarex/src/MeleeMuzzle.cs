@@ -105,7 +105,7 @@ internal sealed class MeleeMuzzle {
             bool face = true;
             for (int k = 0; k < 3; k++) {
                 int z = tri[t + k];
-                src[k] = new V(p[z], n[z], uv[z], w[z]);
+                src[k] = new V(p[z], n[z], uv[z], w[z]) { t = tangents[z], c = colors[z] };
                 hasOpen |= p[z].z > start;
                 face &= p[z].z > start - 0.062f && Mathf.Abs(p[z].x) < maxWidth;
             }
@@ -213,7 +213,8 @@ internal sealed class MeleeMuzzle {
                 // weights.
                 float d = Mathf.Clamp01(sa / (sa - sb));
                 V edge = new V(Vector3.Lerp(A.p, B.p, d), Vector3.Slerp(A.n, B.n, d),
-                    Vector2.Lerp(A.uv, B.uv, d), d < 0.5f ? A.w : B.w);
+                    Vector2.Lerp(A.uv, B.uv, d), d < 0.5f ? A.w : B.w)
+                    { t = Vector4.Lerp(A.t, B.t, d), c = Color32.Lerp(A.c, B.c, d) };
                 result.Add(edge);
                 if (seam != null) seam.Add(edge);
             }
@@ -260,9 +261,10 @@ internal sealed class MeleeMuzzle {
             float tubeV = (5.5f + 117f * Mathf.InverseLerp(minZ, maxZ, v.p.z)) / 256f + (top ? 0.5f : 0f);
             v.uv = new Vector2(tubeU, tubeV);
         }
-        // Handedness flips only for interior jaw-side vertices.
-        tangents.Add(new Vector4(1f, 0f, 0f, interior && !top ? -1f : 1f));
-        colors.Add(new Color32(tissueTone, tissueTone, tissueTone, 255));
+        // Split shell vertices keep the source's tangent and colour. Interior vertices take a fixed
+        // tangent, whose handedness flips on the jaw side, and the tissue tone.
+        tangents.Add(interior ? new Vector4(1f, 0f, 0f, top ? 1f : -1f) : v.t);
+        colors.Add(interior ? new Color32(tissueTone, tissueTone, tissueTone, 255) : v.c);
         int i2 = p.Count;
         p.Add(v.p); n.Add(v.n); uv.Add(v.uv); w.Add(b);
         return i2;
@@ -422,6 +424,6 @@ internal sealed class MeleeMuzzle {
     /// <summary>
     /// A value type, so Push edits only its own copy and the rim list stays unchanged.
     /// </summary>
-    private struct V { internal Vector3 p, n; internal Vector2 uv; internal BoneWeight w;
+    private struct V { internal Vector3 p, n; internal Vector2 uv; internal BoneWeight w; internal Vector4 t; internal Color32 c;
         internal V(Vector3 p, Vector3 n, Vector2 uv, BoneWeight w) { this.p = p; this.n = n; this.uv = uv; this.w = w; } }
 }
