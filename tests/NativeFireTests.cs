@@ -38,7 +38,6 @@ public class NativeFireTests
 
     static float Parse(string number) => float.Parse(number, CultureInfo.InvariantCulture);
 
-
     [Fact]
     public void MountedGliderChargesAndLaunchesTheFireTornado()
     {
