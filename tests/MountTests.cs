@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>WelviVik's mounts (issue 8), run through the start as a user would.</summary>
+/// <summary>WelviVik's mounts, run through the start as a user would.</summary>
 public class MountTests
 {
     /// <summary>The state lines in step order.</summary>

@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Issue 9: mounted combat and the Hollowthorn staff, run through the start.</summary>
+/// <summary>Mounted combat and the Hollowthorn staff, run through the start.</summary>
 public class MountedCombatTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Issue 10 job 8 (the mounted fire tornado) and issue 11 (the 003 native fire plug-in).</summary>
+/// <summary>The mounted fire tornado and the PrivateCinderwingNativeFire plug-in.</summary>
 public class NativeFireTests
 {
     /// <summary>Mounts the cliff glider, lines it up behind the enemy, charges right mouse in full and lets go.</summary>

@@ -3,7 +3,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Issue 10, the Wayfarer staffs, through the start. look:26.565 turns the player at the enemy (4, 36, 8).</summary>
+/// <summary>The Wayfarer staffs, through the start. look:26.565 turns the player at the enemy (4, 36, 8).</summary>
 public class StaffTests
 {
     static string PlayerAt(string state) => state.Split(" player ")[1].Split(" on foot")[0];
