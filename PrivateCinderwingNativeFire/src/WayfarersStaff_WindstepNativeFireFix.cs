@@ -172,10 +172,10 @@ public sealed class PrivateCinderwingNativeFire : BaseUnityPlugin
         List<CodeInstruction> list = new List<CodeInstruction>(instructions);
         // Finds the first float constant 16 followed by a multiply. Inserting after the multiply
         // passes its product and this to GroundSpinPhase, whose result replaces the product.
-        int phase = list.FindIndex(i => i.opcode == OpCodes.Ldc_R4 && (float)i.operand == 16f);
-        if (phase < 0 || list[phase + 1].opcode != OpCodes.Mul)
+        int spinIndex = list.FindIndex(i => i.opcode == OpCodes.Ldc_R4 && (float)i.operand == 16f);
+        if (spinIndex < 0 || list[spinIndex + 1].opcode != OpCodes.Mul)
             throw new InvalidOperationException("Tornado spin phase not found");
-        list.InsertRange(phase + 2, new[]
+        list.InsertRange(spinIndex + 2, new[]
         {
             new CodeInstruction(OpCodes.Ldarg_0),
             new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(PrivateCinderwingNativeFire), "GroundSpinPhase"))

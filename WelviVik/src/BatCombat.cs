@@ -258,8 +258,8 @@ internal sealed class BatVenomShot : MonoBehaviour
         // Divides by the bounding-box diagonal so the glob's size does not depend on the source
         // mesh's scale; the floor avoids dividing by zero. Example: a diagonal of 2 gives a scale
         // of (0.23, 0.23, 0.41).
-        float mesh = Mathf.Max(.001f, source.sharedMesh.bounds.size.magnitude);
-        core.transform.localScale = new Vector3(.46f, .46f, .82f) / mesh;
+        float diagonal = Mathf.Max(.001f, source.sharedMesh.bounds.size.magnitude);
+        core.transform.localScale = new Vector3(.46f, .46f, .82f) / diagonal;
         // Offsets by the scaled bounds centre so the mesh sits centred on the shot's position.
         core.transform.localPosition = -Vector3.Scale(source.sharedMesh.bounds.center,
             core.transform.localScale);
@@ -495,20 +495,20 @@ internal sealed class BatEchoProjection : MonoBehaviour
             if (!geometry.TryGetValue(c, out Renderer[] parts))
             {
                 List<Renderer> list = new();
-                HashSet<Renderer> detail = new();
+                HashSet<Renderer> lowerLodOnly = new();
                 foreach (LODGroup group in c.GetComponentsInChildren<LODGroup>())
                 {
                     LOD[] lods = group.GetLODs();
                     // Collects renderers used by LOD levels 1 and up, then removes any that LOD 0
                     // also uses, leaving those unique to lower levels.
                     for (int d = 1; d < lods.Length; d++)
-                        foreach (Renderer r in lods[d].renderers) detail.Add(r);
+                        foreach (Renderer r in lods[d].renderers) lowerLodOnly.Add(r);
                     if (lods.Length > 0)
-                        foreach (Renderer r in lods[0].renderers) detail.Remove(r);
+                        foreach (Renderer r in lods[0].renderers) lowerLodOnly.Remove(r);
                 }
                 // Keep every mesh renderer except those used only by lower LOD levels.
                 foreach (Renderer r in c.GetComponentsInChildren<Renderer>())
-                    if ((r is MeshRenderer || r is SkinnedMeshRenderer) && !detail.Contains(r))
+                    if ((r is MeshRenderer || r is SkinnedMeshRenderer) && !lowerLodOnly.Contains(r))
                         list.Add(r);
                 // Cached for the life of this marks object; renderers the character gains later
                 // are not included.

@@ -193,12 +193,12 @@ internal sealed class BatFlap
         bank = Mathf.Lerp(bank, airborne ? -22f * steer : 0f, smooth);
 
         // Glide pose: a frame near a quarter of the cycle, drifting slowly.
-        float fine = frames * (0.25f + 0.032f * Mathf.Sin(glideTime)
+        float glideFrame = frames * (0.25f + 0.032f * Mathf.Sin(glideTime)
                                      + 0.018f * Mathf.Abs(bank) / 22f
                                      - 0.012f * speed01);
         // a and b bracket the glide frame, and k and k2 bracket the live phase; the modulo wraps
         // the last frame back to the first.
-        int a = (int)fine, b = (a + 1) % frames;
+        int a = (int)glideFrame, b = (a + 1) % frames;
         int k = (int)phase, k2 = (k + 1) % frames;
         float t = phase - k;
         // The gait advances before it is sampled, so this frame's ground pose is used.
@@ -207,8 +207,8 @@ internal sealed class BatFlap
         {
             Quaternion qa = Quaternion.Slerp(rotations[k, i], rotations[k2, i], t);
             Vector3 pa = Vector3.Lerp(positions[k, i], positions[k2, i], t);
-            Quaternion qb = Quaternion.Slerp(rotations[a, i], rotations[b, i], fine - a);
-            Vector3 pb = Vector3.Lerp(positions[a, i], positions[b, i], fine - a);
+            Quaternion qb = Quaternion.Slerp(rotations[a, i], rotations[b, i], glideFrame - a);
+            Vector3 pb = Vector3.Lerp(positions[a, i], positions[b, i], glideFrame - a);
             gait.Sample(i, out Quaternion qg, out Vector3 pg);
             // Blends ground toward glide by inFlight, then that result toward the live flap by the
             // eased power.

@@ -194,8 +194,8 @@ internal sealed class BatGroundGait {
     // dividing by zero.
     if (touched == 0) return;
 
-    float wanted = 1 - Mathf.Exp(-12 * dt);
-    supportHeight = Mathf.Lerp(supportHeight, Mathf.Clamp(support / touched, -0.25f, 0.25f), wanted);
+    float smooth = 1 - Mathf.Exp(-12 * dt);
+    supportHeight = Mathf.Lerp(supportHeight, Mathf.Clamp(support / touched, -0.25f, 0.25f), smooth);
     body.position += Vector3.up * (supportHeight * weight);
     // When a planted limb would overreach, the body may need to drop.
     // Estimate the vertical offset analytically, then let the IK place precisely.
@@ -210,8 +210,8 @@ internal sealed class BatGroundGait {
       // The vertical room left after the horizontal span (capped at 88% of reach) is how far below
       // the shoulder the pad can sit. With reach 1 and span 0.6 that is 0.8·0.97 ≈ 0.78, so a pad
       // 0.9 below needs a 0.12 drop.
-      float wanted2 = Mathf.Sqrt(Mathf.Max(0, reach * reach - horizontal * horizontal)) * 0.97f;
-      required = Mathf.Max(required, shoulder.y - contact.Desired.y - wanted2);
+      float verticalReach = Mathf.Sqrt(Mathf.Max(0, reach * reach - horizontal * horizontal)) * 0.97f;
+      required = Mathf.Max(required, shoulder.y - contact.Desired.y - verticalReach);
     }
     // The largest drop any limb needs, capped at 0.22, is smoothed faster (rate 20) than the
     // support height (rate 12).
@@ -240,40 +240,40 @@ internal sealed class BatGroundGait {
   /// elbow and turns Middle to aim the pad at the target.
   /// </summary>
   private static void PlacePad(Contact limb, Vector3 desired, float weight) {
-    Vector3 padLocal = limb.End.TransformPoint(limb.Marker);
-    Vector3 target = desired - padLocal;
+    Vector3 padWorld = limb.End.TransformPoint(limb.Marker);
+    Vector3 target = desired - padWorld;
     Vector3 horizontal = Vector3.ClampMagnitude(Vector3.ProjectOnPlane(target, Vector3.up), 0.3f);
     target = (horizontal + Vector3.up * Mathf.Clamp(target.y, -0.42f, 0.42f)) * weight;
     // Moves under 4 mm are skipped.
     if (target.sqrMagnitude < 0.000016f) return;
-    Vector3 root = limb.Upper.position, mid = limb.Middle.position, end = padLocal + target;
-    float upper = Vector3.Distance(root, mid), fore = Vector3.Distance(mid, padLocal);
+    Vector3 root = limb.Upper.position, mid = limb.Middle.position, end = padWorld + target;
+    float upper = Vector3.Distance(root, mid), fore = Vector3.Distance(mid, padWorld);
     // Just under full length, so the chain is never asked to lock straight.
-    float straightness = upper + fore - 0.001f;
+    float maxReach = upper + fore - 0.001f;
     // The vertical part is kept within reach, and the horizontal part gets whatever length is
     // left.
-    float vertical = Mathf.Clamp(end.y - root.y, -straightness, straightness);
-    float spread = Mathf.Sqrt(Mathf.Max(0, straightness * straightness - vertical * vertical));
+    float vertical = Mathf.Clamp(end.y - root.y, -maxReach, maxReach);
+    float spread = Mathf.Sqrt(Mathf.Max(0, maxReach * maxReach - vertical * vertical));
     Vector3 outward = Vector3.ClampMagnitude(Vector3.ProjectOnPlane(end - root, Vector3.up), spread)
       + Vector3.up * vertical;
     if (outward.sqrMagnitude < 0.0001f) return;
     Vector3 axis = outward.normalized;
     // The distance stays between |upper - fore| and full reach, so the two bones can always form a
     // triangle.
-    float distance = Mathf.Clamp(outward.magnitude, Mathf.Abs(upper - fore) + 0.001f, straightness);
+    float distance = Mathf.Clamp(outward.magnitude, Mathf.Abs(upper - fore) + 0.001f, maxReach);
     // The bend comes from the current elbow position; a chain lying along the axis has no bend
     // plane and is left as it is.
     Vector3 polar = Vector3.ProjectOnPlane(mid - root, axis);
     if (polar.sqrMagnitude < 0.00001f) return;
     // Worked case: upper 0.5, fore 0.4 and distance 0.6 give (0.25 - 0.16 + 0.36) / 1.2 = 0.375
     // along the axis, with the elbow sqrt(0.25 - 0.1406) ≈ 0.33 off it.
-    float wrist = (upper * upper - fore * fore + distance * distance) / (2 * distance);
-    Vector3 elbow = root + axis * wrist + polar.normalized * Mathf.Sqrt(Mathf.Max(0, upper * upper - wrist * wrist));
+    float alongAxis = (upper * upper - fore * fore + distance * distance) / (2 * distance);
+    Vector3 elbow = root + axis * alongAxis + polar.normalized * Mathf.Sqrt(Mathf.Max(0, upper * upper - alongAxis * alongAxis));
     // These are world-space delta rotations, so Middle's position and the pad are read again only
     // after Upper has turned.
     limb.Upper.rotation = Quaternion.FromToRotation(mid - root, elbow - root) * limb.Upper.rotation;
-    Vector3 markerNow = limb.Middle.position;
-    limb.Middle.rotation = Quaternion.FromToRotation(limb.End.TransformPoint(limb.Marker) - markerNow,
-      root + axis * distance - markerNow) * limb.Middle.rotation;
+    Vector3 middleNow = limb.Middle.position;
+    limb.Middle.rotation = Quaternion.FromToRotation(limb.End.TransformPoint(limb.Marker) - middleNow,
+      root + axis * distance - middleNow) * limb.Middle.rotation;
   }
 }

@@ -175,7 +175,7 @@ internal sealed class HollowthornRain : MonoBehaviour
         Vector3 center = transform.position - Vector3.up * Height;
         nearby.Clear();
         Character.GetCharactersInRange(center, SearchRadius, nearby);
-        float best = 12f * 12f;
+        float best = SearchRadius * SearchRadius;
         target = null;
         foreach (Character c in nearby)
         {

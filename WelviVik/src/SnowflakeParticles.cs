@@ -44,11 +44,11 @@ internal static class SnowflakeParticles {
         // source alpha, no depth writes and the transparent queue.
         if (material.HasProperty("_Mode")) {
             material.SetFloat("_Mode", 2f);
-            material.SetInt("_SrcBlend", 5);
-            material.SetInt("_DstBlend", 10);
+            material.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
+            material.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             material.SetInt("_ZWrite", 0);
             material.EnableKeyword("_ALPHABLEND_ON");
-            material.renderQueue = 3000;
+            material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
         }
         return material;
     }
