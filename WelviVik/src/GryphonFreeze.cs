@@ -60,7 +60,7 @@ internal static class GryphonFrostVisual {
         position = origin + around * (arrival ? 0.4f : 2.1f),
         velocity = around * (arrival ? 11f : -5.8f) + Vector3.up * Random.Range(1.8f, 6.5f),
         startSize = Random.Range(0.035f, 0.145f), rotation = Random.Range(0f, 360f),
-        startColor = (Color32)Color.Lerp(new Color(0.41f, 0.75f, 1f, 0.8f), Color.white, Random.value),
+        startColor = Color.Lerp(new Color(0.41f, 0.75f, 1f, 0.8f), Color.white, Random.value),
         startLifetime = Random.Range(0.28f, arrival ? 0.83f : 0.46f)}, 1);
     }
     // 1.3 s outlasts the longest flake lifetime of 0.83 s.

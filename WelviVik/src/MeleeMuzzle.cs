@@ -49,11 +49,11 @@ internal sealed class MeleeMuzzle {
     private readonly int head;
     private readonly int jaw;
     /// <summary>
-    /// start is the z past which triangles may be split, bx is the z where weights become fully
+    /// start is the z past which triangles may be split, blendEnd is the z where weights become fully
     /// head or jaw, and maxWidth is the |x| limit of the split region.
     /// </summary>
     private readonly float start;
-    private readonly float bx;
+    private readonly float blendEnd;
     private readonly float maxWidth;
     private readonly List<Vector3> p, n;
     private readonly List<Vector2> uv;
@@ -73,7 +73,7 @@ internal sealed class MeleeMuzzle {
         this.jaw = jaw;
         this.rounded = rounded;
         start = gryphon ? 1.95f : 1.80f;
-        bx = gryphon ? 2.17f : 1.97f;
+        blendEnd = gryphon ? 2.17f : 1.97f;
         maxWidth = gryphon ? 0.51f : 0.46f;
         p = new List<Vector3>(source.vertices);
         n = new List<Vector3>(source.normals);
@@ -104,10 +104,10 @@ internal sealed class MeleeMuzzle {
             bool hasOpen = false;
             bool face = true;
             for (int k = 0; k < 3; k++) {
-                int z = tri[t + k];
-                src[k] = new V(p[z], n[z], uv[z], w[z]) { t = tangents[z], c = colors[z] };
-                hasOpen |= p[z].z > start;
-                face &= p[z].z > start - 0.062f && Mathf.Abs(p[z].x) < maxWidth;
+                int index = tri[t + k];
+                src[k] = new V(p[index], n[index], uv[index], w[index]) { t = tangents[index], c = colors[index] };
+                hasOpen |= p[index].z > start;
+                face &= p[index].z > start - 0.062f && Mathf.Abs(p[index].x) < maxWidth;
             }
             // Split only if one corner lies past start and all corners lie past start-0.062 with
             // |x| under maxWidth. For the serpent, corners at z 1.79, 1.82, 1.85 with |x| 0.3
@@ -244,7 +244,7 @@ internal sealed class MeleeMuzzle {
     private int Push(V v, bool top, bool interior = false, Vector3? rimPoint = null,
         Vector3? rimNormal = null, byte tissueTone = 255) {
         // Serpent example: the blend eases from 0 at z 1.79 to 1 at 1.97, reaching 0.5 at 1.88.
-        float blend = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(start - 0.01f, bx, v.p.z));
+        float blend = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(start - 0.01f, blendEnd, v.p.z));
         BoneWeight b = Blend(v.w, top ? head : jaw, blend);
         if (interior) {
             // Without a rim position, the upper and lower interior copies are nudged 0.0035 apart.
@@ -265,9 +265,9 @@ internal sealed class MeleeMuzzle {
         // tangent, whose handedness flips on the jaw side, and the tissue tone.
         tangents.Add(interior ? new Vector4(1f, 0f, 0f, top ? 1f : -1f) : v.t);
         colors.Add(interior ? new Color32(tissueTone, tissueTone, tissueTone, 255) : v.c);
-        int i2 = p.Count;
+        int index = p.Count;
         p.Add(v.p); n.Add(v.n); uv.Add(v.uv); w.Add(b);
-        return i2;
+        return index;
     }
 
     /// <summary>
@@ -377,13 +377,13 @@ internal sealed class MeleeMuzzle {
                 Vector3 turnCenter = source.p - direction * (radius * recess);
                 Vector3 upper = turnCenter - Vector3.up * (radius * v);
                 Vector3 lower = turnCenter + Vector3.up * (radius * v);
-                Vector3 upwardNormal = ((direction * Mathf.Cos(angle)) - Vector3.up * v).normalized;
-                Vector3 downwardNormal = ((direction * Mathf.Cos(angle)) + Vector3.up * v).normalized;
+                Vector3 upperNormal = ((direction * Mathf.Cos(angle)) - Vector3.up * v).normalized;
+                Vector3 lowerNormal = ((direction * Mathf.Cos(angle)) + Vector3.up * v).normalized;
                 // Shade rises from 225 at the lip edge to 255 deepest; step 2 has sin 0.707 and
                 // gives 246.
                 byte tone = (byte)Mathf.RoundToInt(225f + 30f * v);
-                int u = Push(source, true, true, upper, upwardNormal, tone);
-                int d = Push(source, false, true, lower, downwardNormal, tone);
+                int u = Push(source, true, true, upper, upperNormal, tone);
+                int d = Push(source, false, true, lower, lowerNormal, tone);
                 top[step, i] = u; bottom[step, i] = d;
                 RoundedTracks[2 * i][step] = u; RoundedTracks[2 * i + 1][step] = d;
                 if (step == 0) { pairs.Add(u); pairs.Add(d); }

@@ -117,7 +117,7 @@ internal sealed partial class RavenModel
     float groundBodyOffset;
     bool cliffBuoyantPose;
     Vector3[] gliderUnderside;
-    readonly Vector3[] gliderTailRest = new Vector3[8];
+    readonly Vector3[] gliderTailRest = new Vector3[GliderTailCount];
     Vector3 walkDirection;
     /// <summary>
     /// Starts at the default kind's walking stride. The value is recomputed from speed whenever the
@@ -130,7 +130,7 @@ internal sealed partial class RavenModel
     /// </summary>
     float peckTime = 10f;
     float strikeOpen, chargeOpen;
-    readonly Vector2[] gliderTailBend = new Vector2[8];
+    readonly Vector2[] gliderTailBend = new Vector2[GliderTailCount];
     float airBlend, glideBlend;
     float gryphonWingCycle, gryphonHover, gryphonLateral, gryphonTailTurn, gryphonTailFollow;
     float gryphonJumpPose, gryphonDashPose, gryphonJumpMotion;
@@ -369,7 +369,7 @@ internal sealed partial class RavenModel
             float length = Vector3.ProjectOnPlane(bones[1].localPosition, Vector3.up).magnitude;
             for (int i = 0; i < GliderTailCount; i++)
             {
-                gliderTailRest[i] = bones[3 + i].localPosition;
+                gliderTailRest[i] = bones[GliderTailStart + i].localPosition;
                 length += gliderTailRest[i].magnitude * 0.82f;
                 groundTailDistance[i] = length;
             }
@@ -600,21 +600,20 @@ internal sealed partial class RavenModel
         pitch = Mathf.Lerp(pitch, airborne ? Mathf.Clamp(descentPitch, -65f, 65f) : 0f, response);
         bank = Mathf.Lerp(bank, airborne ? -22f * steer : 0f, response);
         airBlend = Mathf.Lerp(airBlend, airborne ? 1f : 0f, response);
-        // forwardGlide is 1 when slow (3 m/s or less) or climbing (6 m/s up or more), which means
+        // flapDemand is 1 when slow (3 m/s or less) or climbing (6 m/s up or more), which means
         // flapping. Fast level flight lowers it; for example, 8 m/s level gives 0.5, so the glide
         // target is 0.5.
-        float forwardGlide = Mathf.Max(1f - Mathf.InverseLerp(3f, 13f, forward),
+        float flapDemand = Mathf.Max(1f - Mathf.InverseLerp(3f, 13f, forward),
             Mathf.InverseLerp(0f, 6f, velocity.y));
-        glideBlend = Mathf.Lerp(glideBlend, landing ? 0.72f : Mathf.Max(coast, 1f - forwardGlide), response);
-        flightTime = Mathf.Repeat(flightTime + dt * Mathf.Lerp(0.95f, 1.85f, forwardGlide), 1f);
+        glideBlend = Mathf.Lerp(glideBlend, landing ? 0.72f : Mathf.Max(coast, 1f - flapDemand), response);
+        flightTime = Mathf.Repeat(flightTime + dt * Mathf.Lerp(0.95f, 1.85f, flapDemand), 1f);
         float wing = airBlend * (1f - glideBlend);
         float stroke = GliderStroke(flightTime) * wing;
-        // This local gait is an idle weight, not the walking field. It fades out as the mount
-        // takes off and while the jaw is open for a strike.
-        float gait = idleBlend * (1f - Mathf.SmoothStep(0f, 1f, airBlend)) * (1f - strikeOpen);
-        float settle = Mathf.Sin(idleClock * Mathf.PI * 0.5f) * gait;
-        float scan = (IdleHold(2f, 3.1f, 4.5f, 6f) - IdleHold(12f, 13.5f, 15f, 17f)) * gait;
-        float crest = Pulse(idleClock, 8f, 8.55f, 9.6f) * gait;
+        // The idle weight fades out as the mount takes off and while the jaw is open for a strike.
+        float idle = idleBlend * (1f - Mathf.SmoothStep(0f, 1f, airBlend)) * (1f - strikeOpen);
+        float settle = Mathf.Sin(idleClock * Mathf.PI * 0.5f) * idle;
+        float scan = (IdleHold(2f, 3.1f, 4.5f, 6f) - IdleHold(12f, 13.5f, 15f, 17f)) * idle;
+        float crest = Pulse(idleClock, 8f, 8.55f, 9.6f) * idle;
         float pounce = Pulse(peckTime, 0.09f, 0.22f, 0.43f);
         float strike = Pulse(peckTime, 0f, 0.11f, 0.24f);
 
@@ -643,9 +642,9 @@ internal sealed partial class RavenModel
         Seat.localRotation = Quaternion.Slerp(Quaternion.Inverse(bodyLocal),
                                               Quaternion.identity, 0.32f);
 
-        float displayGait = 1f - Mathf.Max(pounce, strike);
+        float peckFree = 1f - Mathf.Max(pounce, strike);
         bones[1].localRotation = Quaternion.Euler(-0.28f * pitch + 5f * strikeOpen + 23f * pounce - 14f * strike -
-            3f * settle - 2f * Mathf.Abs(scan) * displayGait, 10f * scan * displayGait, -0.35f * bank + 2f * scan);
+            3f * settle - 2f * Mathf.Abs(scan) * peckFree, 10f * scan * peckFree, -0.35f * bank + 2f * scan);
         // A charge or discharge holds the jaw open and overrides the peck curve. Without one, the
         // jaw follows the peck envelope up to 44°. The muzzle appears once either opening is
         // visible.
@@ -658,7 +657,7 @@ internal sealed partial class RavenModel
         // The grounded tail loop below adds world offsets to bone positions, so resetting the
         // positions first stops those offsets from accumulating.
         for (int i = 0; i < GliderTailCount; i++) bones[GliderTailStart + i].localPosition = gliderTailRest[i];
-        PoseGliderTail(airborne, velocity, dt, gait);
+        PoseGliderTail(airborne, velocity, dt, idle);
 
         float restingLift = 0f;
         if (!airborne)
@@ -724,11 +723,11 @@ internal sealed partial class RavenModel
             float recover = Mathf.Sin(Mathf.InverseLerp(0.39f, 1f, bow) * Mathf.PI) * wing;
             float lead = Mathf.Sin(Mathf.InverseLerp(0.39f, 1f, shoulder) * Mathf.PI) * wing;
             float roll = airBlend * steer * 6f;
-            float diveFold = crest * (s == 0 ? 1f : 0.6f);
+            float crestFold = crest * (s == 0 ? 1f : 0.6f);
             bones[wingBone].localRotation = Quaternion.Euler(0f, dir * (1f - airBlend) * 18f,
-                dir * (stroke * 35f - airBlend * 24f + 1.4f * settle + 3.4f * diveFold) + roll);
+                dir * (stroke * 35f - airBlend * 24f + 1.4f * settle + 3.4f * crestFold) + roll);
             bones[wingBone + 1].localRotation = Quaternion.Euler(0f, dir * recover * 17f,
-                dir * (11f * GliderStroke(bow) * wing + 7f * recover - 2.8f * diveFold));
+                dir * (11f * GliderStroke(bow) * wing + 7f * recover - 2.8f * crestFold));
             bones[wingBone + 2].localRotation = Quaternion.Euler(-17f * lead, dir * lead * 11f,
                 dir * (9f * GliderStroke(shoulder) * wing - 8f * lead));
         }
@@ -927,7 +926,7 @@ internal sealed partial class RavenModel
             // applied carries across links and moves at most 15° per link, which limits how
             // sharply neighbouring links can differ in ground curl.
             applied = Mathf.MoveTowards(applied, curve, 15f);
-            float strike = gliderTailBend[i].y * Mathf.Lerp(0.55f, 1.05f, t) * wing;
+            float yawBend = gliderTailBend[i].y * Mathf.Lerp(0.55f, 1.05f, t) * wing;
             float lift = wing * (gliderTailBend[i].x * Mathf.Lerp(0.55f, 1.05f, t) +
                 Mathf.Cos(travelling) * t * 2f);
             Quaternion restLook = Quaternion.LookRotation(direction, Vector3.up);
@@ -935,7 +934,7 @@ internal sealed partial class RavenModel
                 Quaternion.LookRotation(Vector3.back, Vector3.up), wing * Mathf.Lerp(23f, 12f, t));
             // bent is the link's total bend in the tail's root space. Removing the parent's total
             // gives the local rotation, so each link adds only its own share.
-            Quaternion bent = Quaternion.Euler(lift, strike + palpitation + applied + still, 0f) * target * Quaternion.Inverse(restLook);
+            Quaternion bent = Quaternion.Euler(lift, yawBend + palpitation + applied + still, 0f) * target * Quaternion.Inverse(restLook);
             bones[bone].localRotation = Quaternion.Inverse(parent) * bent;
             parent = bent;
         }
@@ -994,11 +993,11 @@ internal sealed partial class RavenModel
         // About 42% of the turn goes to the neck and 57% to the head, so together they nearly
         // reach the target.
         Vector3 headDirection = bones[0].InverseTransformDirection(breathAim);
-        Vector2 breathYawPitch = breathAim.sqrMagnitude > 0.1f
+        Vector2 breathPitchYaw = breathAim.sqrMagnitude > 0.1f
             ? new Vector2(Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(headDirection.y, -1f, 1f)) * Mathf.Rad2Deg, -29f, 29f),
                 Mathf.Clamp(Mathf.Atan2(headDirection.x, headDirection.z) * Mathf.Rad2Deg, -36f, 36f))
             : Vector2.zero;
-        breathHeadAngle = Vector2.Lerp(breathHeadAngle, breathYawPitch,
+        breathHeadAngle = Vector2.Lerp(breathHeadAngle, breathPitchYaw,
             1f - Mathf.Exp(-14f * dt));
         gryphonRig.Neck.localRotation = Quaternion.Euler(-0.29f * pitch + 13f * gryphonJumpPose + 8f * pounce - 8f * strike - 5f * visualStrike + 0.42f * breathHeadAngle.x,
             9f * scan + 0.43f * breathHeadAngle.y, -0.15f * bank);
@@ -1063,23 +1062,22 @@ internal sealed partial class RavenModel
                 leg.Up, -leg.Aft);
             float tuckLaunch = gryphonJumpMotion * Mathf.Clamp01(gryphonJumpPose) * (1f - standMix);
             float stretchLaunch = gryphonJumpMotion * Mathf.Clamp01(-gryphonJumpPose * 1.35f) * (1f - standMix);
-            float forelegDrive = hind ? tuckLaunch * (1f - launchDrive) : 0f;
-            float rearFolds = hind ? 0f : tuckLaunch;
-            flightAnkle += Vector3.up * (0.11f * launchCoil + 0.14f * strikeLead + 0.20f * rearFolds +
-                0.16f * forelegDrive - 0.18f * stretchLaunch - (hind ? 0.20f : 0.05f) * launchSpring -
+            float hindTuck = hind ? tuckLaunch * (1f - launchDrive) : 0f;
+            float foreTuck = hind ? 0f : tuckLaunch;
+            flightAnkle += Vector3.up * (0.11f * launchCoil + 0.14f * strikeLead + 0.20f * foreTuck +
+                0.16f * hindTuck - 0.18f * stretchLaunch - (hind ? 0.20f : 0.05f) * launchSpring -
                 (hind ? 0.17f : 0f) * launchDrive) +
                 Vector3.forward * (0.48f * strikeLead - (hind ? 0.30f : 0.12f) * launchDrive -
-                    0.13f * rearFolds + (hind ? 0.14f : 0.04f) * stretchLaunch) +
+                    0.13f * foreTuck + (hind ? 0.14f : 0.04f) * stretchLaunch) +
                 new Vector3(0.20f * strikeLunge - 0.19f * pawRetract, 0.29f * strikeLunge + 0.09f * pawRetract,
                             -0.19f * strikeLunge + 0.10f * strikeLead - 0.18f * pawRetract);
 
             Transform reference = bones[0];
-            Vector3 localAnkle = flightAnkle;
             // restAnkles are in Root space. Subtracting bodyRest and going through the body bone
             // makes each flight ankle ride along with the body's bob and rotation.
-            Vector3 goal = reference.TransformPoint(localAnkle - bodyRest);
+            Vector3 goal = reference.TransformPoint(flightAnkle - bodyRest);
             Quaternion foot = reference.rotation * Quaternion.Euler(
-                leg.Pitch + 17f * rearFolds + 12f * forelegDrive - 19f * strikeLead -
+                leg.Pitch + 17f * foreTuck + 12f * hindTuck - 19f * strikeLead -
                 18f * stretchLaunch, 0f, leg.Roll);
             Vector3 pole = reference.TransformDirection(gryphonLegPoles[side]);
             // glideShare pulls the legs into a hanging pose while hovering or gliding. Striking,
@@ -1099,11 +1097,11 @@ internal sealed partial class RavenModel
                 pole = Vector3.Slerp(pole, lateral, glideShare);
                 float stamp = Mathf.Sin(Mathf.PI * 2f * cycle - 0.5f * side) *
                     (1f - 0.72f * dash) * (1f - 0.56f * glide);
-                float shinLength = bones[hip + 1].localPosition.magnitude;
-                float midLength = bones[hip + 2].localPosition.magnitude;
+                float thighLength = bones[hip + 1].localPosition.magnitude;
+                float shinLength = bones[hip + 2].localPosition.magnitude;
                 Vector3 upper = (down + lateral * (hind ? 0.33f : 0.28f)).normalized;
                 Vector3 lower = (down - lateral * 0.16f + reference.forward * (0.035f * stamp)).normalized;
-                Vector3 closed = bones[hip].position + upper * shinLength + lower * midLength;
+                Vector3 closed = bones[hip].position + upper * thighLength + lower * shinLength;
                 Vector3 toeAim = (down + reference.forward * (0.08f + 0.038f * stamp)).normalized;
                 Quaternion closedFoot = Quaternion.FromToRotation(
                     reference.rotation * gryphonPawToeAxes[side], toeAim) * reference.rotation;
@@ -1362,7 +1360,7 @@ internal sealed partial class RavenModel
                 Root.position + Vector3.up * (groundPoint.y - Root.position.y), 0.34f);
             if (!FindFootSupport(nearby, out support)) return;
         }
-        Vector3 tilt = pawTilt[side].Follow(support.normal, IdleCycle, dt, 11f, 85f);
+        Vector3 tilt = pawTilt[side].Follow(support.normal, 24f, dt, 11f, 85f);
         Quaternion footGoal = Quaternion.FromToRotation(Vector3.up, tilt) * Root.rotation;
         ankle = support.point - footGoal * anchor + Vector3.up * (visibleLift + 0.006f);
         AimFoot(hipIndex, ankle, footGoal, Root.forward, Root.rotation, blend);

@@ -42,8 +42,7 @@ public sealed partial class WelviVik : BaseUnityPlugin {
   /// </summary>
   private const float GryphonMinimumJumpCharge = 0.25f, GryphonFullJumpCharge = 0.85f;
   /// <summary>
-  /// Dash lasts 0.52 s, jump gravity is 15.8 m/s² and the glide after a dash lasts 2.3 s; some of
-  /// these constants are also reused as plain multipliers in the flight code.
+  /// Dash lasts 0.52 s, jump gravity is 15.8 m/s² and the glide after a dash lasts 2.3 s.
   /// </summary>
   private const float GryphonDashDuration = 0.52f, GryphonJumpGravity = 15.8f, GryphonGlideDuration = 2.3f;
   /// <summary>
@@ -206,7 +205,7 @@ public sealed partial class WelviVik : BaseUnityPlugin {
       }
       // Both health bars get the same fraction; stamina is shown on a fixed scale of 100.
       healthFast.SetValue(vitals.Health / vitals.MaxHealth); healthSlow.SetValue(vitals.Health / vitals.MaxHealth);
-      stamina.SetValue(vitals.Stamina / 100f);
+      stamina.SetValue(vitals.Stamina / MountVitals.MaxStamina);
       // Values are rounded up, so 0.2 health reads as 1 until it reaches zero.
       healthText.text = Mathf.CeilToInt(vitals.Health).ToString();
       staminaText.text = Mathf.CeilToInt(vitals.Stamina).ToString();
@@ -483,12 +482,12 @@ public sealed partial class WelviVik : BaseUnityPlugin {
     // A strafe key dominates with 72% weight, so strafe right with a 19 degree lead gives 0.72 +
     // 0.14 = 0.86.
     float strafeOrientation = Mathf.Clamp(delta / 38f, -1f, 1f);
-    float render = strafe == 0f
+    float bank = strafe == 0f
       ? strafeOrientation
       : Mathf.Clamp(strafe * 0.72f + strafeOrientation * 0.28f, -1f, 1f);
     // Turning slows as dive momentum builds, down to 52% at full momentum; a TurnRate of 85 gives
     // 44.2 degrees per second at momentum 1.
-    float turnRate = Mathf.Clamp(turn.Value, 20f, 150f) * Mathf.Lerp(1f, GryphonDashDuration, diveMomentum);
+    float turnRate = Mathf.Clamp(turn.Value, 20f, 150f) * Mathf.Lerp(1f, 0.52f, diveMomentum);
     // On the ground the mount turns only while moving; in the air it always turns toward the look
     // direction.
     if (airborne || Mathf.Abs(throttle) > 0f || Mathf.Abs(strafe) > 0f)
@@ -506,7 +505,7 @@ public sealed partial class WelviVik : BaseUnityPlugin {
       if (raven.IsGryphon) MoveGryphonOnGround(rotation, rotation * horizontal * (sprintModified ? 8f : 3.2f), deltaTime);
       else MoveOnGround(rotation, rotation * horizontal * (raven.IsBat ? 0.9f * (sprintModified ? 1.95f : 1.28f) : sprintModified ? 5.4f : 3f), deltaTime);
       // Combat gets unscaled time capped at 0.25 s.
-      if (!vitals.Downed) combat.Step(raven, rider, look, Mathf.Min(Time.unscaledDeltaTime, GryphonMinimumJumpCharge), false);
+      if (!vitals.Downed) combat.Step(raven, rider, look, Mathf.Min(Time.unscaledDeltaTime, 0.25f), false);
       return;
     }
     takeoffTime += deltaTime;
@@ -521,15 +520,15 @@ public sealed partial class WelviVik : BaseUnityPlugin {
     // Climbing or sprinting cancels a landing unless the mount is downed or exhausted.
     if (landing && !vitals.Downed && !vitals.Exhausted && (ascend || sprintModified)) landing = false;
     bool jumpMotion = raven.IsGryphon && (gryphonJumping || gryphonDashTime > 0f || gryphonGlideTime > 0f);
-    float feetAboveGround = Mathf.Max(0f, -look.y);
+    float downwardLook = Mathf.Max(0f, -look.y);
     // A dive needs forward throttle with no vertical keys, no landing and no gryphon jump, and
     // only after the takeoff settles at 0.86 s.
-    bool cristaDive = throttle > 0f && !ascend && !descend && !landing && !jumpMotion && takeoffTime >= 0.86f;
-    // feetAboveGround is the sine of the downward look pitch. The glide pose turns on past 18
+    bool diveAllowed = throttle > 0f && !ascend && !descend && !landing && !jumpMotion && takeoffTime >= 0.86f;
+    // downwardLook is the sine of the downward look pitch. The glide pose turns on past 18
     // degrees down and stays on until the pitch rises above 12 degrees.
-    descendingGlide = cristaDive && feetAboveGround >= Mathf.Sin((descendingGlide ? 12f : 18f) * Mathf.Deg2Rad);
-    float diveRatio = cristaDive
-      ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.14f, 0.82f, feetAboveGround)) : 0f;
+    descendingGlide = diveAllowed && downwardLook >= Mathf.Sin((descendingGlide ? 12f : 18f) * Mathf.Deg2Rad);
+    float diveRatio = diveAllowed
+      ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.14f, 0.82f, downwardLook)) : 0f;
     if (!sprintModified) diveRatio *= 0.62f;
     // The ground dive is a low-level speed manoeuvre, not a complete terrain override.
     float nearGroundBlend = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(2f, 6f, clearance));
@@ -554,9 +553,9 @@ public sealed partial class WelviVik : BaseUnityPlugin {
     if (Mathf.Abs(verticalSine) > 0.99939f) verticalSine = Mathf.Sign(verticalSine);
     float cosine = Mathf.Sqrt(Mathf.Max(0f, 1f - verticalSine * verticalSine));
     Vector3 forward = rotation * Vector3.forward;
-    // fullDive is the unit vector along the heading, pitched to match the look direction, so W
+    // flightDirection is the unit vector along the heading, pitched to match the look direction, so W
     // flies where the rider looks.
-    Vector3 fullDive = forward * cosine + Vector3.up * verticalSine;
+    Vector3 flightDirection = forward * cosine + Vector3.up * verticalSine;
     Vector3 steering = Vector3.ClampMagnitude(new Vector3(strafe * 0.68f, 0f, throttle), 1f);
     Vector3 intent = rotation * Vector3.right * (steering.x * baseSpeed);
     if (throttle > 0f) {
@@ -569,7 +568,7 @@ public sealed partial class WelviVik : BaseUnityPlugin {
       // During a dive the speed is pulled toward 1.12 times base, or 1.55 with sprint, plus 2.05
       // times base per unit of momentum.
       if (diveRatio > 0f) oblique = Mathf.Lerp(oblique, baseSpeed * ((sprintModified ? 1.55f : 1.12f) + 2.05f * diveMomentum), diveRatio);
-      intent += fullDive * oblique * steering.z;
+      intent += flightDirection * oblique * steering.z;
     } else intent += forward * (steering.z * baseSpeed);
     // X and C or Ctrl override the vertical component with the clamped climb or descent rate.
     if (ascend) intent.y = climbRate;
@@ -578,7 +577,7 @@ public sealed partial class WelviVik : BaseUnityPlugin {
     // For the first 0.86 s after a normal takeoff, lift ramps from 0 to 3.9 m/s between 0.21 s and
     // 0.52 s, and player intent is reduced to 30% of the ramp.
     if (takeoffTime < 0.86f && !jumpMotion) {
-      float launch = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.21f, GryphonDashDuration, takeoffTime));
+      float launch = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.21f, 0.52f, takeoffTime));
       intent = Vector3.up * (3.9f * launch) + intent * (launch * 0.3f);
       targetY = intent.y;
     }
@@ -631,7 +630,7 @@ public sealed partial class WelviVik : BaseUnityPlugin {
           if (rapidAscent && velocity.y < 0f && clearance < 6f) {
             float airMagnitude = velocity.magnitude;
             float groundMagnitude = new Vector2(velocity.x, velocity.z).magnitude;
-            float available = (airMagnitude - groundMagnitude) / Mathf.Max(0.45f, clearance - GryphonFullJumpCharge);
+            float available = (airMagnitude - groundMagnitude) / Mathf.Max(0.45f, clearance - 0.85f);
             airAngularRate = Mathf.Clamp(available, airAngularRate, 390f * Mathf.Deg2Rad);
           }
           Vector3 direction = Vector3.RotateTowards(velocity.normalized, intent.normalized, airAngularRate * deltaTime, 0f);
@@ -701,13 +700,12 @@ public sealed partial class WelviVik : BaseUnityPlugin {
     }
     root.SetPositionAndRotation(before, rotation);
 
-    float gliding = diveRatio;
     float gracefulGlide = gryphonGlideTime > 0f || gryphonDashTime > 0f
       ? 1f : Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.03f, 0.22f, diveMomentum));
-    raven.Pose(airborne, render, velocity, landing, takeoffTime, landRatio, gliding,
+    raven.Pose(airborne, bank, velocity, landing, takeoffTime, landRatio, diveRatio,
       (throttle > 0f || jumpMotion) && takeoffTime >= 0.86f, descendingGlide ? 1f : raven.IsGryphon ? gracefulGlide : 0f,
       gryphonJumping, gryphonDashTime / GryphonDashDuration);
-    if (!vitals.Downed) combat.Step(raven, rider, look, Mathf.Min(Time.unscaledDeltaTime, GryphonMinimumJumpCharge), airborne);
+    if (!vitals.Downed) combat.Step(raven, rider, look, Mathf.Min(Time.unscaledDeltaTime, 0.25f), airborne);
   }
   /// <summary>
   /// Returns false when no water is found, treating levels at or below -9999 as none. A second
@@ -804,7 +802,7 @@ public sealed partial class WelviVik : BaseUnityPlugin {
     float radius = collider != null ? collider.radius * Mathf.Max(player.transform.lossyScale.x, player.transform.lossyScale.z) : 0.4f;
     float center = collider != null ? collider.transform.TransformPoint(collider.center).y - player.transform.position.y : 0.9f;
     float half = collider != null ? Mathf.Max(0f, collider.height * player.transform.lossyScale.y * 0.5f - radius) : 0.5f;
-    for (int sample = 0; sample < 24; sample++) {
+    for (int sample = 0; sample < MountWaterMode.ExitProbeCount; sample++) {
       Vector3 xz = root.position + Quaternion.AngleAxis(MountWaterMode.ExitProbeAngle(sample), Vector3.up) *
         (-root.forward * MountWaterMode.ExitProbeRadius(sample));
       float level, depth;
@@ -878,10 +876,10 @@ public sealed partial class WelviVik : BaseUnityPlugin {
       GryphonMinimumJumpCharge, GryphonFullJumpCharge, gryphonJumpCharge));
     gryphonJumpCharge = 0f; raven.SetGryphonJumpCharge(0f);
     Vector3 horizontal = gryphonGroundVelocity * Mathf.Lerp(0.75f, 0.92f, ratio);
-    float jumpSpeed = Mathf.Lerp(3.4227846f, 60f, ratio);
+    float jumpHeight = Mathf.Lerp(3.4227846f, 60f, ratio);
     // Launch speed is sqrt(2·g·h) for the target height; a full charge aims at 60 m, giving sqrt(2
     // × 15.8 × 60) ≈ 43.5 m/s upward.
-    Vector3 vertical = Vector3.up * Mathf.Sqrt(2f * GryphonJumpGravity * jumpSpeed);
+    Vector3 vertical = Vector3.up * Mathf.Sqrt(2f * GryphonJumpGravity * jumpHeight);
     BeginTakeoff(gryphonJumping ? horizontal + vertical : horizontal * 0.45f);
   }
   /// <summary>

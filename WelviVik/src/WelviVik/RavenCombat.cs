@@ -212,15 +212,14 @@ internal sealed class RavenCombat
     }
 
     /// <summary>
-    /// Cliff glider special: a right click starts a 0.18 s windup (the value of
-    /// BreathFreezeHealthFraction) and sets a 1.25 s cooldown at once; the fireball launches on the
-    /// frame the windup crosses zero.
+    /// Cliff glider special: a right click starts a 0.18 s windup and sets a 1.25 s cooldown at
+    /// once; the fireball launches on the frame the windup crosses zero.
     /// </summary>
     private void StepQuickSpecial(RavenModel model, Player rider, Vector3 aim, Mouse mouse, float dt, bool airborne)
     {
         if (mouse != null && mouse.rightButton.wasPressedThisFrame && cooldown <= 0f && peckContact <= 0f)
         {
-            fireWindup = BreathFreezeHealthFraction;
+            fireWindup = 0.18f;
             cooldown = 1.25f;
         }
         if (fireWindup > 0f)
@@ -235,7 +234,7 @@ internal sealed class RavenCombat
         // During windup the glow rises from 0 to 0.85 as the windup runs out; at other times only
         // the decaying discharge shows.
         model.SetMouthCharge(0f,
-            Mathf.Max(discharge, 0.85f * (1f - fireWindup / BreathFreezeHealthFraction) * (fireWindup > 0f ? 1f : 0f)));
+            Mathf.Max(discharge, 0.85f * (1f - fireWindup / 0.18f) * (fireWindup > 0f ? 1f : 0f)));
     }
 
     /// <summary>

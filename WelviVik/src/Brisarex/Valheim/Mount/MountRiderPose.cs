@@ -118,9 +118,9 @@ namespace Brisarex.Valheim.Mount
             for (int side = 0; side < 2; side++)
             {
                 var hip = legs[side, 0]; var knee = legs[side, 1]; var foot = legs[side, 2];
-                float fore = side == 0 ? -1 : 1, femur = Vector3.Distance(hip.position, knee.position), shin = Vector3.Distance(knee.position, foot.position);
+                float sideSign = side == 0 ? -1 : 1, femur = Vector3.Distance(hip.position, knee.position), shin = Vector3.Distance(knee.position, foot.position);
                 var seatSurface = vitals.Saddled ? tack.SeatSurface : backPoint;
-                var targetFoot = mountSpace.TransformPoint(seatSurface + new Vector3(fore * footRest.x, footRest.y, footRest.z));
+                var targetFoot = mountSpace.TransformPoint(seatSurface + new Vector3(sideSign * footRest.x, footRest.y, footRest.z));
                 var reach = targetFoot - hip.position;
                 // Skips a leg whose target lies at the hip or whose bones are under 5 cm.
                 if (reach.sqrMagnitude < .001f || Mathf.Min(femur, shin) < .05f) continue;
@@ -128,7 +128,7 @@ namespace Brisarex.Valheim.Mount
                 // so the square root below has a real answer.
                 float length = Mathf.Clamp(reach.magnitude, Mathf.Abs(femur - shin) + .005f, femur + shin - .005f);
                 var direction = reach.normalized;
-                var desiredOutward = mountSpace.TransformDirection(new Vector3(fore * .7f, -.1f, .75f));
+                var desiredOutward = mountSpace.TransformDirection(new Vector3(sideSign * .7f, -.1f, .75f));
                 // The knee bends toward a direction that points outward, slightly down and forward
                 // in mount space, taken at right angles to the leg line.
                 var outward = Vector3.ProjectOnPlane(desiredOutward, direction).normalized;
