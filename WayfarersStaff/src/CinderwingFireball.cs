@@ -64,9 +64,9 @@ internal sealed class CinderwingFireball : MonoBehaviour {
         Quaternion.LookRotation(direction)).GetComponent<Projectile>();
     shot.gameObject.AddComponent<CinderwingFireball>().caster = player;
     // Quality 1–4 maps to 0–3. Quality 4 gives 42 + 24 = 66 fire and 8 + 6 = 14 blunt damage.
-    int hardpoint = Mathf.Clamp(quality, 1, 4) - 1;
+    int tier = Mathf.Clamp(quality, 1, 4) - 1;
     var hit = new HitData {
-      m_damage = new HitData.DamageTypes { m_fire = 42f + hardpoint * 8f, m_blunt = 8f + hardpoint * 2f },
+      m_damage = new HitData.DamageTypes { m_fire = 42f + tier * 8f, m_blunt = 8f + tier * 2f },
       m_point = origin, m_dir = direction, m_pushForce = 8f,
       m_dodgeable = true, m_blockable = true, m_ranged = true
     };

@@ -214,7 +214,7 @@ internal sealed class DarkRingEffects : MonoBehaviour
                 velocity = direction * Range(minSpeed, maxSpeed) + normal * Range(0.35f, mist ? 0.5f : lift),
                 startLifetime = mist ? 0.62f : Range(0.22f, 0.43f),
                 startSize = mist ? Mathf.Max(particleSize, 0.46f) : Range(particleSize * 0.46f, particleSize),
-                startColor = mist ? (Color32)mistColour : (Color32)hot,
+                startColor = mist ? mistColour : hot,
                 rotation = mist ? Range(0, Mathf.PI * 2) : 0f
             };
             particles.Emit(emitted, 1);

@@ -121,7 +121,7 @@ internal sealed class FireTornado : MonoBehaviour
         ParticleSystem ember = MakeEmitter(gathering.transform, "Charge sparks", 20, false, true);
         for (int i = 0; i < 12; i++)
         {
-            float angle = (float)i / 12.0f * Mathf.PI * 2.0f;
+            float angle = i / 12f * Mathf.PI * 2.0f;
             Vector3 radial = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
             Emit(ember, origin + radial * 0.2f, (0.45f + charge) * radial + Vector3.up * 0.78f,
                 0.24f, 0.16f + 0.13f * charge, Hot);
@@ -157,8 +157,7 @@ internal sealed class FireTornado : MonoBehaviour
         if (flameMaterial != null) return;
         Shader shader = Shader.Find("Sprites/Default");
         if (shader == null) return;
-        Material material = new Material(shader) { name = "Wayfarer tornado ember plume" };
-        flameMaterial = material;
+        flameMaterial = new Material(shader) { name = "Wayfarer tornado ember plume" };
         // The callback receives r and a. Brightness falls as r grows, and the sine and cosine
         // terms in scallop vary where it reaches zero, giving a wavy edge.
         flameMaterial.mainTexture = DarkRingEffects.MakeTexture(96, (r, a) =>

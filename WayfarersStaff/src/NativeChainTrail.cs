@@ -45,8 +45,8 @@ internal sealed class NativeChainTrail : MonoBehaviour
         if (scene == null) return null;
         // Prefer the chain-lightning spread effect, then the staff's projectile and its hit effects,
         // then a few known lightning prefabs.
-        var projectile = scene.GetPrefab("fx_chainlightning_spread");
-        if (HasParticles(projectile)) return projectile;
+        var spread = scene.GetPrefab("fx_chainlightning_spread");
+        if (HasParticles(spread)) return spread;
         var staff = scene.GetPrefab("StaffLightning");
         var item = staff == null ? null : staff.GetComponent<ItemDrop>();
         var weaponProjectile = item == null ? null : item.m_itemData.m_shared.m_attack.m_attackProjectile;

@@ -255,8 +255,7 @@ internal sealed class RimewoodBlizzard : MonoBehaviour
     /// </summary>
     internal static void ApplyChargedMelee(Player player, ItemDrop.ItemData weapon, Character target, ref HitData hit)
     {
-        float age = FullChargeAge();
-        CrystalPhase phase = PhaseAt(age);
+        CrystalPhase phase = PhaseAt(FullChargeAge());
         if (!IsPrimed(player, weapon) || phase == CrystalPhase.Growing || phase == CrystalPhase.Melted ||
             player.IsDead() || player.IsTeleporting() || player.IsAttached() || target == null ||
             target == player || target.IsDead() || hit == null || hit.GetAttacker() != player ||
@@ -283,14 +282,14 @@ internal sealed class RimewoodBlizzard : MonoBehaviour
         relay.StartCoroutine(relay.BurstAfterMelee(player, target.transform.position, weapon.m_quality));
     }
 
-    private System.Collections.IEnumerator BurstAfterMelee(Player player, Vector3 at, int tier)
+    private System.Collections.IEnumerator BurstAfterMelee(Player player, Vector3 at, int quality)
     {
         // Waits one frame, so the burst is dealt after the current hit has finished processing.
         yield return null;
         // The burst is skipped if the player died, teleported, mounted or was destroyed in that
         // frame, but the relay is destroyed either way.
         if (player != null && !player.IsDead() && !player.IsTeleporting() && !player.IsAttached())
-            Burst(player, GroundPoint(at), tier);
+            Burst(player, GroundPoint(at), quality);
         Destroy(gameObject);
     }
 
@@ -362,11 +361,11 @@ internal sealed class RimewoodBlizzard : MonoBehaviour
     /// </summary>
     private static void Burst(Player player, Vector3 point, int quality)
     {
-        GameObject glow = new GameObject("Frost Lance impact"); glow.transform.position = point;
+        GameObject impact = new GameObject("Frost Lance impact"); impact.transform.position = point;
         // Reuses the snow builder with the small, non-tempest settings, then turns it into a
         // one-shot spray: no looping, faster and shorter-lived particles, no drift, and a
         // flattened sphere emitter.
-        ParticleSystem shards = CreateSnow(glow.transform, .85f, 0f, true);
+        ParticleSystem shards = CreateSnow(impact.transform, .85f, 0f, true);
         shards.transform.localPosition = Vector3.up * .3f;
         var mainModule = shards.main; mainModule.loop = false;
         mainModule.startLifetime = new ParticleSystem.MinMaxCurve(.27f, .58f);
@@ -377,12 +376,12 @@ internal sealed class RimewoodBlizzard : MonoBehaviour
         // Emit spawns all shards at once; emission rate is 0, so nothing more is produced while
         // the system plays.
         shards.Play(); shards.Emit(610);
-        ParticleSystem cold = CreateMist(glow.transform, "Frost Lance ground mist", false);
+        ParticleSystem cold = CreateMist(impact.transform, "Frost Lance ground mist", false);
         cold.Play();
         cold.Emit(28);
         // Destroys the whole effect after 1.15 s, long enough for the longest shard at 0.58 s and
         // mist at 0.98 s to finish.
-        Object.Destroy(glow, 1.15f);
+        Object.Destroy(impact, 1.15f);
         if (slamSound == null)
             slamSound = NativeMountAudio.FromPrefab("sfx_sledge_hit") ??
                 NativeMountAudio.WeaponImpact("SledgeStagbreaker") ??
@@ -402,7 +401,7 @@ internal sealed class RimewoodBlizzard : MonoBehaviour
         Character.GetCharactersInRange(point, 7f, hits);
         int cover = CoverMask();
         foreach (Character target in hits)
-            if (CanHit(player, target, point, 5f, 2.3f, cover, out Vector3 offset))
+            if (CanHit(player, target, point, SlamRadius, 2.3f, cover, out Vector3 offset))
                 DealDamage(player, target, offset, SlamFrostDamage(quality), SlamBlunt);
     }
 
@@ -425,12 +424,12 @@ internal sealed class RimewoodBlizzard : MonoBehaviour
     /// Builds a flying blizzard: a compact spinning snow ball with a 1.7 m sphere emitter, looping
     /// fog and a wind loop; Settle later reshapes these parts.
     /// </summary>
-    private static void Create(Player player, Vector3 point, Vector3 heading, int tier)
+    private static void Create(Player player, Vector3 point, Vector3 heading, int quality)
     {
         RimewoodBlizzard zone = new GameObject("Rimewood blizzard").AddComponent<RimewoodBlizzard>();
         zone.transform.position = point;
         zone.caster = player;
-        zone.direction = heading; zone.rangeLeft = FlightRange; zone.quality = tier;
+        zone.direction = heading; zone.rangeLeft = FlightRange; zone.quality = quality;
         // Emits 1080 snow particles per second, capped at 1550 alive by CreateSnow's tempest
         // settings.
         zone.snow = CreateSnow(zone.transform, Radius, 1080f, true);
@@ -550,9 +549,9 @@ internal sealed class RimewoodBlizzard : MonoBehaviour
     {
         Vector3 center = transform.position;
         targets.Clear();
-        // Gathers within SlamBlunt, which is 12, and CanHit narrows that to Radius horizontally
-        // and 4 m vertically with line of sight.
-        Character.GetCharactersInRange(center, SlamBlunt, targets);
+        // Gathers within 12 m, and CanHit narrows that to Radius horizontally and 4 m vertically
+        // with line of sight.
+        Character.GetCharactersInRange(center, 12f, targets);
         int cover = CoverMask();
         foreach (Character target in targets)
             if (CanHit(caster, target, center, Radius, 4f, cover, out Vector3 offset))
@@ -707,14 +706,14 @@ internal sealed class RimewoodBlizzard : MonoBehaviour
         }
         // Falls back to the general wind clip and then a breath sound; with no clip at all the
         // storm plays no wind and Update skips the wind fade.
-        AudioClip source = blizzardWind ?? (AudioMan.instance != null ? AudioMan.instance.m_windAudio : null);
-        if (source == null) source = NativeMountAudio.FromPrefab("sfx_dragon_coldbreath_trailon");
-        if (source == null) return null;
+        AudioClip windClip = blizzardWind ?? (AudioMan.instance != null ? AudioMan.instance.m_windAudio : null);
+        if (windClip == null) windClip = NativeMountAudio.FromPrefab("sfx_dragon_coldbreath_trailon");
+        if (windClip == null) return null;
 
-        GameObject object3D = new GameObject("Flurry storm wind");
-        object3D.transform.SetParent(storm, false);
-        AudioSource wind = object3D.AddComponent<AudioSource>();
-        wind.clip = source; wind.playOnAwake = false; wind.loop = true;
+        GameObject windObject = new GameObject("Flurry storm wind");
+        windObject.transform.SetParent(storm, false);
+        AudioSource wind = windObject.AddComponent<AudioSource>();
+        wind.clip = windClip; wind.playOnAwake = false; wind.loop = true;
         // Starts silent and playing, so Update fades it in; spatial blend 0.85 makes the sound
         // mostly positional with a small non-positional share.
         wind.spatialBlend = .85f; wind.minDistance = 8f; wind.maxDistance = 38f; wind.volume = 0f;
@@ -800,8 +799,7 @@ internal sealed class RimewoodBlizzard : MonoBehaviour
         // Apply with true makes the texture non-readable and drops its CPU copy once the pixels
         // are uploaded.
         texture.SetPixels32(pixels); texture.Apply(false, true);
-        Material material = new Material(shader) { name = "Rimewood frost mist", mainTexture = texture };
-        return material;
+        return new Material(shader) { name = "Rimewood frost mist", mainTexture = texture };
     }
 
     [HarmonyPatch(typeof(Attack), "OnAttackTrigger")]

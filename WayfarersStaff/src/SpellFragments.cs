@@ -68,9 +68,9 @@ internal sealed class SpellFragments : MonoBehaviour
             Vector3 speed = outward * Mathf.Lerp(1.8f, 5, vertical) + Vector3.up *
                 Mathf.Lerp(1.1f, 4, width);
             Vector3 axis = (outward + Vector3.up * .6f).normalized;
-            Color a = Color.Lerp(tint * .62f, tint, vertical);
-            Color b = Color.Lerp(tint, Color.white, .64f);
-            float z = length * .2f, gravity = 9, life = Mathf.Lerp(.47f, .92f, vertical);
+            Color body = Color.Lerp(tint * .62f, tint, vertical);
+            Color edge = Color.Lerp(tint, Color.white, .64f);
+            float girth = length * .2f, gravity = 9, life = Mathf.Lerp(.47f, .92f, vertical);
 
             // Bone and root pieces ignore the windup and rise from just below the surface.
             if (bone || rooted)
@@ -78,9 +78,9 @@ internal sealed class SpellFragments : MonoBehaviour
                 start.y = -length * .45f;
                 speed = outward * (rooted ? .58f : .14f) + Vector3.up * (rooted ? 2.7f : 3.7f);
                 axis = (Vector3.up + outward * (rooted ? 1.15f : .4f)).normalized;
-                a = rooted ? new Color(.23f, .04f, .28f) : new Color(.51f, .41f, .26f);
-                b = rooted ? new Color(.89f, .35f, .91f) : new Color(.99f, .97f, .79f);
-                z = length * (rooted ? .15f : .29f);
+                body = rooted ? new Color(.23f, .04f, .28f) : new Color(.51f, .41f, .26f);
+                edge = rooted ? new Color(.89f, .35f, .91f) : new Color(.99f, .97f, .79f);
+                girth = length * (rooted ? .15f : .29f);
                 gravity = rooted ? 5.5f : 11.5f;
                 delay = width * .21f;
             }
@@ -91,7 +91,7 @@ internal sealed class SpellFragments : MonoBehaviour
                 speed = outward * 4.2f + Vector3.up * (.75f + vertical * 2.1f);
                 axis = outward;
                 length *= 1.55f;
-                z *= .37f;
+                girth *= .37f;
                 life *= .55f;
                 delay = width * .20f;
             }
@@ -101,14 +101,14 @@ internal sealed class SpellFragments : MonoBehaviour
                 speed = outward * .45f + Vector3.up * Mathf.Lerp(3.5f, 7, vertical);
                 axis = Vector3.up;
                 gravity = 3.5f;
-                z *= .65f;
+                girth *= .65f;
             }
             else if (fire)
             {
                 speed *= 1.58f;
-                z *= 1.35f;
+                girth *= 1.35f;
                 gravity = 13;
-                a = Color.Lerp(new Color(.25f, .045f, .012f), tint, vertical * .72f);
+                body = Color.Lerp(new Color(.25f, .045f, .012f), tint, vertical * .72f);
             }
             else
             {
@@ -117,13 +117,13 @@ internal sealed class SpellFragments : MonoBehaviour
                     Mathf.Lerp(1, 2.4f, width);
                 axis = outward;
                 gravity = 2.5f;
-                z *= .66f;
+                girth *= .66f;
             }
             pieces[i] = new Fragment {
                 Origin = start, Velocity = speed, Axis = axis, Delay = delay,
-                Life = life, Length = length, Width = z, Gravity = gravity,
+                Life = life, Length = length, Width = girth, Gravity = gravity,
                 Spin = (Next(random) - .5f) * (bone || rooted ? 65 : 290),
-                Body = a, Edge = b
+                Body = body, Edge = edge
             };
         }
 

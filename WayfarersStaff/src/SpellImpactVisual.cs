@@ -243,9 +243,9 @@ internal sealed class SpellImpactVisual : MonoBehaviour
         Add(Arc(radius * .89f, 0, 360, 40, .08f), tint, .09f, 0, windup + .34f, 0, .16f, 0);
         for (int s = 0; s < 7; s++)
         {
-            Vector3 angle = Radial(s * 360 / 7f);
-            Vector3 side = Vector3.Cross(Vector3.up, angle) * .32f;
-            Vector3 point = angle * (radius * .73f);
+            Vector3 outward = Radial(s * 360 / 7f);
+            Vector3 side = Vector3.Cross(Vector3.up, outward) * .32f;
+            Vector3 point = outward * (radius * .73f);
             // Each diamond starts and ends at the same point, so its outline closes.
             Add(new[] { point - side, point + Vector3.up * .46f, point + side,
                         point + Vector3.up * .89f, point - side }, tint, .09f,

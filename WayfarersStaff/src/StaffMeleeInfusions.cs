@@ -151,15 +151,15 @@ internal static class StaffMeleeInfusions {
         } else if (prefab == "Blue_StaffDarkRing" && ReferenceEquals(owner, swing.Player) &&
             Time.time < fireUntil) {
           // Quality is clamped to 1–4, so fire adds 6–9; quality 3 gives +8.
-          float hardpoint = Mathf.Clamp(swing.Weapon.m_quality, 1, 4);
-          __0.m_damage.m_fire += 5f + hardpoint;
+          float quality = Mathf.Clamp(swing.Weapon.m_quality, 1, 4);
+          __0.m_damage.m_fire += 5f + quality;
         } else if (prefab == "Blue_StaffRunic" && swing.Lightning && lightningReady) {
           // Clearing both flags means only the first enemy hit uses the charge. Quality 2 adds 8 +
           // 4 = 12 lightning.
           lightningReady = false;
           swing.Lightning = false;
-          float hardpoint = Mathf.Clamp(swing.Weapon.m_quality, 1, 4);
-          __0.m_damage.m_lightning += 8f + 2f * hardpoint;
+          float quality = Mathf.Clamp(swing.Weapon.m_quality, 1, 4);
+          __0.m_damage.m_lightning += 8f + 2f * quality;
         }
       } finally {
         activeSwing = swing;

@@ -142,10 +142,10 @@ internal sealed partial class StaffSpells : MonoBehaviour
     /// <summary>
     /// Ember Rift per tier, indexed like Prisons. The arguments are radius, spirit and blunt.
     /// </summary>
-    private static readonly Spell[] VoidRings =
+    private static readonly Spell[] EmberRifts =
     {
-        CreateVoidRing(4f, 35f, 10f),
-        CreateVoidRing(5f, 45f, 15f)
+        CreateEmberRift(4f, 35f, 10f),
+        CreateEmberRift(5f, 45f, 15f)
     };
     /// <summary>
     /// Windstep landing damage for tiers 0 to 3, indexed by clamped quality minus one.
@@ -173,7 +173,7 @@ internal sealed partial class StaffSpells : MonoBehaviour
     /// Ember Rift aims 12 m out and impacts after 0.55 s. The 3 m PullDistance turns the hit into
     /// an inward pull.
     /// </summary>
-    private static Spell CreateVoidRing(float radius, float spirit, float blunt)
+    private static Spell CreateEmberRift(float radius, float spirit, float blunt)
     {
         var spell = new Spell("Ember Rift", "", SpellImpactVisual.Shape.EmberRift,
             new Color(0.95f, 0.33f, 0.15f), 12f, radius, 0.55f,
@@ -274,7 +274,7 @@ internal sealed partial class StaffSpells : MonoBehaviour
     /// </summary>
     private static Spell SecondarySpell(string prefab, int tier)
     {
-        Spell[] pack = prefab == "Blue_StaffDarkRing" ? VoidRings : Prisons;
+        Spell[] pack = prefab == "Blue_StaffDarkRing" ? EmberRifts : Prisons;
         return pack[tier - 2];
     }
 
@@ -487,21 +487,20 @@ internal sealed partial class StaffSpells : MonoBehaviour
             // The search is centred on the target's centre point, while the next leg is traced
             // from this target's landing node.
             Character.GetCharactersInRange(point, ChainJumpReach, nearby);
-            const float JumpRange = 6f;
             // Starts at 6 squared, so only candidates nearer than 6 m compete. Each accepted one
             // lowers the bar, which leaves the nearest candidate with a traceable leg.
-            float best = JumpRange * JumpRange;
+            float best = ChainJumpReach * ChainJumpReach;
             foreach (Character candidate in nearby)
             {
                 if (candidate == player || candidate.IsDead() || hit.Contains(candidate)
                     || !BaseAI.IsEnemy(player, candidate)) continue;
-                float distance = (candidate.GetCenterPoint() - point).sqrMagnitude;
-                if (distance >= best) continue;
+                float sqrDistance = (candidate.GetCenterPoint() - point).sqrMagnitude;
+                if (sqrDistance >= best) continue;
                 List<Vector3> candidateRoute;
                 if (!TryChainLeg(landing, candidate, cover, out candidateRoute)) continue;
                 target = candidate;
                 targetRoute = candidateRoute;
-                best = distance;
+                best = sqrDistance;
             }
         }
         if (routes.Count == 0) routes.Add(route); // A miss keeps its visible strike.

@@ -313,12 +313,11 @@ internal sealed class StaffTipEffect : MonoBehaviour
                 shader = shaft.sharedMaterial.shader;
             }
             if (shader == null) return;
-            Material frostLanceIce = new Material(shader)
+            shardMaterial = new Material(shader)
             {
                 name = "Translucent Frost Lance ice",
                 color = Color.white
             };
-            shardMaterial = frostLanceIce;
             shardMaterial.mainTexture = CrystalTexture();
             // These settings switch a Standard-shader material to premultiplied-alpha blending
             // (One, OneMinusSrcAlpha) with depth writes off, drawn in the transparent queue. The

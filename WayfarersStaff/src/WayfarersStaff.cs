@@ -278,8 +278,8 @@ public sealed partial class WayfarersStaff : BaseUnityPlugin {
             }
             // Only the Cinderwing and Galebreak staves have a secondary spell, and only from
             // quality 3. Other staves ignore secondary presses without a message.
-            var dark = IsDarkRing(item) || item.m_dropPrefab.name == RunicPrefab;
-            if (secondary && (!dark || item.m_quality < 3)) { if (dark) Tell(player, "Secondary spell unlocks at Quality 3."); return; }
+            var hasSecondary = IsDarkRing(item) || item.m_dropPrefab.name == RunicPrefab;
+            if (secondary && (!hasSecondary || item.m_quality < 3)) { if (hasSecondary) Tell(player, "Secondary spell unlocks at Quality 3."); return; }
             var cost = secondary ? 2 : 1;
             // Example: one charge left and a secondary cast costing 2, with 3.2 s to the next
             // charge, shows "Need 2 charge(s). Next charge in 4s." because the wait is rounded up.
@@ -392,9 +392,9 @@ public sealed partial class WayfarersStaff : BaseUnityPlugin {
         /// rigidbody's position.
         /// </summary>
         private static float FindFloorAhead(Player player, Rigidbody body, Vector3 step) {
-            var ray = player.transform.position + step + Vector3.up * 1.1f;
+            var origin = player.transform.position + step + Vector3.up * 1.1f;
             var mask = LayerMask.GetMask("terrain", "piece", "static_solid", "Default");
-            if (Physics.Raycast(ray, Vector3.down, out var hit, 3f, mask, QueryTriggerInteraction.Ignore) && hit.normal.y >= .55f)
+            if (Physics.Raycast(origin, Vector3.down, out var hit, 3f, mask, QueryTriggerInteraction.Ignore) && hit.normal.y >= .55f)
                 return hit.point.y + body.position.y - player.transform.position.y;
             return float.NegativeInfinity;
         }

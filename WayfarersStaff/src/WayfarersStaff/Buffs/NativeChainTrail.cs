@@ -39,7 +39,7 @@ internal sealed class NativeChainTrail : MonoBehaviour
     /// </summary>
     ParticleSystem[] emitters;
 
-    internal System.String SourceName
+    internal string SourceName
     {
         get;
         private set;
@@ -107,8 +107,7 @@ internal sealed class NativeChainTrail : MonoBehaviour
                 var noise = Mathf.PerlinNoise(8.1f + x * 3.4f, 11.3f + y * 4.2f);
                 return falloff * Mathf.Lerp(.4f, 1f, noise);
             });
-            var material = new Material(shader) { name = "Storm Cage fog material", mainTexture = texture };
-            cageFog = material;
+            cageFog = new Material(shader) { name = "Storm Cage fog material", mainTexture = texture };
         }
 
         var fog = new GameObject("Storm Cage low rolling fog");

@@ -56,7 +56,7 @@ internal static class NativeMountAudio
     /// </summary>
     internal static void PlayCageClose(AudioClip clip, Vector3 point, string label)
     {
-        var source = PlaySource(clip, point, label, 4f, 42f, .72f * 1f);
+        var source = PlaySource(clip, point, label, 4f, 42f, .72f);
         if (source == null)
             return;
         source.gameObject.AddComponent<NativeLightningFade>()
