@@ -409,9 +409,9 @@ internal sealed class StaffTipEffect : MonoBehaviour
     /// </summary>
     private static Mesh BuildCrystalCrown()
     {
-        List<Vector3> v = new List<Vector3>();
-        List<Vector2> u = new List<Vector2>();
-        AddCrystal(v, u, new Vector3(0f, -0.035f, 0f), new Vector3(0.12f, 1f, 0.06f), 1.37f, 0.23f, 0.21f, 7);
+        List<Vector3> positions = new List<Vector3>();
+        List<Vector2> uvs = new List<Vector2>();
+        AddCrystal(positions, uvs, new Vector3(0f, -0.035f, 0f), new Vector3(0.12f, 1f, 0.06f), 1.37f, 0.23f, 0.21f, 7);
 
         for (int i = 0; i < 9; i++)
         {
@@ -423,8 +423,8 @@ internal sealed class StaffTipEffect : MonoBehaviour
             Vector3 root = outward * (0.095f + 0.038f * Mathf.Sin(i * 2.7f))
                 + Vector3.up * (0.015f + 0.1f * (i % 3));
             AddCrystal(
-                v,
-                u,
+                positions,
+                uvs,
                 root,
                 Vector3.up + outward * (0.45f + 0.14f * (i % 4)),
                 lean,
@@ -440,8 +440,8 @@ internal sealed class StaffTipEffect : MonoBehaviour
             // The outward part of the heading is 0.85–1.17 here, against 0.45–0.87 for the middle
             // ring, so these smaller crystals lean further out.
             AddCrystal(
-                v,
-                u,
+                positions,
+                uvs,
                 outward * (0.11f + 0.016f * (i % 4)) + Vector3.up * (0.02f + 0.037f * (i % 3)),
                 outward * (0.85f + 0.16f * (i % 3)) + Vector3.up,
                 0.29f + 0.041f * (i % 6),
@@ -453,14 +453,14 @@ internal sealed class StaffTipEffect : MonoBehaviour
         // Each triangle has its own three vertices, so index i is simply i. RecalculateNormals
         // then gives every facet a flat normal, which produces the cut look. The 2904 vertices fit
         // within the 65535 limit of the default 16-bit index format.
-        int[] triangles = new int[v.Count];
+        int[] triangles = new int[positions.Count];
         for (int i = 0; i < triangles.Length; i++) triangles[i] = i;
         Mesh mesh = new Mesh
         {
             name = "Frost Lance faceted ice crown",
-            vertices = v.ToArray(),
+            vertices = positions.ToArray(),
             triangles = triangles,
-            uv = u.ToArray(),
+            uv = uvs.ToArray(),
         };
         mesh.RecalculateNormals();
         mesh.RecalculateBounds();

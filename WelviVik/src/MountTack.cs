@@ -189,8 +189,8 @@ sealed class MountTack
         LineRenderer line = reins[index];
         Vector3 start = line.transform.InverseTransformPoint(head.TransformPoint(cheek[index]));
         Vector3 end = line.transform.InverseTransformPoint(grip);
-        float spread = Mathf.Min(.12f, Vector3.Distance(start, end) * .09f);
-        Vector3 lead = new Vector3(index == 0 ? -neckClearance : neckClearance, -spread, 0f);
+        float sag = Mathf.Min(.12f, Vector3.Distance(start, end) * .09f);
+        Vector3 lead = new Vector3(index == 0 ? -neckClearance : neckClearance, -sag, 0f);
         for (int i = 0; i < line.positionCount; i++)
         {
             float q = (float)i / (line.positionCount - 1);

@@ -62,8 +62,7 @@ sealed class MouthSurfaceMaps
                 // Equals 1 while fromCenter is up to .57 and falls to 0 at the sides, so folds
                 // fade out toward the margins.
                 float openingGap = 1f - Gate(.57f, 1f, fromCenter);
-                float tissueRelief = (scale * .59f * openingGap + noise * .25f + (grain - .53f) * .16f);
-                relief[v * Size + u] = tissueRelief;
+                relief[v * Size + u] = scale * .59f * openingGap + noise * .25f + (grain - .53f) * .16f;
 
                 float pigment = .40f + .39f * Gate(.10f, .94f, z)
                     + .12f * (noise - .38f) + scale * (upper ? .17f : .11f) * openingGap
@@ -110,9 +109,9 @@ sealed class MouthSurfaceMaps
                     Channel(tangentNormal.z * 127.5f + 127.5f), 255);
                 // Slopes scale the color between .82 and 1.21.
                 float cavity = Mathf.Clamp(1f + 5f * (left - right) - 3.5f * (up - down), .82f, 1.21f);
-                Color32 meshColor = colors[v * Size + u];
-                colors[v * Size + u] = new Color32(Channel(meshColor.r * cavity),
-                    Channel(meshColor.g * cavity), Channel(meshColor.b * cavity), 255);
+                Color32 baseColor = colors[v * Size + u];
+                colors[v * Size + u] = new Color32(Channel(baseColor.r * cavity),
+                    Channel(baseColor.g * cavity), Channel(baseColor.b * cavity), 255);
             }
         }
         // Rebuilds the mipmaps and keeps the textures readable.

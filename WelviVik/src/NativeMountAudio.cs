@@ -46,21 +46,21 @@ internal static class NativeMountAudio
     {
         // A null clip plays nothing and returns null.
         if (clip == null) return null;
-        var sourceObject = new GameObject(label).AddComponent<AudioSource>();
-        sourceObject.transform.position = point;
-        sourceObject.clip = clip;
-        sourceObject.playOnAwake = false;
-        sourceObject.spatialBlend = 0.85f;
-        sourceObject.minDistance = near;
-        sourceObject.maxDistance = far;
+        var source = new GameObject(label).AddComponent<AudioSource>();
+        source.transform.position = point;
+        source.clip = clip;
+        source.playOnAwake = false;
+        source.spatialBlend = 0.85f;
+        source.minDistance = near;
+        source.maxDistance = far;
         // Volume follows the game's SFX setting and is clamped to 0–1.
-        sourceObject.volume = Mathf.Clamp01(gain * AudioMan.GetSFXVolume());
-        if (delay > 0f) sourceObject.PlayDelayed(delay);
-        else sourceObject.Play();
+        source.volume = Mathf.Clamp01(gain * AudioMan.GetSFXVolume());
+        if (delay > 0f) source.PlayDelayed(delay);
+        else source.Play();
         // Removal falls 0.15 s after the delayed clip ends, e.g. a 2 s clip delayed 0.641 s goes
         // at 2.791 s.
-        Object.Destroy(sourceObject.gameObject, clip.length + delay + 0.15f);
-        return sourceObject;
+        Object.Destroy(source.gameObject, clip.length + delay + 0.15f);
+        return source;
     }
 
     internal static AudioClip WeaponCast(string prefab)

@@ -175,7 +175,7 @@ internal sealed partial class RavenModel {
         targetFlight = Mathf.Max(targetFlight, diveBlend * .96f);
         glideBlend = Mathf.Lerp(glideBlend, targetFlight, 1f - Mathf.Exp(-3f * dt));
         // With steer at 1, the target bank is -24 degrees.
-        bank = Mathf.Lerp(bank, airborne ? -steer * IdleCycle : 0f, response);
+        bank = Mathf.Lerp(bank, airborne ? -steer * 24f : 0f, response);
         float targetPitch = -climb * 16f;
         // Speed must exceed 1 before velocity drives pitch. The ±88° clamp keeps it short of
         // vertical.
@@ -265,7 +265,7 @@ internal sealed partial class RavenModel {
             float turn = airBlend * steer * 6f;
             float wingTwitch = tailFluff * (side == 0 ? 1f : .6f);
             bones[shoulder].localRotation = Quaternion.Euler(0f, direction * (1f - airBlend) * 18f,
-                direction * (stroke * 35f - airBlend * IdleCycle + 1.4f * preen + 3.4f * wingTwitch) + turn);
+                direction * (stroke * 35f - airBlend * 24f + 1.4f * preen + 3.4f * wingTwitch) + turn);
             bones[shoulder + 1].localRotation = Quaternion.Euler(0f, direction * fold * 17f,
                 direction * (11f * GliderStroke(upcurve) * flightShape + 7f * fold - 2.8f * wingTwitch));
             bones[shoulder + 2].localRotation = Quaternion.Euler(-17f * coverted, direction * coverted * 11f,
@@ -302,16 +302,16 @@ internal sealed partial class RavenModel {
         head += Root.right * (.24f * Mathf.Sin(groundTravel / effectivePeriod * Mathf.PI * 2f));
         // Steps from the most recently stored point toward the swaying head in fixed-spacing
         // increments. The remainder shorter than one spacing is picked up on a later frame.
-        Vector3 oldestKept = groundTrail[groundTrailHead];
-        Vector3 cursor = head - oldestKept;
-        float remaining = cursor.magnitude;
-        Vector3 direction = cursor.normalized;
+        Vector3 value = groundTrail[groundTrailHead];
+        Vector3 step = head - value;
+        float remaining = step.magnitude;
+        Vector3 direction = step.normalized;
         while (remaining >= GroundTrailSpacing) {
-            oldestKept += direction * GroundTrailSpacing;
+            value += direction * GroundTrailSpacing;
             remaining -= GroundTrailSpacing;
             // Each new point overwrites the oldest slot of the ring.
             groundTrailHead = (groundTrailHead + 1) % GroundTrailCapacity;
-            groundTrail[groundTrailHead] = oldestKept;
+            groundTrail[groundTrailHead] = value;
         }
     }
 
@@ -373,20 +373,20 @@ internal sealed partial class RavenModel {
             // Limits the yaw difference between neighbouring segments to 15 degrees.
             float yaw = Mathf.MoveTowards(previousYaw, groundYaw, 15f);
             previousYaw = yaw;
-            float pitchBend = gliderTailBend[index].y * Mathf.Lerp(.55f, 1.05f, alpha) * flitted;
-            float rollBend = flitted * (gliderTailBend[index].x * Mathf.Lerp(.55f, 1.05f, alpha)
+            float yawBend = gliderTailBend[index].y * Mathf.Lerp(.55f, 1.05f, alpha) * flitted;
+            float pitchBend = flitted * (gliderTailBend[index].x * Mathf.Lerp(.55f, 1.05f, alpha)
                 + Mathf.Cos(phase) * alpha * 2f);
             Quaternion neutral = Quaternion.LookRotation(direction, Vector3.up);
-            Quaternion flare = Quaternion.RotateTowards(neutral,
+            Quaternion trailing = Quaternion.RotateTowards(neutral,
                 Quaternion.LookRotation(-Vector3.forward, Vector3.up),
                 flitted * Mathf.Lerp(23f, 12f, alpha));
-            Quaternion motion = Quaternion.Euler(rollBend, pitchBend + primary + yaw + fluff, 0f) * flare
+            Quaternion bent = Quaternion.Euler(pitchBend, yawBend + primary + yaw + fluff, 0f) * trailing
                 * Quaternion.Inverse(neutral);
             // Stores each segment relative to the accumulated motion of the one before it, so the
-            // chain's overall rotation matches motion. This relies on the tail bones being
+            // chain's overall rotation matches bent. This relies on the tail bones being
             // consecutive parent and child.
-            bones[anchor].localRotation = Quaternion.Inverse(parent) * motion;
-            parent = motion;
+            bones[anchor].localRotation = Quaternion.Inverse(parent) * bent;
+            parent = bent;
         }
     }
 
@@ -473,7 +473,7 @@ internal sealed partial class RavenModel {
             bones[shoulder + 3].localRotation = Quaternion.Euler(57 * tuck - 11 * coveredFlare + 4 * upcurve + 22f * siteStroke
                 - 12f * launchCoil - 10f * touch, direction * 2.5f * coveredFlare,
                 bank * tuck * .09f - direction * (7 * tuck + 3 * coveredFlare));
-            bones[shoulder + 4].localRotation = Quaternion.Euler(50 * tuck + 9 * coveredFlare + 6 * covert + IdleCycle * positiveStroke
+            bones[shoulder + 4].localRotation = Quaternion.Euler(50 * tuck + 9 * coveredFlare + 6 * covert + 24f * positiveStroke
                 + 16f * launchCoil + 18f * touch, 0, 0);
             bones[shoulder + 5].localRotation = Quaternion.Euler(10 * tuck + 11 * coveredFlare - 4 * feather - 14f * positiveStroke
                 - 5f * launchCoil, direction * 3 * coveredFlare, -bank * tuck * .07f);
@@ -501,14 +501,14 @@ internal sealed partial class RavenModel {
         Vector3 contactPoint = stride + Root.TransformVector(contactLocal);
         // If the planted spot has no support, retries 34% of the way toward the body's vertical
         // line; with neither, the leg keeps its animated pose.
-        if (!FindFootSupport(contactPoint, out RaycastHit server)) {
+        if (!FindFootSupport(contactPoint, out RaycastHit support)) {
             Vector3 partialPoint = Vector3.Lerp(contactPoint, Root.position + Vector3.up * (contactPoint.y - Root.position.y), .34f);
-            if (!FindFootSupport(partialPoint, out server)) return;
+            if (!FindFootSupport(partialPoint, out support)) return;
         }
         // Tilts the foot toward the surface by at most 24 degrees.
-        Vector3 floorNormal = Vector3.RotateTowards(Vector3.up, server.normal, Mathf.Deg2Rad * 24f, 0f);
+        Vector3 floorNormal = Vector3.RotateTowards(Vector3.up, support.normal, Mathf.Deg2Rad * 24f, 0f);
         Quaternion contactRotation = Quaternion.FromToRotation(Vector3.up, floorNormal) * Root.rotation;
-        stride = server.point - contactRotation * contactLocal + Vector3.up * (lift + .006f);
+        stride = support.point - contactRotation * contactLocal + Vector3.up * (lift + .006f);
 
         float upperLength = bones[hipIndex + 1].localPosition.magnitude;
         float lowerLength = bones[hipIndex + 2].localPosition.magnitude;

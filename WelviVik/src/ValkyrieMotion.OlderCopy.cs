@@ -71,17 +71,17 @@ internal sealed partial class ValkyrieMotion
                     Transform spine = joints["spine2"];
                     // First index is side (0 left, 1 right); second runs shoulder, upper arm,
                     // forearm, feather tip.
-                    Transform[,] rightMajor = new Transform[2, 4];
+                    Transform[,] chains = new Transform[2, 4];
                     for (int side = 0; side < 2; side++)
                     {
                         string prefix = side == 0 ? "l_arm" : "r_arm";
-                        rightMajor[side, 0] = joints[prefix + "0"];
-                        rightMajor[side, 1] = joints[prefix + "1"];
-                        rightMajor[side, 2] = joints[prefix + "2"];
-                        rightMajor[side, 3] = joints[prefix + "2_feathers"];
+                        chains[side, 0] = joints[prefix + "0"];
+                        chains[side, 1] = joints[prefix + "1"];
+                        chains[side, 2] = joints[prefix + "2"];
+                        chains[side, 3] = joints[prefix + "2_feathers"];
                     }
-                    Track fly = new Track(flyClip, playableCopy, spine, rightMajor);
-                    Track glide = new Track(glideClip, playableCopy, spine, rightMajor);
+                    Track fly = new Track(flyClip, playableCopy, spine, chains);
+                    Track glide = new Track(glideClip, playableCopy, spine, chains);
                     // Both shoulders must sweep at least 10 degrees; NormalizedStroke divides by
                     // this range, so a nearly still clip would inflate the stroke.
                     if (fly.Range(0, 0) < 10f || fly.Range(1, 0) < 10f)

@@ -244,8 +244,8 @@ public sealed partial class WelviVik : BaseUnityPlugin
         // mount into the terrain.
         float lowRecovery = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(2f, 6f, radarHeight));
         diveLeverage *= lowRecovery;
-        bool deliberateGlide = ascend || (throttle > 0f && look.y > 0.14f);
-        float momentumDecay = landing || throttle <= 0f ? 1.05f : deliberateGlide ? 0.38f : 0.16f;
+        bool rapidAscent = ascend || (throttle > 0f && look.y > 0.14f);
+        float momentumDecay = landing || throttle <= 0f ? 1.05f : rapidAscent ? 0.38f : 0.16f;
         // Decay is scaled by (1 - diveLeverage), so a full-leverage dive holds its momentum;
         // pulling up or releasing the throttle bleeds it away.
         diveMomentum = Mathf.MoveTowards(diveMomentum, 0f, momentumDecay * (1f - diveLeverage) * dt);
@@ -262,7 +262,7 @@ public sealed partial class WelviVik : BaseUnityPlugin
         Vector3 forwardDirection = headingRotation * Vector3.forward;
         Vector3 cameraFlightDirection = forwardDirection * cos + Vector3.up * cameraPitch;
         Vector3 strafeDirection = Vector3.ClampMagnitude(new Vector3(strafe * 0.68f, 0f, throttle), 1f);
-        Vector3 strafeProduct = headingRotation * Vector3.right * (strafeDirection.x * cruise);
+        Vector3 intent = headingRotation * Vector3.right * (strafeDirection.x * cruise);
         if (throttle > 0f)
         {
             float lateralSpeed = cameraPitch >= 0f
@@ -275,32 +275,32 @@ public sealed partial class WelviVik : BaseUnityPlugin
                 float diveForward = cruise * ((boost ? 1.55f : 1.12f) + 2.05f * diveMomentum);
                 lateralForward = Mathf.Lerp(lateralForward, diveForward, diveLeverage);
             }
-            strafeProduct += cameraFlightDirection * lateralForward * strafeDirection.z;
+            intent += cameraFlightDirection * lateralForward * strafeDirection.z;
         }
         else
         {
-            strafeProduct += forwardDirection * (strafeDirection.z * cruise);
+            intent += forwardDirection * (strafeDirection.z * cruise);
         }
-        if (ascend) strafeProduct.y = supportedClimb;
-        else if (requestedDescend) strafeProduct.y = -supportedDescent;
-        float lift = strafeProduct.y;
+        if (ascend) intent.y = supportedClimb;
+        else if (requestedDescend) intent.y = -supportedDescent;
+        float lift = intent.y;
         // Takeoff runs for 0.86 s. There is no motion for the first 0.21 s, then a hop rises to
         // 3.9 m/s by 0.52 s with only 30% of the steering input. Dive leverage and the landing
         // toggle stay off until the takeoff ends.
         if (takeoffTime < 0.86f)
         {
             float jump = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.21f, 0.52f, takeoffTime));
-            strafeProduct = Vector3.up * (3.9f * jump) + strafeProduct * (jump * 0.3f);
-            lift = strafeProduct.y;
+            intent = Vector3.up * (3.9f * jump) + intent * (jump * 0.3f);
+            lift = intent.y;
         }
         // landingFactor is 0 from 3.3 m up and reaches 1 at 0.12 m, so the descent slows from 2.65
         // to 0.72 m/s near the ground.
         float landingFactor = landing ? 1f - Mathf.InverseLerp(0.12f, 3.3f, radarHeight) : 0f;
-        if (landing) strafeProduct = Vector3.down * Mathf.Lerp(2.65f, 0.72f, landingFactor);
+        if (landing) intent = Vector3.down * Mathf.Lerp(2.65f, 0.72f, landingFactor);
         float diveAssist = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(diveLeverage + diveMomentum * 4f));
         if (landing)
         {
-            velocity = Vector3.MoveTowards(velocity, strafeProduct, 13f * dt);
+            velocity = Vector3.MoveTowards(velocity, intent, 13f * dt);
         }
         else
         {
@@ -308,14 +308,14 @@ public sealed partial class WelviVik : BaseUnityPlugin
             // vertically with an explicit climb or descend and 9 m/s² otherwise, and 10 m/s² along
             // the heading.
             Vector3 localVelocity = Quaternion.Inverse(headingRotation) * velocity;
-            Vector3 localTarget = Quaternion.Inverse(headingRotation) * strafeProduct;
+            Vector3 localTarget = Quaternion.Inverse(headingRotation) * intent;
             localVelocity.x = Mathf.MoveTowards(localVelocity.x, localTarget.x, 22f * dt);
             localVelocity.y = Mathf.MoveTowards(localVelocity.y, localTarget.y, 
                                                 (ascend || requestedDescend ? 16f : 9f) * dt);
             localVelocity.z = Mathf.MoveTowards(localVelocity.z, localTarget.z, 10f * dt);
             Vector3 recognizedVelocity = headingRotation * localVelocity;
 
-            if (throttle > 0f && diveAssist > 0f && strafeProduct.sqrMagnitude > 0.0001f &&
+            if (throttle > 0f && diveAssist > 0f && intent.sqrMagnitude > 0.0001f &&
                 velocity.sqrMagnitude > 0.0001f)
             {
                 float diveAccel = Mathf.Lerp(8f, 22f, diveLeverage);
@@ -323,16 +323,16 @@ public sealed partial class WelviVik : BaseUnityPlugin
                 // When the current velocity points away from the dive target, rotating through a
                 // wide arc would swing the mount sideways, so it blends straight toward the target
                 // instead.
-                if (Vector3.Dot(velocity, strafeProduct) < 0f && diveLeverage > 0f && !deliberateGlide)
+                if (Vector3.Dot(velocity, intent) < 0f && diveLeverage > 0f && !rapidAscent)
                 {
-                    diveVelocity = Vector3.MoveTowards(velocity, strafeProduct, diveAccel * dt);
+                    diveVelocity = Vector3.MoveTowards(velocity, intent, diveAccel * dt);
                 }
                 else
                 {
                     // Default turn of about 102 degrees per second. A low, deliberate glide can
                     // raise it to about 390.
                     float turnRadiansPerSecond = 1.7802358f;
-                    if (deliberateGlide && velocity.y < 0f && radarHeight < 6f)
+                    if (rapidAscent && velocity.y < 0f && radarHeight < 6f)
                     {
                         float speed = velocity.magnitude;
                         float horizontalSpeed = new Vector2(velocity.x, velocity.z).magnitude;
@@ -345,9 +345,9 @@ public sealed partial class WelviVik : BaseUnityPlugin
                         turnRadiansPerSecond = Mathf.Clamp(feasible, 1.7802358f, 6.806784f);
                     }
                     Vector3 diveDirection = Vector3.RotateTowards(
-                        velocity.normalized, strafeProduct.normalized,
+                        velocity.normalized, intent.normalized,
                         turnRadiansPerSecond * dt, 0f);
-                    float diveSpeed = Mathf.MoveTowards(velocity.magnitude, strafeProduct.magnitude, diveAccel * dt);
+                    float diveSpeed = Mathf.MoveTowards(velocity.magnitude, intent.magnitude, diveAccel * dt);
                     diveVelocity = diveDirection * diveSpeed;
                 }
                 recognizedVelocity = Vector3.Lerp(recognizedVelocity, diveVelocity, diveAssist);
@@ -396,7 +396,7 @@ public sealed partial class WelviVik : BaseUnityPlugin
                 Logger.LogInfo(raven.IsCliffGlider ? "Cliff Glider touchdown." : "WelviVik touchdown.");
             }
         }
-        else if (landing && blocked && strafeProduct.y < 0f && requested.y >= -0.001f && velocity.y > -0.1f)
+        else if (landing && blocked && intent.y < 0f && requested.y >= -0.001f && velocity.y > -0.1f)
         {
             // The landing is cancelled when the sweep hit something below and the mount made no
             // downward progress.
@@ -547,10 +547,10 @@ public sealed partial class WelviVik : BaseUnityPlugin
         arrivalTime += Mathf.Min(Time.deltaTime, 0.1f);
         if (arrivalTime < ArrivalImpact) return;
 
-        Vector3 severanceFloor = arrivalPosition - Vector3.up * 1.05f;
+        Vector3 effectCenter = arrivalPosition - Vector3.up * 1.05f;
         if (previous < ArrivalImpact)
         {
-            MountArrivalEffects.Impact(severanceFloor, raven.IsCliffGlider);
+            MountArrivalEffects.Impact(effectCenter, raven.IsCliffGlider);
             // Present only one dedicated mount once its formation burst has cleared.
             raven.Root.localScale = Vector3.one * 0.14f;
             raven.Root.gameObject.SetActive(true);
@@ -657,7 +657,7 @@ public sealed partial class WelviVik : BaseUnityPlugin
 
     private bool TryFindDismountPoint(Player player, out Vector3 destination)
     {
-        Transform raven = this.raven.Root;
+        Transform root = raven.Root;
         CapsuleCollider collider = player.GetComponent<CapsuleCollider>();
         float radius = collider != null
             ? collider.radius * Mathf.Max(collider.transform.lossyScale.x,
@@ -669,7 +669,7 @@ public sealed partial class WelviVik : BaseUnityPlugin
         float cylinderHalf = collider != null
             ? Mathf.Max(0f, collider.height * collider.transform.lossyScale.y * 0.5f - radius)
             : 0.5f;
-        float lowestFloor = raven.position.y - FeetClearance;
+        float lowestFloor = root.position.y - FeetClearance;
 
         for (int step = 0; step < 9; step++)
         {
@@ -677,8 +677,8 @@ public sealed partial class WelviVik : BaseUnityPlugin
             // steps, then the spot directly below.
             Vector3 offset = step == 8
                 ? Vector3.zero
-                : Quaternion.AngleAxis(step * 45f, Vector3.up) * -raven.forward * 1.85f;
-            Vector3 sample = raven.position + offset + Vector3.up * 1.1f;
+                : Quaternion.AngleAxis(step * 45f, Vector3.up) * -root.forward * 1.85f;
+            Vector3 sample = root.position + offset + Vector3.up * 1.1f;
             // Only floors from 1.8 m below to 0.65 m above the mount's feet level are accepted.
             if (!GroundBelow(sample, out RaycastHit hit) || hit.point.y > lowestFloor + 0.65f ||
                 hit.point.y < lowestFloor - 1.8f)

@@ -839,10 +839,10 @@ internal sealed class GliderFireballGrowth : MonoBehaviour
     {
         furthestDistance = Mathf.Max(
             furthestDistance, Vector3.Distance(launchPosition, transform.position));
-        float size = Mathf.InverseLerp(StartDistance, FullDistance, furthestDistance);
+        float progress = Mathf.InverseLerp(StartDistance, FullDistance, furthestDistance);
         transform.localScale = nativeScale
-            * Mathf.SmoothStep(StartScale, FullScale, size);
+            * Mathf.SmoothStep(StartScale, FullScale, progress);
         // Once full size is reached the component disables itself and the scale stays fixed.
-        if (size >= 1f) enabled = false;
+        if (progress >= 1f) enabled = false;
     }
 }

@@ -96,13 +96,13 @@ internal sealed class NativeChainTrail : MonoBehaviour
             if (shader == null)
                 return;
 
-            // The lambda treats u as a radius and v as an angle. Its falloff squares an ellipse
-            // that is narrower along y, so x .5, y 0 gives (1 - .25) squared, about .56, which
-            // Perlin noise then scales to between 40 and 100 percent.
-            var texture = DarkRingEffects.MakeTexture(64, (u, v) =>
+            // The falloff squares an ellipse that is narrower along y, so x .5, y 0 gives
+            // (1 - .25) squared, about .56, which Perlin noise then scales to between 40 and 100
+            // percent.
+            var texture = DarkRingEffects.MakeTexture(64, (distance, angle) =>
             {
-                var x = u * Mathf.Cos(v);
-                var y = u * Mathf.Sin(v);
+                var x = distance * Mathf.Cos(angle);
+                var y = distance * Mathf.Sin(angle);
                 var falloff = Mathf.Pow(Mathf.Clamp01(1f - x * x - y * y * 1.45f), 2f);
                 var noise = Mathf.PerlinNoise(8.1f + x * 3.4f, 11.3f + y * 4.2f);
                 return falloff * Mathf.Lerp(.4f, 1f, noise);

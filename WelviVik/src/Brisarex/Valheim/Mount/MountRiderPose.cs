@@ -100,12 +100,12 @@ namespace Brisarex.Valheim.Mount
             // upperleg is sought before the looser leg.
             foreach (var alias in aliases) foreach (var joint in joints)
             {
-                var normal = joint.name.ToLowerInvariant().Replace("_", "").Replace(".", "").Replace("-", "").Replace(" ", ""); var prefix = side.Substring(0, 1);
+                var cleanName = joint.name.ToLowerInvariant().Replace("_", "").Replace(".", "").Replace("-", "").Replace(" ", ""); var prefix = side.Substring(0, 1);
                 // Names are lowercased and stripped of underscores, dots, dashes and spaces. A
                 // name then matches if it ends with the side word placed before or after the
                 // alias, or if it is just the side's first letter joined to the alias. Left_Thigh
                 // becomes leftthigh and matches; so does lfoot.
-                if (normal.EndsWith(side + alias, System.StringComparison.Ordinal) || normal.EndsWith(alias + side, System.StringComparison.Ordinal) || normal == prefix + alias || normal == alias + prefix) return joint;
+                if (cleanName.EndsWith(side + alias, System.StringComparison.Ordinal) || cleanName.EndsWith(alias + side, System.StringComparison.Ordinal) || cleanName == prefix + alias || cleanName == alias + prefix) return joint;
             }
             return null;
         }
