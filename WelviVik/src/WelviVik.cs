@@ -628,9 +628,9 @@ public sealed partial class WelviVik : BaseUnityPlugin {
           // vertical speed over remaining height, from 102 up to 390 degrees per second, so the
           // mount can level out before impact.
           if (rapidAscent && velocity.y < 0f && clearance < 6f) {
-            float airMagnitude = velocity.magnitude;
-            float groundMagnitude = new Vector2(velocity.x, velocity.z).magnitude;
-            float available = (airMagnitude - groundMagnitude) / Mathf.Max(0.45f, clearance - 0.85f);
+            float currentSpeed = velocity.magnitude;
+            float horizontalSpeed = new Vector2(velocity.x, velocity.z).magnitude;
+            float available = (currentSpeed - horizontalSpeed) / Mathf.Max(0.45f, clearance - 0.85f);
             airAngularRate = Mathf.Clamp(available, airAngularRate, 390f * Mathf.Deg2Rad);
           }
           Vector3 direction = Vector3.RotateTowards(velocity.normalized, intent.normalized, airAngularRate * deltaTime, 0f);
@@ -642,13 +642,13 @@ public sealed partial class WelviVik : BaseUnityPlugin {
       velocity = stabilized;
     }
     Transform root = raven.Root;
-    Vector3 before = root.position;
+    Vector3 position = root.position;
     Vector3 motion = velocity * deltaTime;
     // Gryphon jump velocity already lost a full g·dt this frame; adding ½·g·dt² gives the exact
     // ballistic position for constant gravity.
     if (gryphonJumping && !landing) motion.y += 0.5f * GryphonJumpGravity * deltaTime * deltaTime;
-    Vector3 lower = before + Vector3.down * 0.45f;
-    Vector3 upper = before + Vector3.up * 1.9f;
+    Vector3 lower = position + Vector3.down * 0.45f;
+    Vector3 upper = position + Vector3.up * 1.9f;
     RaycastHit blocked = default(RaycastHit);
     // A capsule from 0.45 m below to 1.9 m above the root, radius 0.45, is swept along the move
     // with a 0.025 m skin so the mount stops just short of contact.
@@ -671,22 +671,22 @@ public sealed partial class WelviVik : BaseUnityPlugin {
       gryphonDashFrostBudget += motion.magnitude * 8f;
       int whole = Mathf.FloorToInt(gryphonDashFrostBudget);
       gryphonDashFrostBudget -= whole;
-      GryphonFrostVisual.EmitDashFrost(gryphonDashFrost, before, before + motion, motion.normalized, whole);
+      GryphonFrostVisual.EmitDashFrost(gryphonDashFrost, position, position + motion, motion.normalized, whole);
     }
     if (gryphonDashTime <= 0f) gryphonDashFrost = null;
-    before += motion;
+    position += motion;
     // Deep water at the new position switches to swimming mid-frame and continues with a swim step
     // instead of flying.
-    if (BodyEntersDeepWater(before, true)) {
-      root.SetPositionAndRotation(before, rotation);
+    if (BodyEntersDeepWater(position, true)) {
+      root.SetPositionAndRotation(position, rotation);
       BeginMountedSwim();
       StepMountedSwim(rotation, throttle, strafe, deltaTime);
       return;
     }
     // Sinking below the floor is corrected by snapping up; it counts as a landing only when
     // landing or heading downward, so grazing the ground while climbing does not land the mount.
-    if (GroundBelow(before, out blocked) && before.y < blocked.point.y + FeetClearance) {
-      before.y = blocked.point.y + FeetClearance;
+    if (GroundBelow(position, out blocked) && position.y < blocked.point.y + FeetClearance) {
+      position.y = blocked.point.y + FeetClearance;
       if (landing || targetY < 0f) {
         airborne = false; landing = false; velocity = Vector3.zero; EndGryphonAirMode();
         gryphonGroundVelocity = Vector3.zero;
@@ -698,7 +698,7 @@ public sealed partial class WelviVik : BaseUnityPlugin {
       landing = false;
       rider.Message(MessageHud.MessageType.Center, "Landing blocked. Move to clear ground.");
     }
-    root.SetPositionAndRotation(before, rotation);
+    root.SetPositionAndRotation(position, rotation);
 
     float gracefulGlide = gryphonGlideTime > 0f || gryphonDashTime > 0f
       ? 1f : Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.03f, 0.22f, diveMomentum));
@@ -952,8 +952,8 @@ public sealed partial class WelviVik : BaseUnityPlugin {
   /// to -0.18 at 4 m, so a dash near the ground is forced upward.
   /// </summary>
   private static Vector3 GryphonDashDirection(Vector3 forward, float aimY, float clearance) {
-    float ascending = Mathf.Lerp(0.15f, -0.18f, Mathf.InverseLerp(0.7f, 4f, clearance));
-    return (forward + Vector3.up * Mathf.Clamp(aimY, ascending, 0.27f)).normalized;
+    float minimumPitch = Mathf.Lerp(0.15f, -0.18f, Mathf.InverseLerp(0.7f, 4f, clearance));
+    return (forward + Vector3.up * Mathf.Clamp(aimY, minimumPitch, 0.27f)).normalized;
   }
   /// <summary>
   /// Clears jump, dash and glide together; the dash frost reference is dropped with them.
